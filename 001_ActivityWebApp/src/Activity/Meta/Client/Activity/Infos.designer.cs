@@ -1,0 +1,10 @@
+namespace Sydaza.ObnoDex.Activity
+{
+  using Sydaza.ObnoDex.Runtime;
+
+  public enum InfoContentType
+  {
+    PlainText,
+    Html
+  }
+}

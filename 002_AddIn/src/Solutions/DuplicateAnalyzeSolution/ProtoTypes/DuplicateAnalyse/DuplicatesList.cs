@@ -1,0 +1,4 @@
+namespace MyNamespace
+{
+    public delegate void GetItemDisplayTextEventHandler(object sender, GetItemDisplayTextEventArgs e);
+}
