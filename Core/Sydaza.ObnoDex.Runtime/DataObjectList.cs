@@ -1,0 +1,27 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	/// <summary>
+	/// Список объектов данных (результат запроса).
+	/// </summary>
+	public class DataObjectList : ArrayList, IDataObjectList
+	{
+		public new DataObject this[int index]
+		{
+			get { return (DataObject)base[index]; }
+		}
+
+		public int Add(DataObject obj)
+		{
+			return base.Add(obj);
+		}
+
+		IEnumerator<DataObject> IEnumerable<DataObject>.GetEnumerator()
+		{
+			return this.Cast<DataObject>().GetEnumerator();
+		}
+	}
+}

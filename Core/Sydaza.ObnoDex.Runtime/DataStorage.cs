@@ -1,0 +1,272 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+using Sydaza.InDbs;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	/// <summary>
+	/// Объекты одного класса в сессии: кэш по id, запросы к таблице класса и запись изменений.
+	/// Условия запросов - SQL над таблицей класса с параметрами "?" и именами полей в [скобках].
+	/// </summary>
+	public class DataStorage
+	{
+		private readonly DataSession FSession;
+		private readonly MetadataClass FClass;
+		private readonly Dictionary<DataId, DataObject> FObjects = new Dictionary<DataId, DataObject>();
+		private readonly List<MetadataProperty> FStoredProperties = new List<MetadataProperty>();
+		private readonly Dictionary<string, MetadataProperty> FFieldProperties = new Dictionary<string, MetadataProperty>(StringComparer.OrdinalIgnoreCase);
+		private readonly DataObject FNullObject;
+
+		internal DataStorage(DataSession session, MetadataClass metadataClass)
+		{
+			FSession = session;
+			FClass = metadataClass;
+			foreach (MetadataProperty property in metadataClass.Properties)
+				if (!string.IsNullOrEmpty(property.DataField))
+				{
+					FStoredProperties.Add(property);
+					FFieldProperties[property.DataField] = property;
+				}
+			FNullObject = new DataObject(this, DataId.Empty, false);
+		}
+
+		public DataSession Session
+		{
+			get { return FSession; }
+		}
+
+		internal MetadataClass Class
+		{
+			get { return FClass; }
+		}
+
+		/// <summary>Пустой объект этого класса.</summary>
+		public DataObject NullObject
+		{
+			get { return FNullObject; }
+		}
+
+		public DataObject this[DataId id]
+		{
+			get { return GetObject(id); }
+		}
+
+		/// <summary>Объект по id (данные читаются при первом обращении); пустой id - пустой объект.</summary>
+		public DataObject GetObject(DataId id)
+		{
+			if (id == null || id.IsEmpty)
+				return FNullObject;
+			DataObject result;
+			if (!FObjects.TryGetValue(id, out result))
+				FObjects.Add(id, result = new DataObject(this, id, false));
+			return result;
+		}
+
+		public DataObject AddNew()
+		{
+			return AddExisting(FSession.GenerateId());
+		}
+
+		/// <summary>Новый объект с заданным id (записывается в базу при Commit).</summary>
+		public DataObject AddExisting(DataId id)
+		{
+			DataObject result;
+			if (FObjects.TryGetValue(id, out result) && (result.IsNew || !result.IsError))
+				throw new ObnoDexException(string.Format("Объект \"{0}[{1}]\" уже существует.", FClass.Name, id));
+			FObjects[id] = result = new DataObject(this, id, true);
+			return result;
+		}
+
+		public DataObject QueryObject(string loadPlan, DataId id)
+		{
+			return QueryObject(LoadPlan.Parse(FClass, loadPlan), id);
+		}
+
+		/// <summary>Перечитывает объект из базы и загружает то, что указано в плане.</summary>
+		public DataObject QueryObject(LoadPlan loadPlan, DataId id)
+		{
+			DataObject result = GetObject(id);
+			if (!result.IsNull && !result.IsNew)
+			{
+				Load(result);
+				if (!result.IsError)
+					loadPlan.Apply(new[] { result });
+			}
+			return result;
+		}
+
+		public DataObjectList Query(string loadPlan)
+		{
+			return Query(loadPlan, null, new object[0]);
+		}
+
+		public DataObjectList Query(string loadPlan, string condition, params object[] parameters)
+		{
+			int rows;
+			return Select(LoadPlan.Parse(FClass, loadPlan), FromWhere(condition) + OrderByClause(), parameters, out rows);
+		}
+
+		public DataObjectList Query(string loadPlan, DataId[] ids)
+		{
+			DataObjectList result = new DataObjectList();
+			LoadPlan plan = LoadPlan.Parse(FClass, loadPlan);
+			for (int start = 0; start < ids.Length; start += 500)
+			{
+				DataId[] portion = ids.Skip(start).Take(500).ToArray();
+				string condition = string.Format("[{0}] IN ({1})", FClass.IDProperty.DataField, string.Join(", ", portion.Select(id => "?")));
+				int rows;
+				result.AddRange(Select(plan, FromWhere(condition), portion, out rows));
+			}
+			return result;
+		}
+
+		/// <summary>Запрос порциями: число объектов сразу, объекты - по мере перебора.</summary>
+		public IEnumerable<DataObject> Query(int portionSize, out int count, string loadPlan, string condition, params object[] parameters)
+		{
+			string fromWhere = FromWhere(condition);
+			using (InDbCommand command = FSession.Db.CreateCommand("SELECT COUNT(*)" + fromWhere))
+			using (IDataReader reader = command.ExecuteReader(parameters))
+			{
+				reader.Read();
+				count = Convert.ToInt32(reader.GetValue(0));
+			}
+			return QueryPortions(portionSize, LoadPlan.Parse(FClass, loadPlan), fromWhere + OrderByClause(), parameters);
+		}
+
+		private IEnumerable<DataObject> QueryPortions(int portionSize, LoadPlan plan, string sql, object[] parameters)
+		{
+			for (int start = 0; ; start += portionSize)
+			{
+				int rows;
+				DataObjectList portion = Select(plan, portionSize > 0 ? sql + " LIMIT " + portionSize + " OFFSET " + start : sql, parameters, out rows);
+				foreach (DataObject obj in portion)
+					yield return obj;
+				if (portionSize <= 0 || rows < portionSize)
+					yield break;
+			}
+		}
+
+		private string FromWhere(string condition)
+		{
+			return string.Format(" FROM [{0}]", FClass.DataTable) + (string.IsNullOrEmpty(condition) ? "" : " WHERE " + condition);
+		}
+
+		private string OrderByClause()
+		{
+			return string.IsNullOrEmpty(FClass.OrderBy) ? "" : " ORDER BY " + FClass.OrderBy;
+		}
+
+		/// <summary>Объекты по строкам запроса (без удалённых в сессии) с загрузкой по плану.</summary>
+		private DataObjectList Select(LoadPlan plan, string fromWhere, object[] parameters, out int rows)
+		{
+			DataObjectList result = new DataObjectList();
+			rows = 0;
+			using (InDbCommand command = FSession.Db.CreateCommand("SELECT *" + fromWhere))
+			using (IDataReader reader = command.ExecuteReader(parameters))
+			{
+				int idField = reader.GetOrdinal(FClass.IDProperty.DataField);
+				while (reader.Read())
+				{
+					rows++;
+					DataObject obj = GetObject(new DataId(Convert.ToString(reader.GetValue(idField))));
+					obj.Fill(reader);
+					if (!obj.IsDeleted)
+						result.Add(obj);
+				}
+			}
+			plan.Apply(result.Cast<DataObject>());
+			return result;
+		}
+
+		internal void Load(DataObject obj)
+		{
+			using (InDbCommand command = FSession.Db.CreateCommand(
+				string.Format("SELECT * FROM [{0}] WHERE [{1}] = ?", FClass.DataTable, FClass.IDProperty.DataField)))
+			using (IDataReader reader = command.ExecuteReader(obj.Id.ToString()))
+			{
+				if (reader.Read())
+					obj.Fill(reader);
+				else
+					obj.SetNotFound();
+			}
+		}
+
+		internal MetadataProperty FindFieldProperty(string fieldName)
+		{
+			MetadataProperty result;
+			FFieldProperties.TryGetValue(fieldName, out result);
+			return result;
+		}
+
+		internal IEnumerable<MetadataProperty> StoredProperties
+		{
+			get { return FStoredProperties; }
+		}
+
+		internal IEnumerable<DataObject> CachedObjects
+		{
+			get { return FObjects.Values; }
+		}
+
+		/// <summary>Записывает новые, изменённые и удалённые объекты (транзакцию открывает сессия).</summary>
+		internal void WriteChanges()
+		{
+			string idField = FClass.IDProperty.DataField;
+			foreach (DataObject obj in FObjects.Values)
+			{
+				if (!obj.IsModified || (obj.IsNew && obj.IsDeleted))
+					continue;
+				if (obj.IsDeleted)
+				{
+					Execute(string.Format("DELETE FROM [{0}] WHERE [{1}] = ?", FClass.DataTable, idField), new[] { DataType.String }, obj.Id);
+					continue;
+				}
+				var values = obj.GetChangedValues(obj.IsNew).ToList();
+				if (values.Count == 0)
+					continue;
+				StringBuilder sql = new StringBuilder();
+				if (obj.IsNew)
+					sql.AppendFormat("INSERT INTO [{0}] ([{1}]) VALUES ({2})", FClass.DataTable,
+						string.Join("], [", values.Select(v => v.Key.DataField)), string.Join(", ", values.Select(v => "?")));
+				else
+					sql.AppendFormat("UPDATE [{0}] SET {1} WHERE [{2}] = ?", FClass.DataTable,
+						string.Join(", ", values.Select(v => "[" + v.Key.DataField + "] = ?")), idField);
+				List<object> parameters = values.Select(v => v.Value).ToList();
+				List<DataType> types = values.Select(v => v.Key.DataType).ToList();
+				if (!obj.IsNew)
+				{
+					parameters.Add(obj.Id);
+					types.Add(DataType.String);
+				}
+				Execute(sql.ToString(), types.ToArray(), parameters.ToArray());
+			}
+		}
+
+		private void Execute(string sql, DataType[] types, params object[] parameters)
+		{
+			using (InDbCommand command = FSession.Db.CreateCommand(sql, types))
+				command.Execute(parameters);
+		}
+
+		internal void AcceptChanges()
+		{
+			foreach (DataObject obj in FObjects.Values.ToList())
+				if (obj.IsDeleted)
+					FObjects.Remove(obj.Id);
+				else
+					obj.AcceptChanges();
+		}
+
+		internal void RejectChanges()
+		{
+			foreach (DataObject obj in FObjects.Values.ToList())
+				if (obj.IsNew)
+					FObjects.Remove(obj.Id);
+				else
+					obj.RejectChanges();
+		}
+	}
+}

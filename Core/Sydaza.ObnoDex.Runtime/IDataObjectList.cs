@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	public interface IDataObjectList : IEnumerable<DataObject>
+	{
+		int Count { get; }
+		DataObject this[int index] { get; }
+	}
+}
