@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using Mono.Data.Sqlite;
+
+namespace Sydaza.InDbs
+{
+	/// <summary>
+	/// База данных приложения: одно открытое соединение SQLite.
+	/// SQL пишется как в T-SQL: имена в [скобках], параметры "?" по порядку.
+	/// </summary>
+	public class InDbDatabase : IDisposable
+	{
+		private readonly SqliteConnection FConnection;
+		private SqliteTransaction FTransaction;
+		private int FTransactionLevel;
+
+		public InDbDatabase(string connectionString)
+		{
+			FConnection = new SqliteConnection(connectionString);
+			FConnection.Open();
+		}
+
+		public InDbCommand CreateCommand(string sql, params DataType[] paramTypes)
+		{
+			return new InDbCommand(this, sql, paramTypes);
+		}
+
+		public void Execute(string sql)
+		{
+			using (InDbCommand command = CreateCommand(sql))
+				command.Execute();
+		}
+
+		public bool TableExists(string tableName)
+		{
+			using (InDbCommand command = CreateCommand("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ? COLLATE NOCASE", DataType.String))
+			using (IDataReader reader = command.ExecuteReader(tableName))
+				return reader.Read() && reader.GetInt64(0) > 0;
+		}
+
+		/// <summary>Описание таблицы; ApplyChanges создаёт её или добавляет недостающие поля.</summary>
+		public InDbTableDef NewTable(string tableName)
+		{
+			return new InDbTableDef(this, tableName);
+		}
+
+		/// <summary>Вложенные транзакции сливаются с внешней.</summary>
+		public void BeginTransaction()
+		{
+			if (FTransactionLevel++ == 0)
+				FTransaction = FConnection.BeginTransaction();
+		}
+
+		public void CommitTransaction()
+		{
+			if (FTransactionLevel == 0)
+				throw new InvalidOperationException("Транзакция не начата.");
+			if (--FTransactionLevel == 0)
+				EndTransaction(true);
+		}
+
+		public void RollbackTransaction()
+		{
+			if (FTransactionLevel == 0)
+				throw new InvalidOperationException("Транзакция не начата.");
+			FTransactionLevel = 0;
+			EndTransaction(false);
+		}
+
+		private void EndTransaction(bool commit)
+		{
+			SqliteTransaction transaction = FTransaction;
+			FTransaction = null;
+			if (commit)
+				transaction.Commit();
+			else
+				transaction.Rollback();
+			transaction.Dispose();
+		}
+
+		internal SqliteCommand NewSqliteCommand(string sql)
+		{
+			SqliteCommand command = FConnection.CreateCommand();
+			command.CommandText = sql;
+			command.Transaction = FTransaction;
+			return command;
+		}
+
+		/// <summary>Имена полей таблицы (без учёта регистра).</summary>
+		internal HashSet<string> GetFieldNames(string tableName)
+		{
+			HashSet<string> result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			using (InDbCommand command = CreateCommand("PRAGMA table_info([" + tableName + "])"))
+			using (IDataReader reader = command.ExecuteReader())
+				while (reader.Read())
+					result.Add(reader.GetString(1));
+			return result;
+		}
+
+		public void Dispose()
+		{
+			if (FTransaction != null)
+				RollbackTransaction();
+			FConnection.Dispose();
+		}
+	}
+}

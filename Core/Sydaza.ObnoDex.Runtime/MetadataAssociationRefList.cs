@@ -1,0 +1,25 @@
+using Sydaza.Utils;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	/// <summary>Классы, на которые может указывать ссылка.</summary>
+	public class MetadataAssociationRefList : MetadataList<MetadataAssociationRef>
+	{
+		public MetadataAssociationRef Find(MetadataClass refClass)
+		{
+			return FindItem(item => item.RefClass == refClass);
+		}
+
+		public MetadataAssociationRef Need(MetadataClass refClass)
+		{
+			return Need(Find(refClass), "класс ссылки", refClass == null ? null : refClass.Name);
+		}
+
+		/// <summary>Вариант ссылки по значению селектора (сравнивается строкой XStr) или null.</summary>
+		public MetadataAssociationRef FindBySelectorValue(object value)
+		{
+			string text = value as string ?? XStrUtils.ToXStr(value);
+			return FindItem(item => item.SelectorValue == text);
+		}
+	}
+}

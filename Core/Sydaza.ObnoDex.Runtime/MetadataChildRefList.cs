@@ -1,0 +1,25 @@
+using System;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	/// <summary>Классы-потомки (агрегированные) класса.</summary>
+	public class MetadataChildRefList : MetadataList<MetadataChildRef>
+	{
+		public MetadataChildRef Find(MetadataClass childClass)
+		{
+			return FindItem(item => item.ChildClass == childClass);
+		}
+
+		public MetadataChildRef Need(MetadataClass childClass)
+		{
+			return Need(Find(childClass), "потомок", childClass == null ? null : childClass.Name);
+		}
+
+		/// <summary>Потомок по имени класса (или IdentName).</summary>
+		public MetadataChildRef Need(string childClassName)
+		{
+			return Need(FindItem(item => string.Equals(item.ChildClass.Name, childClassName, StringComparison.OrdinalIgnoreCase)
+				|| string.Equals(item.ChildClass.IdentName, childClassName, StringComparison.OrdinalIgnoreCase)), "потомок", childClassName);
+		}
+	}
+}

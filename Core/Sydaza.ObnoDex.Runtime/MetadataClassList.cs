@@ -1,0 +1,22 @@
+using System;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	public class MetadataClassList : MetadataList<MetadataClass>
+	{
+		public MetadataClass Find(string name)
+		{
+			return FindItem(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+		}
+
+		public MetadataClass Need(string name)
+		{
+			return Need(Find(name), "класс", name);
+		}
+
+		public MetadataClass FindByIdentName(string identName)
+		{
+			return FindItem(item => string.Equals(item.IdentName, identName, StringComparison.OrdinalIgnoreCase));
+		}
+	}
+}

@@ -1,0 +1,18 @@
+using System.Xml;
+using Sydaza.Utils;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	/// <summary>Значение перечисления свойства: lookup-value[@value @caption].</summary>
+	public class MetadataLookupValue
+	{
+		internal MetadataLookupValue(XmlNode node)
+		{
+			Value = XmlUtils.NeedAttr(node, "value");
+			Caption = XmlUtils.GetAttr(node, "caption", Value);
+		}
+
+		public string Value { get; private set; }
+		public string Caption { get; private set; }
+	}
+}

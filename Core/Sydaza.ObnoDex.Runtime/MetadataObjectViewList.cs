@@ -1,0 +1,12 @@
+using System;
+
+namespace Sydaza.ObnoDex.Runtime
+{
+	public class MetadataObjectViewList : MetadataList<MetadataObjectView>
+	{
+		public MetadataObjectView Find(string name)
+		{
+			return FindItem(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+		}
+	}
+}
