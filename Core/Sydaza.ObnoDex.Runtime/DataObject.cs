@@ -220,9 +220,10 @@ namespace Sydaza.ObnoDex.Runtime
 			return SameObjects(this, obj);
 		}
 
+		/// <summary>Объект есть: не null, не пустой и найден в базе.</summary>
 		public static bool Assigned(DataObject obj)
 		{
-			return obj != null && !obj.IsNull;
+			return obj != null && !obj.IsNull && !obj.IsError;
 		}
 
 		/// <summary>Один и тот же объект; все пустые объекты равны между собой.</summary>

@@ -86,8 +86,8 @@ namespace Sydaza.ObnoDex.Runtime
 					key = obj => obj.GetValue(property) is DataId ? obj.GetValue(property).ToString() : obj.GetValue(property);
 				}
 				sorted = sorted == null
-					? (descending ? FItems.OrderByDescending(key, Comparer.Default) : FItems.OrderBy(key, Comparer.Default))
-					: (descending ? sorted.ThenByDescending(key, Comparer.Default) : sorted.ThenBy(key, Comparer.Default));
+					? (descending ? FItems.OrderByDescending(key, Comparer<object>.Default) : FItems.OrderBy(key, Comparer<object>.Default))
+					: (descending ? sorted.ThenByDescending(key, Comparer<object>.Default) : sorted.ThenBy(key, Comparer<object>.Default));
 			}
 			List<DataObject> result = sorted.ToList();
 			FItems.Clear();

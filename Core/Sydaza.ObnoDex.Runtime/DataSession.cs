@@ -19,6 +19,7 @@ namespace Sydaza.ObnoDex.Runtime
 		private readonly string FUserAccount;
 		private readonly Dictionary<MetadataClass, DataStorage> FStorages = new Dictionary<MetadataClass, DataStorage>();
 		private readonly DataObject FUntypedNullObject;
+		private InDbDatabase FDb;
 
 		internal DataSession(DataApplication application, string userAccount)
 		{
@@ -43,9 +44,10 @@ namespace Sydaza.ObnoDex.Runtime
 			get { return FApplication.Settings.Users.FindByAccount(FUserAccount); }
 		}
 
+		/// <summary>Соединение сессии с базой приложения (открывается при первом обращении).</summary>
 		public InDbDatabase Db
 		{
-			get { return FApplication.Db; }
+			get { return FDb ?? (FDb = FApplication.OpenDatabase()); }
 		}
 
 		public DataStorage this[string className]
@@ -105,6 +107,9 @@ namespace Sydaza.ObnoDex.Runtime
 		public void Dispose()
 		{
 			FStorages.Clear();
+			if (FDb != null)
+				FDb.Dispose();
+			FDb = null;
 		}
 
 		/// <summary>Объект по ссылке вида "id:класс" (DataObject.GetObjectRef).</summary>
@@ -124,7 +129,7 @@ namespace Sydaza.ObnoDex.Runtime
 					objects.Add(obj);
 		}
 
-		/// <summary>Для каждого объекта - объекты других классов, чьи ссылки указывают на него.</summary>
+		/// <summary>Для каждого объекта - объекты (в том числе его класса), чьи ссылки сейчас указывают на него.</summary>
 		public DataObjectExternalLinks[] QueryExternalLinks(params DataObject[] objects)
 		{
 			DataObjectExternalLinks[] result = new DataObjectExternalLinks[objects.Length];
@@ -132,7 +137,8 @@ namespace Sydaza.ObnoDex.Runtime
 			{
 				DataObject obj = objects[i];
 				List<DataObjectExternalLink> links = new List<DataObjectExternalLink>();
-				foreach (MetadataAssociationRef reference in obj.Class.ExternalRefs)
+				foreach (MetadataAssociationRef reference in obj.Class.ExternalRefs.Concat(
+					obj.Class.Associations.SelectMany(a => a.Refs).Where(r => r.RefClass == obj.Class)))
 				{
 					MetadataProperty property = reference.Association.Property;
 					DataObject[] linked = this[reference.Association.Class]

@@ -33,6 +33,12 @@ namespace Sydaza.ObnoDex.Runtime
 				customNo.AddNewFieldDef("LastObjectNumber", DataType.MetaInteger);
 				customNo.PrimaryKey = customNo.AddNewIndexDef("ObjectKindShortcut", "GroupNumber");
 				customNo.ApplyChanges();
+				InDbTableDef idGroups = db.NewTable("_ObnoDexIdGroups");
+				idGroups.AddNewFieldDef("LocalId", DataType.MetaInteger);
+				idGroups.AddNewFieldDef("GlobalId", DataType.String, 38);
+				idGroups.AddNewFieldDef("LastNumber", DataType.Bigint);
+				idGroups.PrimaryKey = idGroups.AddNewIndexDef("LocalId");
+				idGroups.ApplyChanges();
 				db.CommitTransaction();
 			}
 			catch

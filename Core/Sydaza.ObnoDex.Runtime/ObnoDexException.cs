@@ -1,5 +1,5 @@
 using System;
-using System.Web;
+using System.Net;
 
 namespace Sydaza.ObnoDex.Runtime
 {
@@ -18,7 +18,7 @@ namespace Sydaza.ObnoDex.Runtime
 		/// </summary>
 		public virtual string DetailsHtml
 		{
-			get { return HttpUtility.HtmlEncode(Message).Replace("\n", "<br>"); }
+			get { return WebUtility.HtmlEncode(Message).Replace("\n", "<br>"); }
 		}
 	}
 }

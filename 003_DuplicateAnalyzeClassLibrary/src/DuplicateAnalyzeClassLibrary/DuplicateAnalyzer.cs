@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Xml;
 using Sydaza.ObnoDex.Runtime;
+using DataObject = Sydaza.ObnoDex.Runtime.DataObject;
 
 namespace DuplicateAnalyzeClassLibrary
 {

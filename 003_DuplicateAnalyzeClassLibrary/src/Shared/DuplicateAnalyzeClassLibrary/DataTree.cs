@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Sydaza.ObnoDex.Runtime;
+using DataObject = Sydaza.ObnoDex.Runtime.DataObject;
 using System.Xml;
 using System.Windows.Forms;
 

@@ -29,7 +29,7 @@
             {
                 ObnoDexObjectViewAttribute attribute = 
                     ObnoDexObjectViewAttribute.Get(property);
-                if (attribute == null || attribute.Binding != ObnoDexPropertyBinding.Value)
+                if (attribute == null || attribute.Binding != ObnoDexObjectViewBinding.Value)
                     return false;
                 if (property.PropertyType != typeof(string))
                     throw new Exception(
