@@ -29,30 +29,29 @@ namespace Sydaza.ObnoDex.Runtime
 		public readonly Dictionary<string, string> Parameters = new Dictionary<string, string>();
 		internal bool IsPasswordEncrypted { get; private set; }
 
-		/// <summary>Строка подключения SQLite: Data Source относительно папки приложения, пароль расшифрован.</summary>
+		/// <summary>
+		/// Строка подключения SQLite: Data Source относительно папки приложения. Логин и пароль в неё не входят:
+		/// SQLite из поставки Debian не умеет шифровать базу (нет sqlite3_key).
+		/// </summary>
 		internal string GetConnectionString(string rootFolder)
 		{
 			var builder = new System.Data.Common.DbConnectionStringBuilder();
 			builder.ConnectionString = Parameters["connection-string"];
 			object dataSource;
 			builder["Data Source"] = Path.Combine(rootFolder, builder.TryGetValue("Data Source", out dataSource) ? (string)dataSource : "data.db");
-			string password = Parameters["login-password"];
-			if (password != "")
-				builder["Password"] = IsPasswordEncrypted ? Crypt(password, false) : password;
 			return builder.ConnectionString;
 		}
 
-		/// <summary>Шифрует (encrypt) или расшифровывает пароль: AES, текст в Base64.</summary>
-		internal static string Crypt(string text, bool encrypt)
+		/// <summary>Шифрует пароль: AES с ключом платформы, текст в Base64 (расшифровывается тем же ключом).</summary>
+		internal static string Encrypt(string text)
 		{
 			using (Aes aes = Aes.Create())
 			{
 				aes.Key = FKey;
 				aes.IV = new byte[16];
-				byte[] data = encrypt ? Encoding.UTF8.GetBytes(text) : Convert.FromBase64String(text);
-				using (ICryptoTransform transform = encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor())
-					data = transform.TransformFinalBlock(data, 0, data.Length);
-				return encrypt ? Convert.ToBase64String(data) : Encoding.UTF8.GetString(data);
+				byte[] data = Encoding.UTF8.GetBytes(text);
+				using (ICryptoTransform transform = aes.CreateEncryptor())
+					return Convert.ToBase64String(transform.TransformFinalBlock(data, 0, data.Length));
 			}
 		}
 	}

@@ -91,7 +91,7 @@ namespace Sydaza.ObnoDex.Runtime
 			XmlElement password = (XmlElement)dbInfo.DocumentElement.SelectSingleNode("password");
 			if (password == null || password.InnerText == "" || password.GetAttribute("encrypted") == "true")
 				return;
-			password.InnerText = ApplicationDbConfig.Crypt(password.InnerText, true);
+			password.InnerText = ApplicationDbConfig.Encrypt(password.InnerText);
 			password.SetAttribute("encrypted", "true");
 			dbInfo.Save(fileName);
 		}
