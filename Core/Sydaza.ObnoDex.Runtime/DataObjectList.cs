@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Sydaza.ObnoDex.Runtime
 {
@@ -21,7 +20,8 @@ namespace Sydaza.ObnoDex.Runtime
 
 		IEnumerator<DataObject> IEnumerable<DataObject>.GetEnumerator()
 		{
-			return this.Cast<DataObject>().GetEnumerator();
+			foreach (object item in (ArrayList)this)
+				yield return (DataObject)item;
 		}
 	}
 }
