@@ -96,6 +96,7 @@ namespace ObnoDex.Tests
                 Assert.Equal(2, order.GetInteger("RecipientKind"));
                 session.Commit();
 
+                Assert.Same(order, session["Sample/Order"].Query(null, "Customer.Name = ? AND [Number] = '5'", "Гамма").Cast<DataObject>().Single());
                 Assert.Equal("Заказ 5", order.GetView(null));
                 Assert.Equal("Заказ 5 клиента Гамма", order.GetView("full"));
                 Assert.Equal("", session["Sample/Order"].NullObject.GetView("full"));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Sydaza.InDbs;
 
 namespace Sydaza.ObnoDex.Runtime
@@ -151,7 +152,33 @@ namespace Sydaza.ObnoDex.Runtime
 
 		private string FromWhere(string condition)
 		{
-			return string.Format(" FROM [{0}]", FClass.DataTable) + (string.IsNullOrEmpty(condition) ? "" : " WHERE " + condition);
+			return string.Format(" FROM [{0}]", FClass.DataTable) + (string.IsNullOrEmpty(condition) ? "" : " WHERE " + TranslateCondition(FClass, condition));
+		}
+
+		/// <summary>
+		/// Условие над свойствами - в SQL над полями: имя свойства (можно в [скобках]) становится [полем],
+		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...' и прочие слова не меняются.
+		/// </summary>
+		private static string TranslateCondition(MetadataClass metadataClass, string condition)
+		{
+			return Regex.Replace(condition, @"'(?:[^']|'')*'|\[?[^\W\d]\w*\]?(?:\.\[?[^\W\d]\w*\]?)*", match =>
+				match.Value.StartsWith("'") ? match.Value : TranslatePath(metadataClass, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
+		}
+
+		private static string TranslatePath(MetadataClass metadataClass, string[] path, int index)
+		{
+			MetadataProperty property = metadataClass.Properties.Find(path[index]);
+			if (property == null)
+				return null;
+			string field = string.Format("[{0}].[{1}]", metadataClass.DataTable, property.DataField);
+			if (index == path.Length - 1)
+				return field;
+			if (!property.IsLink || property.Association.Refs.Count != 1)
+				return null;
+			MetadataClass refClass = property.Association.Refs[0].RefClass;
+			string refField = TranslatePath(refClass, path, index + 1);
+			return refField == null ? null : string.Format("(SELECT {0} FROM [{1}] WHERE [{1}].[{2}] = {3})",
+				refField, refClass.DataTable, refClass.IDProperty.DataField, field);
 		}
 
 		private string OrderByClause()
