@@ -197,6 +197,12 @@ namespace Sydaza.ObnoDex.Runtime
 			return result;
 		}
 
+		/// <summary>Прикреплённые файлы объекта.</summary>
+		public IEnumerable<FileAttachment> Attachments
+		{
+			get { return new Sydaza.ObnoDex.Attachments.ObjectAttachments(this); }
+		}
+
 		public bool IsPropertyModified(MetadataProperty property)
 		{
 			return !Equals(GetValue(property), GetOriginal(property));
