@@ -133,6 +133,7 @@ namespace ObnoDex.Tests
                 Assert.Equal(converted, target.GetIdConverter(loaded).ConvertId(sourceId));
                 Assert.Equal(2, target.GetIdGroups().Count);
                 Assert.NotEqual(target.GenerateIds(2)[1], target.GenerateId());
+                Assert.Equal("2", target.GenerateRegNo() == "1" ? target.GenerateRegNo() : null);
             }
             source.Dispose();
         }
