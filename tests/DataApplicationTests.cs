@@ -125,6 +125,9 @@ namespace ObnoDex.Tests
             Assert.Equal(MetadataClassMember.None, virtuals[0].RefMemberType);
             Assert.Same(child, virtuals[1].SourceMember);
             Assert.Equal("Product", virtuals[1].RefMemberName);
+            Assert.Equal(MetadataClassMember.ObjectView, virtuals[2].RefMemberType);
+            Assert.Null(order.Properties.Find("LineProducts"));
+            Assert.Equal("Lines", order.AllProperties.Need("LineProducts").SourceNode.Attributes["virtual-aggregation"].Value);
             Assert.Equal("Заказ <%=Number%>", order.ObjectViews.Find("default").Script);
         }
 

@@ -20,6 +20,7 @@ namespace ObnoDex.Tests
             table.AddNewFieldDef("At", DataType.DateTime);
             table.AddNewFieldDef("N", DataType.MetaInteger);
             table.AddNewFieldDef("Note", DataType.Memo);
+            table.AddNewFieldDef("Sum", DataType.MetaCurrency);
             table.ApplyChanges();
             return db;
         }
@@ -30,13 +31,13 @@ namespace ObnoDex.Tests
             using (InDbDatabase db = NewDatabase())
             {
                 DateTime at = new DateTime(2026, 3, 5, 14, 7, 9);
-                using (InDbCommand insert = db.CreateCommand("INSERT INTO [T] ([OID], [Flag], [At], [N], [Note]) VALUES (?, ?, ?, ?, ?)",
-                    DataType.String, DataType.Bool, DataType.DateTime, DataType.MetaInteger, DataType.Memo))
+                using (InDbCommand insert = db.CreateCommand("INSERT INTO [T] ([OID], [Flag], [At], [N], [Note], [Sum]) VALUES (?, ?, ?, ?, ?, ?)",
+                    DataType.String, DataType.Bool, DataType.DateTime, DataType.MetaInteger, DataType.Memo, DataType.MetaCurrency))
                 {
-                    insert.Execute(new IdLike("A00000000001"), true, at, 42, DBNull.Value);
-                    insert.Execute("A00000000002", false, DBNull.Value, 7, "текст");
+                    insert.Execute(new IdLike("A00000000001"), true, at, 42, DBNull.Value, 12.5m);
+                    insert.Execute("A00000000002", false, DBNull.Value, 7, "текст", null);
                 }
-                using (InDbCommand select = db.CreateCommand("SELECT [Flag], [At], [N], [Note], [OID] FROM [T] WHERE [OID] = ?", DataType.Var))
+                using (InDbCommand select = db.CreateCommand("SELECT [Flag], [At], [N], [Note], [OID], [Sum] FROM [T] WHERE [OID] = ?", DataType.Var))
                 {
                     using (IDataReader reader = select.ExecuteReader("A00000000001"))
                     {
@@ -48,6 +49,7 @@ namespace ObnoDex.Tests
                         Assert.Equal(42, reader.GetInt32(reader.GetOrdinal("N")));
                         Assert.True(reader.IsDBNull(3));
                         Assert.Equal("A00000000001", reader.GetString(4));
+                        Assert.Equal(12.5m, reader.GetValue(5));
                         Assert.False(reader.Read());
                     }
                     using (IDataReader reader = select.ExecuteReader("A00000000002"))

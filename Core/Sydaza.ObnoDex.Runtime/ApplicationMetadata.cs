@@ -17,6 +17,8 @@ namespace Sydaza.ObnoDex.Runtime
 				cls.ResolveAssociations();
 			foreach (MetadataClass cls in Classes)
 				cls.ResolveObjectViews();
+			foreach (MetadataClass cls in Classes)
+				cls.ResolveVirtualProperties();
 		}
 
 		public XmlElement SourceNode { get; private set; }

@@ -5,7 +5,7 @@ namespace Sydaza.ObnoDex.Runtime
 {
 	/// <summary>
 	/// Вариант ссылки: класс RefClass. Описывается атрибутами свойства-ссылки или его элементом
-	/// case[@ref-class @selector-value @ref-role @ref-object-view @aggregation-type].
+	/// case[@ref-class @selector-value @ref-role @ref-object-view].
 	/// </summary>
 	public class MetadataAssociationRef
 	{
@@ -15,7 +15,10 @@ namespace Sydaza.ObnoDex.Runtime
 			RefClass = refClass;
 			SelectorValue = XmlUtils.GetAttr(node, "selector-value", null);
 			AssociationObjectView = XmlUtils.GetAttr(node, "ref-object-view", null);
-			AggregationBuiltIn = XmlUtils.GetAttr(node, "aggregation-type") == "built-in";
+			if (association.Property.IsAggregation)
+				foreach (XmlNode aggregation in refClass.SourceNode.SelectNodes("aggregation"))
+					if (XmlUtils.GetAttr(aggregation, "ref-class") == association.Class.Name && XmlUtils.GetAttr(aggregation, "ref-property") == association.Property.Name)
+						AggregationBuiltIn = XmlUtils.GetBoolAttr(aggregation, "is-built-in", false);
 		}
 
 		public MetadataAssociation Association { get; private set; }
@@ -23,7 +26,10 @@ namespace Sydaza.ObnoDex.Runtime
 		public string SelectorValue { get; private set; }
 		/// <summary>Представление объекта ссылки, которое показывается в ссылающемся объекте (null - по умолчанию).</summary>
 		public string AssociationObjectView { get; private set; }
-		/// <summary>Потомки показываются внутри владельца (aggregation-type='built-in').</summary>
+		/// <summary>
+		/// У ссылки на владельца: потомки встроены во владельца - элемент владельца
+		/// aggregation[@ref-class=класс потомка @ref-property=свойство @is-built-in='true'].
+		/// </summary>
 		public bool AggregationBuiltIn { get; private set; }
 	}
 }

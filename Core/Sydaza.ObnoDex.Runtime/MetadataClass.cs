@@ -58,11 +58,16 @@ namespace Sydaza.ObnoDex.Runtime
 			}
 		}
 
-		/// <summary>Третий проход: представления (виртуальные свойства ссылаются на потомков).</summary>
+		/// <summary>Третий проход: представления.</summary>
 		internal void ResolveObjectViews()
 		{
 			foreach (XmlNode viewNode in SourceNode.SelectNodes("object-view"))
-				ObjectViews.Items.Add(new MetadataObjectView(this, viewNode));
+				ObjectViews.Items.Add(new MetadataObjectView(viewNode));
+		}
+
+		/// <summary>Четвёртый проход: виртуальные свойства представлений (ссылаются на потомков и представления других классов).</summary>
+		internal void ResolveVirtualProperties()
+		{
 			foreach (MetadataObjectView view in ObjectViews)
 				foreach (XmlNode node in view.SourceNode.SelectNodes("virtual-property"))
 					view.VirtualProperties.Items.Add(new MetadataVirtualProperty(this, node));

@@ -6,7 +6,7 @@ namespace Sydaza.ObnoDex.Runtime
 	/// <summary>Представление объекта: object-view[@name @caption], текст - скрипт, дочерние virtual-property.</summary>
 	public class MetadataObjectView
 	{
-		internal MetadataObjectView(MetadataClass cls, XmlNode node)
+		internal MetadataObjectView(XmlNode node)
 		{
 			SourceNode = node;
 			Name = XmlUtils.GetAttr(node, "name", "default");

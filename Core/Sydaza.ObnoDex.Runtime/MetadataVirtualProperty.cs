@@ -4,9 +4,10 @@ using Sydaza.Utils;
 namespace Sydaza.ObnoDex.Runtime
 {
 	/// <summary>
-	/// Виртуальное свойство представления: virtual-property[@name @navigation='Член.Свойство'] или
-	/// virtual-property[@name @aggregation='КлассПотомка' @navigation='Свойство']. Член - свойство-ссылка
-	/// или IdentName класса-потомка (SourceMember - MetadataAssociation или MetadataChildRef).
+	/// Виртуальное свойство представления: virtual-property[@name @navigation='Член.Свойство'], где Член -
+	/// свойство-ссылка или IdentName класса-потомка, или virtual-property[@name @aggregation='КлассПотомка'
+	/// @ref-property='Свойство']; вместо свойства может быть задано представление @ref-view.
+	/// SourceMember - MetadataAssociation или MetadataChildRef.
 	/// </summary>
 	public class MetadataVirtualProperty
 	{
@@ -14,40 +15,42 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			SourceNode = node;
 			Name = XmlUtils.NeedAttr(node, "name");
-			string navigation = XmlUtils.GetAttr(node, "navigation");
 			string aggregation = XmlUtils.GetAttr(node, "aggregation", null);
-			MetadataClass target;
-			if (aggregation != null)
+			string memberName = aggregation;
+			RefMemberName = XmlUtils.GetAttr(node, "ref-property");
+			if (aggregation == null)
 			{
-				MetadataChildRef childRef = cls.Childs.Need(aggregation);
-				SourceMember = childRef;
-				target = childRef.ChildClass;
-				RefMemberName = navigation;
+				string navigation = XmlUtils.NeedAttr(node, "navigation");
+				int dot = navigation.IndexOf('.');
+				memberName = dot < 0 ? navigation : navigation.Substring(0, dot);
+				if (dot >= 0)
+					RefMemberName = navigation.Substring(dot + 1);
+			}
+			MetadataProperty link = aggregation == null ? cls.Properties.Find(memberName) : null;
+			MetadataClass target;
+			if (link != null && link.IsLink)
+			{
+				SourceMember = link.Association;
+				target = link.Association.Refs[0].RefClass;
 			}
 			else
 			{
-				int dot = navigation.IndexOf('.');
-				string memberName = dot < 0 ? navigation : navigation.Substring(0, dot);
-				RefMemberName = dot < 0 ? "" : navigation.Substring(dot + 1);
-				MetadataProperty link = cls.Properties.Find(memberName);
-				if (link != null && link.IsLink)
-				{
-					SourceMember = link.Association;
-					target = link.Association.Refs.Count == 1 ? link.Association.Refs[0].RefClass : null;
-				}
-				else
-				{
-					MetadataChildRef childRef = cls.Childs.Need(memberName);
-					SourceMember = childRef;
-					target = childRef.ChildClass;
-				}
+				MetadataChildRef childRef = cls.Childs.Need(memberName);
+				SourceMember = childRef;
+				target = childRef.ChildClass;
 			}
-			RefMemberType = GetMemberType(target, RefMemberName);
+			if (RefMemberName == "" && XmlUtils.GetAttr(node, "ref-view", null) != null)
+			{
+				RefMemberName = XmlUtils.GetAttr(node, "ref-view");
+				RefMemberType = MetadataClassMember.ObjectView;
+			}
+			else
+				RefMemberType = GetMemberType(target, RefMemberName);
 		}
 
 		private static MetadataClassMember GetMemberType(MetadataClass target, string memberName)
 		{
-			if (target == null || memberName.IndexOf('.') >= 0)
+			if (memberName.IndexOf('.') >= 0)
 				return MetadataClassMember.Association;
 			MetadataProperty property = target.Properties.Find(memberName);
 			if (property != null)
