@@ -12,7 +12,7 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public MetadataAssociationRef Need(MetadataClass refClass)
 		{
-			return Need(Find(refClass), "класс ссылки", refClass == null ? null : refClass.Name);
+			return Required(Find(refClass), "Ссылка не может указывать на класс \"{0}\".", refClass == null ? null : refClass.Name);
 		}
 
 		/// <summary>Вариант ссылки по значению селектора (сравнивается строкой XStr) или null.</summary>

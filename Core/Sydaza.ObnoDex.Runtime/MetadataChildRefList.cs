@@ -12,14 +12,14 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public MetadataChildRef Need(MetadataClass childClass)
 		{
-			return Need(Find(childClass), "потомок", childClass == null ? null : childClass.Name);
+			return Required(Find(childClass), "Не найден класс-потомок \"{0}\".", childClass == null ? null : childClass.Name);
 		}
 
 		/// <summary>Потомок по имени класса (или IdentName).</summary>
 		public MetadataChildRef Need(string childClassName)
 		{
-			return Need(FindItem(item => string.Equals(item.ChildClass.Name, childClassName, StringComparison.OrdinalIgnoreCase)
-				|| string.Equals(item.ChildClass.IdentName, childClassName, StringComparison.OrdinalIgnoreCase)), "потомок", childClassName);
+			return Required(FindItem(item => string.Equals(item.ChildClass.Name, childClassName, StringComparison.OrdinalIgnoreCase)
+				|| string.Equals(item.ChildClass.IdentName, childClassName, StringComparison.OrdinalIgnoreCase)), "Не найден класс-потомок \"{0}\".", childClassName);
 		}
 	}
 }

@@ -11,7 +11,7 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public MetadataClass Need(string name)
 		{
-			return Need(Find(name), "класс", name);
+			return Required(Find(name), "Не найден класс \"{0}\".", name);
 		}
 
 		public MetadataClass FindByIdentName(string identName)

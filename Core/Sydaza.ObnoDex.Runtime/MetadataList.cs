@@ -34,10 +34,10 @@ namespace Sydaza.ObnoDex.Runtime
 			return Items.Find(match);
 		}
 
-		protected static T Need(T item, string what, object key)
+		protected static T Required(T item, string message, params object[] args)
 		{
 			if (item == null)
-				throw new ArgumentException(string.Format("Не найден {0} \"{1}\".", what, key));
+				throw new ArgumentException(string.Format(message, args));
 			return item;
 		}
 	}

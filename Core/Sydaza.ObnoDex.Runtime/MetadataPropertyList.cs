@@ -11,7 +11,7 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public MetadataProperty Need(string name)
 		{
-			return Need(Find(name), "свойство", name);
+			return Required(Find(name), "Не найдено свойство \"{0}\".", name);
 		}
 	}
 }
