@@ -34,6 +34,12 @@ namespace ObnoDex.Tests
             Assert.Contains("Order", Columns(folder, "Sample_OrderLine"));
             Assert.Contains("UpdateXML", Columns(folder, "_UpdateLog"));
             Assert.Contains("LastObjectNumber", Columns(folder, "_ObnoDexCustomNoObject"));
+            // The sample's sql-select-template runs on the created tables (its {param} becomes "?").
+            string sql = app.Metadata.Classes.Need("Sample/Order").SourceNode.SelectSingleNode("sql-select-template").InnerText;
+            using (InDbDatabase db = new InDbDatabase("Data Source=" + Path.Combine(folder, "sample.db")))
+            using (InDbCommand command = db.CreateCommand(sql.Replace("{CustomerName}", "?"), DataType.String))
+            using (IDataReader reader = command.ExecuteReader("Ромашка"))
+                Assert.False(reader.Read());
 
             string metaFile = Path.Combine(folder, "Meta", "meta-app.xml");
             XmlDocument meta = new XmlDocument();

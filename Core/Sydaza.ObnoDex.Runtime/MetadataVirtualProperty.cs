@@ -55,7 +55,7 @@ namespace Sydaza.ObnoDex.Runtime
 			MetadataProperty property = target.Properties.Find(memberName);
 			if (property != null)
 				return property.IsLink ? MetadataClassMember.Association : MetadataClassMember.None;
-			return target.ObjectViews.Find(memberName) != null ? MetadataClassMember.ObjectView : MetadataClassMember.ChildRef;
+			return memberName == "" || target.ObjectViews.Find(memberName) != null ? MetadataClassMember.ObjectView : MetadataClassMember.ChildRef;
 		}
 
 		public string Name { get; private set; }
