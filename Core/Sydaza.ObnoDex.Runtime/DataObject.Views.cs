@@ -59,7 +59,7 @@ namespace Sydaza.ObnoDex.Runtime
 				return GetPathText(path);
 			try
 			{
-				return GetPathText(XmlAttrPath(virtualProperty));
+				return GetPathText(VirtualPropertyPath(virtualProperty));
 			}
 			catch (Exception)
 			{
@@ -69,12 +69,12 @@ namespace Sydaza.ObnoDex.Runtime
 			}
 		}
 
-		private static string XmlAttrPath(MetadataVirtualProperty virtualProperty)
+		/// <summary>Путь виртуального свойства: ссылка или IdentName потомка, затем свойство или представление.</summary>
+		private static string VirtualPropertyPath(MetadataVirtualProperty virtualProperty)
 		{
-			MetadataChildRef childRef = virtualProperty.SourceMember as MetadataChildRef;
-			string navigation = Sydaza.Utils.XmlUtils.GetAttr(virtualProperty.SourceNode, "navigation");
-			return childRef != null && Sydaza.Utils.XmlUtils.GetAttr(virtualProperty.SourceNode, "aggregation", null) != null
-				? childRef.ChildClass.IdentName + "." + navigation : navigation;
+			MetadataAssociation association = virtualProperty.SourceMember as MetadataAssociation;
+			string member = association != null ? association.Property.Name : ((MetadataChildRef)virtualProperty.SourceMember).ChildClass.IdentName;
+			return string.IsNullOrEmpty(virtualProperty.RefMemberName) ? member : member + "." + virtualProperty.RefMemberName;
 		}
 
 		/// <summary>Текст по пути от объекта: свойство, ссылка, потомки или представление.</summary>
