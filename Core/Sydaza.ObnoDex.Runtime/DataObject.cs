@@ -269,15 +269,18 @@ namespace Sydaza.ObnoDex.Runtime
 		internal object GetValue(MetadataProperty property)
 		{
 			EnsureLoaded();
-			object value;
-			FValues.TryGetValue(property, out value);
-			return value;
+			return Find(FValues, property);
 		}
 
 		private object GetOriginal(MetadataProperty property)
 		{
+			return Find(FOriginal, property);
+		}
+
+		private static object Find(Dictionary<MetadataProperty, object> values, MetadataProperty property)
+		{
 			object value;
-			FOriginal.TryGetValue(property, out value);
+			values.TryGetValue(property, out value);
 			return value;
 		}
 
@@ -357,19 +360,12 @@ namespace Sydaza.ObnoDex.Runtime
 				if (property == null)
 					continue;
 				object value = ToStored(property, record.GetValue(i));
-				if (!FLoaded || Equals(GetValueRaw(property), GetOriginal(property)))
+				if (!FLoaded || Equals(Find(FValues, property), GetOriginal(property)))
 					FValues[property] = value;
 				FOriginal[property] = value;
 			}
 			FLoaded = true;
 			FIsError = false;
-		}
-
-		private object GetValueRaw(MetadataProperty property)
-		{
-			object value;
-			FValues.TryGetValue(property, out value);
-			return value;
 		}
 
 		internal void SetNotFound()
@@ -396,7 +392,7 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			foreach (MetadataProperty property in FStorage.StoredProperties)
 				if (all || IsPropertyModified(property))
-					yield return new KeyValuePair<MetadataProperty, object>(property, GetValueRaw(property));
+					yield return new KeyValuePair<MetadataProperty, object>(property, Find(FValues, property));
 		}
 
 		internal void AcceptChanges()
