@@ -38,7 +38,7 @@ namespace DuplicateAnalyzeClassLibrary
             catch (Exception e)
             {
                 string sPath = Directory.GetParent(Application.ExecutablePath).FullName;
-                string newFile = sPath + "\\Log\\" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml";
+                string newFile = Path.Combine(sPath, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.LoadXml("<?xml version=\"1.0\"?>\n<ErrorLog>\n" + e.Message + "\n</ErrorLog>");
                 if (!string.IsNullOrEmpty(newFile))

@@ -357,7 +357,7 @@ namespace DuplicateAnalyzeClassLibrary {
     private static void SaveCircleRefLog(IEnumerable<DataObject> dataObjectCircleList) {
       String dirName = System.IO.Directory.GetParent(Application.ExecutablePath).FullName;
       var xdoc = new XmlDocument();
-      String xmlFileName = dirName + "\\Log\\" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml";
+      String xmlFileName = System.IO.Path.Combine(dirName, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
       String xml = "<?xml version=\"1.0\"?>\n<CircleRefList>\n";
       foreach (DataObject objItem in dataObjectCircleList) {
         xml += "<" + objItem.Class.Name.Replace("/", "_") + " id='" + objItem.Id + "'/>\n";
