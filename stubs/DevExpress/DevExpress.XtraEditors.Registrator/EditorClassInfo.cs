@@ -1,0 +1,21 @@
+// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+using System;
+using DevExpress.XtraEditors.Drawing;
+
+namespace DevExpress.XtraEditors.Registrator
+{
+    /// <summary>One registered editor: its name (BaseEdit.EditorTypeName), its control and its repository item class.</summary>
+    public class EditorClassInfo
+    {
+        public EditorClassInfo(string name, Type editorType, Type propertiesType, Type viewInfoType, ButtonEditPainter painter, bool designTimeVisible)
+        {
+            Name = name;
+            EditorType = editorType;
+            PropertiesType = propertiesType;
+        }
+
+        public string Name { get; }
+        public Type EditorType { get; }
+        public Type PropertiesType { get; }
+    }
+}

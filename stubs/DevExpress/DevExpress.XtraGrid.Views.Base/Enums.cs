@@ -1,0 +1,15 @@
+// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+namespace DevExpress.XtraGrid.Views.Base
+{
+    public enum ShowFilterPanelMode
+    {
+        Default,
+        Never
+    }
+
+    public enum ShowButtonModeEnum
+    {
+        Default,
+        ShowForFocusedCell
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+namespace DevExpress.XtraGrid.Views.Grid
+{
+    /// <summary>Held only: the grid here has no filter.</summary>
+    public class GridOptionsFilter
+    {
+        public bool AllowColumnMRUFilterList { get; set; } = true;
+        public bool AllowMRUFilterList { get; set; } = true;
+    }
+}
