@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using System.Xml;
 using AccountingCardManagement.Client;
 using DevExpress.Utils;
-using DevExpress.XtraGrid.Views.Layout;
 using Sydaza.ObnoDex.Runtime;
 using DuplicateAnalyzeClassLibrary;
 using MyNamespace;
