@@ -19,6 +19,8 @@ namespace DevExpress.XtraEditors.Popup
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
+            Padding = new Padding(1);
+            BackColor = SystemColors.ControlDark;
         }
 
         public PopupBaseEdit OwnerEdit

@@ -4,18 +4,16 @@ using DevExpress.XtraEditors.Drawing;
 
 namespace DevExpress.XtraEditors.Registrator
 {
-    /// <summary>One registered editor: its name (BaseEdit.EditorTypeName), its control and its repository item class.</summary>
+    /// <summary>One registered editor: its name (BaseEdit.EditorTypeName), and its repository item class.</summary>
     public class EditorClassInfo
     {
         public EditorClassInfo(string name, Type editorType, Type propertiesType, Type viewInfoType, ButtonEditPainter painter, bool designTimeVisible)
         {
             Name = name;
-            EditorType = editorType;
             PropertiesType = propertiesType;
         }
 
         public string Name { get; }
-        public Type EditorType { get; }
         public Type PropertiesType { get; }
     }
 }

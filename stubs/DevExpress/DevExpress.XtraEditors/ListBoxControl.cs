@@ -1,4 +1,5 @@
 // Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace DevExpress.XtraEditors
@@ -12,6 +13,8 @@ namespace DevExpress.XtraEditors
         {
             FItems = new ListBoxItemCollection(this);
             IntegralHeight = false;
+            BorderStyle = BorderStyle.None;
+            BackColor = SystemColors.Window;
         }
 
         public bool HotTrackItems { get; set; }

@@ -148,7 +148,10 @@ namespace DevExpress.XtraEditors
                     continue;
                 EditorButton clicked = editorButton;
                 Button button = new Button();
-                button.Text = editorButton.Kind == ButtonPredefines.Close ? "×" : "▼";
+                if (editorButton.Kind == ButtonPredefines.Close)
+                    button.Text = "×";
+                else
+                    button.Paint += delegate(object sender, PaintEventArgs e) { ControlPaint.DrawComboButton(e.Graphics, ((Control)sender).ClientRectangle, ButtonState.Flat); };
                 button.Width = 22;
                 button.Dock = editorButton.IsLeft ? DockStyle.Left : DockStyle.Right;
                 button.TabStop = false;

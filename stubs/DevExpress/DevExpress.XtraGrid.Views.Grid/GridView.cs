@@ -192,7 +192,6 @@ namespace DevExpress.XtraGrid.Views.Grid
                 FGrid.RowHeadersVisible = OptionsView.ShowIndicator;
                 FGrid.AllowUserToOrderColumns = OptionsCustomization.AllowColumnMoving;
                 FGrid.BorderStyle = BorderStyle == BorderStyles.NoBorder ? System.Windows.Forms.BorderStyle.None : System.Windows.Forms.BorderStyle.FixedSingle;
-                bool wraps = false;
                 foreach (GridColumn column in Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex))
                 {
                     DataGridViewColumn gridColumn;
@@ -206,10 +205,7 @@ namespace DevExpress.XtraGrid.Views.Grid
                         {
                             gridColumn.DefaultCellStyle.NullValue = column.ColumnEdit.NullText;
                             if (column.ColumnEdit.Appearance.Wraps)
-                            {
                                 gridColumn.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
-                                wraps = true;
-                            }
                         }
                     }
                     gridColumn.Tag = column;
@@ -221,7 +217,6 @@ namespace DevExpress.XtraGrid.Views.Grid
                         gridColumn.ReadOnly = true; // toggled by ToggleCheck
                     FGrid.Columns.Add(gridColumn);
                 }
-                FGrid.AutoSizeRowsMode = wraps ? DataGridViewAutoSizeRowsMode.AllCells : DataGridViewAutoSizeRowsMode.None;
             }
             finally
             {
