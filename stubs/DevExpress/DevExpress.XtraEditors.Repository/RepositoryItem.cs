@@ -69,7 +69,7 @@ namespace DevExpress.XtraEditors.Repository
 
         public void EndUpdate()
         {
-            if (--FUpdateCount == 0)
+            if (FUpdateCount > 0 && --FUpdateCount == 0)
                 OnChanged();
         }
 

@@ -115,9 +115,10 @@ namespace DevExpress.XtraGrid.Views.Grid
             FOrder = Enumerable.Range(0, list == null ? 0 : list.Count).ToArray();
             FSortColumn = null;
             FFocusedRowHandle = GridControl.InvalidRowHandle;
-            BuildColumns();
+            if (FColumnsChanged)
+                BuildColumns();
             FillRows();
-            Focus(FOrder.Length > 0 ? 0 : GridControl.InvalidRowHandle);
+            FocusRow(FOrder.Length > 0 ? 0 : GridControl.InvalidRowHandle);
         }
 
         internal override void RefreshData()
@@ -147,7 +148,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             FGrid.CurrentCellChanged += delegate
             {
                 if (!FFilling)
-                    Focus(FGrid.CurrentCell == null ? GridControl.InvalidRowHandle : FGrid.CurrentCell.RowIndex);
+                    FocusRow(FGrid.CurrentCell == null ? GridControl.InvalidRowHandle : FGrid.CurrentCell.RowIndex);
             };
             FGrid.Enter += delegate { GridControl.FocusedView = this; };
             FGrid.CellMouseDown += delegate { GridControl.FocusedView = this; };
@@ -267,7 +268,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             }
         }
 
-        private void Focus(int rowHandle)
+        private void FocusRow(int rowHandle)
         {
             if (rowHandle == FFocusedRowHandle)
                 return;
