@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using Sydaza.Data;
+using Sydaza.InDbs;
 using Sydaza.ObnoDex.Runtime;
 using ObnoDex.Development.Web.Html;
 

@@ -39,7 +39,7 @@ namespace ObnoDex.Development.Web.ClassHtml
         {
             var app = new DataApplication(appId, null);
             string applicationRootFolder = app.Settings.RootFolder;
-            string metaFolder = System.IO.Path.Combine(applicationRootFolder, @"Meta\");
+            string metaFolder = System.IO.Path.Combine(applicationRootFolder, "Meta");
             System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(metaFolder);
             if (!di.Exists)
             {
@@ -90,7 +90,7 @@ namespace ObnoDex.Development.Web.ClassHtml
                 return null;
             }
 
-            string fileName = metadataFileName.Substring(metadataFileName.LastIndexOf(@"\") + 1);
+            string fileName = System.IO.Path.GetFileName(metadataFileName);
             return new AttributeDefinitionsByFile(metadataFileName, fileName, GetAttributes(memberNav).ToArray());
         }
 

@@ -1,4 +1,3 @@
-using Sydaza.Core.Str.LongStringHelpers;
 using Sydaza.ObnoDex.Runtime;
 using ObnoDex.Development.Web.Html;
 

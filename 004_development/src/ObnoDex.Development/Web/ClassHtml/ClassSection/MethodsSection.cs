@@ -11,7 +11,7 @@ namespace ObnoDex.Development.Web.ClassHtml.Section
             base(classBuilder,
                  "Методы",
                  "method", "method",
-                 CreateRows(classBuilder.Class,
+                 CreateRows<XmlElement>(classBuilder.Class,
                             classBuilder.Class.SourceNode.SelectNodes("method"),
                             CreateRow))
         { }

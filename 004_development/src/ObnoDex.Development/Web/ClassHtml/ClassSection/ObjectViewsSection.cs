@@ -10,7 +10,7 @@ namespace ObnoDex.Development.Web.ClassHtml.Section
             base(classBuilder,
                  "Представления объектов",
                  "object-view", "objectview",
-                 CreateRows(classBuilder.Class, classBuilder.Class.ObjectViews, CreateRow))
+                 CreateRows<MetadataObjectView>(classBuilder.Class, classBuilder.Class.ObjectViews, CreateRow))
         { }
 
         private static Row CreateRow(MetadataClass cls, MetadataObjectView objectView)

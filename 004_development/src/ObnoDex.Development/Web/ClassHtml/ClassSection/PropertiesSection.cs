@@ -11,7 +11,7 @@ namespace ObnoDex.Development.Web.ClassHtml.Section
             base(classBuilder,
                  "Свойства",
                  "property", "property",
-                 CreateRows(
+                 CreateRows<MetadataProperty>(
                          classBuilder.Class, GetUserNonAggregationProperties(classBuilder.Class),
                          CreateRow))
         { }

@@ -13,7 +13,7 @@ namespace ObnoDex.Development.Web.ClassHtml.Section
             base(classBuilder,
                  "Формы поиска",
                  "search-form-template", "search-form-template",
-                 CreateRows(classBuilder.Class,
+                 CreateRows<XmlElement>(classBuilder.Class,
                             classBuilder.Class.SourceNode.SelectNodes("search-form-template"),
                             CreateRow))
         { }

@@ -12,7 +12,7 @@ namespace ObnoDex.Development.Web.ClassHtml.Section
             base(classBuilder,
                  "Шаблоны поиска",
                  "sql-select-template", "sql-select-template",
-                 CreateRows(classBuilder.Class,
+                 CreateRows<XmlElement>(classBuilder.Class,
                             classBuilder.Class.SourceNode.SelectNodes("sql-select-template"),
                             CreateRow))
         { }
@@ -34,8 +34,8 @@ namespace ObnoDex.Development.Web.ClassHtml.Section
         public static string GenerateParametersHtml(XmlElement sqlSelectTemplate)
         {
             return Row.GenerateTableOuterHtml(
-                    CreateRows(null, sqlSelectTemplate.SelectNodes("param"),
-                               CreateParameterRow));
+                    CreateRows<XmlElement>(null, sqlSelectTemplate.SelectNodes("param"),
+                               CreateParameterRow), null);
         }
 
         private static Row CreateParameterRow(MetadataClass cls, XmlElement parameter)
