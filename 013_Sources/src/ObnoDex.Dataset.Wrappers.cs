@@ -260,12 +260,12 @@ namespace Sydaza.ObnoDex.Dataset.Wrappers
 
         public static string GetToString(IObnoDexDatasetObject obj)
         {
-            return obj.ToString();
+            return obj.Id;
         }
 
         public static string GetToStringWithViewName(IObnoDexDatasetObject obj, string viewName)
         {
-            return obj.ToString(viewName);
+            return GetObjectViewValue(obj, viewName);
         }
     }
 }

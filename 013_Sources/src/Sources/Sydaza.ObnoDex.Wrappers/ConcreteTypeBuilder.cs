@@ -402,7 +402,7 @@ namespace Sydaza.ObnoDex.Wrappers
 		public static bool EqualsHelper(IObnoDexObject obnoDexObject, object test)
 		{
 			IObnoDexObject otherObnoDexObject = test as IObnoDexObject;
-			if (test == null)
+			if (otherObnoDexObject == null)
 				return object.ReferenceEquals(obnoDexObject, test);
 			return ObnoDexObject.SameObjects(obnoDexObject, otherObnoDexObject);
 		}
