@@ -216,6 +216,7 @@ namespace ObnoDex.Development.Web.Lexing
             if (!Pass('#'))
                 return false;
             PassWhile(CharIsNotPoundSign);
+            Pass('#');
             return true;
         }
 
