@@ -3,7 +3,7 @@ using Sydaza.ObnoDex;
 
 namespace ObnoDex.Data.Sample
 {
-	// The shape that 004's WrappersCodeGenerator prints for Sample/Order, with the members this example uses.
+	// The shape that 004's WrappersCodeGenerator prints for Sample/Order (the members this example uses), and the view "full".
 	[ObnoDexClass("Sample/Order")]
 	public abstract class Order : ObnoDexObject
 	{
