@@ -42,7 +42,7 @@ namespace ObnoDex.Spatial
 
     public SpatialRelation GetRelation(SpatialContour otherContour)
     {
-      return IngeoContour.TestRelation(otherContour.IngeoContour);
+      return (SpatialRelation)IngeoContour.TestRelation(otherContour.IngeoContour);
     }
 
     public bool TryGetBounds(out Rect2D bounds)
