@@ -103,9 +103,13 @@ namespace Ingeo
 			return list.Count == 0 ? FFactory.CreatePolygon() : FFactory.BuildGeometry(list).Union();
 		}
 
+		/// <summary>Над площадями - только площадь результата (у касающихся многоугольников пересечение пусто).</summary>
 		internal static Geometry Overlay(Geometry a, Geometry b, SpatialFunction function)
 		{
-			return OverlayNGRobust.Overlay(a, b, function);
+			var result = OverlayNGRobust.Overlay(a, b, function);
+			if (a.Dimension == Dimension.Surface && b.Dimension == Dimension.Surface)
+				result = FFactory.BuildGeometry(PolygonExtracter.GetPolygons(result));
+			return result;
 		}
 
 		internal static Polygon Rectangle(double x1, double y1, double x2, double y2)

@@ -34,12 +34,17 @@ namespace Ingeo
 				FById.Add((string)e.Attribute("id"), e);
 		}
 
+		private void Refresh()
+		{
+			if (File.GetLastWriteTimeUtc(FFileName) != FLoadedTime)
+				Load();
+		}
+
 		private XElement Root
 		{
 			get
 			{
-				if (File.GetLastWriteTimeUtc(FFileName) != FLoadedTime)
-					Load();
+				Refresh();
 				return FDocument.Root;
 			}
 		}
@@ -47,7 +52,8 @@ namespace Ingeo
 		internal XElement Find(string kind, string id)
 		{
 			XElement e;
-			return Root != null && id != null && FById.TryGetValue(id, out e) && e.Name == kind ? e : null;
+			Refresh();
+			return id != null && FById.TryGetValue(id, out e) && e.Name == kind ? e : null;
 		}
 
 		internal XElement Need(string kind, string id)
@@ -58,9 +64,10 @@ namespace Ingeo
 			return e;
 		}
 
-		internal IEnumerable<XElement> Objects(ICollection<string> layerIds)
+		internal IEnumerable<XElement> Objects(IEnumerable<string> layerIds)
 		{
-			return Root.Descendants("layer").Where(l => layerIds.Contains((string)l.Attribute("id"))).SelectMany(l => l.Elements("object")).ToList();
+			var layers = new HashSet<string>(layerIds, StringComparer.OrdinalIgnoreCase);
+			return Root.Descendants("layer").Where(l => layers.Contains((string)l.Attribute("id"))).SelectMany(l => l.Elements("object")).ToList();
 		}
 
 		/// <summary>Новый идентификатор в первом пространстве идентификаторов; счетчик - атрибут last-number корня.</summary>

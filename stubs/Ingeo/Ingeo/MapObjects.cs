@@ -55,7 +55,7 @@ namespace Ingeo
 		/// <summary>Объекты слоев: из файла (или их правленые копии), кроме удаленных, и новые.</summary>
 		private IEnumerable<MapObject> View(object layerIds)
 		{
-			var layers = new HashSet<string>(layerIds as string[] ?? (layerIds as object[])?.Cast<string>().ToArray() ?? new[] { (string)layerIds }, StringComparer.OrdinalIgnoreCase);
+			var layers = new HashSet<string>((layerIds as object[])?.Cast<string>() ?? new[] { (string)layerIds }, StringComparer.OrdinalIgnoreCase);
 			var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			foreach (var element in Db.Objects(layers))
 			{
