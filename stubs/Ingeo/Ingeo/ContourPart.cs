@@ -1,5 +1,4 @@
 // Stand-in for the Ingeo GIS COM API (type library Ingeo; Windows only, not to be had here): a ring or a line of a contour.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,6 +1,6 @@
 // Stand-in for the Ingeo GIS COM API (type library Ingeo; Windows only, not to be had here):
 // maps and layers of the database file, with their styles and semantic tables.
-using System.Collections;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -9,7 +9,7 @@ namespace Ingeo
 {
 	internal class IngeoMap : IIngeoVectorMap
 	{
-		private readonly XElement FElement;
+		protected readonly XElement FElement;
 
 		internal IngeoMap(XElement element)
 		{
@@ -30,12 +30,10 @@ namespace Ingeo
 	internal class IngeoLayer : IngeoMap, IIngeoLayer
 	{
 		private readonly IngeoDb FDb;
-		private readonly XElement FElement;
 
 		internal IngeoLayer(IngeoDb db, XElement element) : base(element)
 		{
 			FDb = db;
-			FElement = element;
 		}
 
 		public string ID
@@ -60,9 +58,9 @@ namespace Ingeo
 
 		internal SemTable NeedSemTable(string name)
 		{
-			var table = FElement.Elements("sem-table").FirstOrDefault(e => string.Equals((string)e.Attribute("name"), name, System.StringComparison.InvariantCultureIgnoreCase));
+			var table = FElement.Elements("sem-table").FirstOrDefault(e => string.Equals((string)e.Attribute("name"), name, StringComparison.InvariantCultureIgnoreCase));
 			if (table == null)
-				throw new System.Exception(string.Format("Не найдена семантическая таблица \"{0}\" для слоя \"{1}\".", name, Name));
+				throw new Exception(string.Format("Не найдена семантическая таблица \"{0}\" для слоя \"{1}\".", name, Name));
 			return new SemTable(FDb, table);
 		}
 

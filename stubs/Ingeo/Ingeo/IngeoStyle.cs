@@ -1,6 +1,5 @@
 // Stand-in for the Ingeo GIS COM API (type library Ingeo; Windows only, not to be had here): a drawing style of the
 // database file and its painters (<std-painter>, <symbol-painter>).
-using System;
 using System.Linq;
 using System.Xml.Linq;
 

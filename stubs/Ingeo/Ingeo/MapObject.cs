@@ -3,7 +3,6 @@
 // <object> element of the database file.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using NetTopologySuite.Geometries;
