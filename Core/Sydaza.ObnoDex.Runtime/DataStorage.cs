@@ -112,8 +112,12 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public DataObjectList Query(string loadPlan, DataId[] ids)
 		{
+			return Query(LoadPlan.Parse(FClass, loadPlan), ids);
+		}
+
+		public DataObjectList Query(LoadPlan plan, DataId[] ids)
+		{
 			DataObjectList result = new DataObjectList();
-			LoadPlan plan = LoadPlan.Parse(FClass, loadPlan);
 			for (int start = 0; start < ids.Length; start += 500)
 			{
 				DataId[] portion = ids.Skip(start).Take(500).ToArray();
@@ -179,6 +183,22 @@ namespace Sydaza.ObnoDex.Runtime
 			string refField = TranslatePath(refClass, path, index + 1);
 			return refField == null ? null : string.Format("(SELECT {0} FROM [{1}] WHERE [{1}].[{2}] = {3})",
 				refField, refClass.DataTable, refClass.IDProperty.DataField, field);
+		}
+
+		/// <summary>Итоги: SELECT выражение (над свойствами, как условие) по строкам таблицы класса.</summary>
+		public Totals QueryTotals(string select, string condition, object[] parameters, string orderBy)
+		{
+			Totals result = new Totals();
+			string sql = "SELECT " + TranslateCondition(FClass, select) + FromWhere(condition) + (string.IsNullOrEmpty(orderBy) ? "" : " ORDER BY " + TranslateCondition(FClass, orderBy));
+			using (InDbCommand command = FSession.Db.CreateCommand(sql))
+			using (IDataReader reader = command.ExecuteReader(parameters))
+				while (reader.Read())
+				{
+					object[] values = new object[reader.FieldCount];
+					reader.GetValues(values);
+					result.Add(new TotalsRow(values));
+				}
+			return result;
 		}
 
 		private string OrderByClause()

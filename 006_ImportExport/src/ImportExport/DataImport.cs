@@ -119,6 +119,7 @@ namespace Sydaza.ObnoDex.Exchange
                             // Триммировать корректно только случай, когда задаётся строка-образец
                             // На остальные типы это никак не влияет (после триммирования строка всё равно сконвертируется)
                             object value = XStrUtils.ToObject(propertyNode.InnerText.Trim(), InDbUtils.DataTypeToTypeCode(property.Metadata.DataType));
+                            if (property.Metadata.DataType == DataType.SchemaBinary) value = Convert.FromBase64String((string)value);
                             if (value != null && value != DBNull.Value && property.Metadata.DataType == DataPropertyTypes.String)
                             {
                                 ValidatePropertyOption(value, property.Metadata.DataLength, property.Metadata.ToString());
@@ -138,7 +139,7 @@ namespace Sydaza.ObnoDex.Exchange
                             string refClassName = XmlUtils.GetAttr(propertyNode, "RefClass");
                             MetadataAssociationRefList propertyClasses = property.Metadata.Association.Refs;
                             MetadataClass refClass;
-                            if (refClassName != null)
+                            if (refClassName != "")
                             {
                                 // Если класс есть среди возможных, то всё хорошо:
                                 // даже если будет найден класс-предок,

@@ -115,7 +115,7 @@ namespace ObnoDex.GeneratedDocsHistory {
 
     private string GetTemplateFolderPath() {
       var application = new DataApplication(_appId);
-      var templateFolder = string.Format(@"web\\gen_docs\\{0}", _docName);
+      var templateFolder = Path.Combine("Web", "gen_docs", _docName);
       return Path.Combine(application.Settings.RootFolder, templateFolder);
     }
 

@@ -72,7 +72,7 @@ namespace Sydaza.ObnoDex.Exchange
 							continue;
 						if (property.IsData)
 						{
-							XmlUtils.AppendElement(objNode, property.Name).InnerText = XStrUtils.ToXStr(value.UntypedValue);
+							XmlUtils.AppendElement(objNode, property.Name).InnerText = value.UntypedValue is byte[] ? Convert.ToBase64String((byte[])value.UntypedValue) : XStrUtils.ToXStr(value.UntypedValue);
 							continue;
 						}
 						if (property.IsLink)
@@ -93,7 +93,7 @@ namespace Sydaza.ObnoDex.Exchange
 		public void CopyAttachments(string destFolder)
 		{
 			Prepare();
-			string attRoot = Path.Combine(FSession.Application.Settings.RootFolder, "Web\\Attachments");
+			string attRoot = Path.Combine(FSession.Application.Settings.RootFolder, "Web", "Attachments");
 			foreach (DataExportDataObjectsOfSameClass objectsOfSameClass in FPreparedSet.ObjectsByClass)
 			{
 				string classRoot = Path.Combine(attRoot, objectsOfSameClass.Class.IdentName);
@@ -102,7 +102,7 @@ namespace Sydaza.ObnoDex.Exchange
 					string objRoot = Path.Combine(classRoot, obj.Id.ToString());
 					if (!Directory.Exists(objRoot))
 						continue;
-					string destObjRoot = Path.Combine(destFolder, string.Format("{0}\\{1}", obj.Class.IdentName, obj.Id));
+					string destObjRoot = Path.Combine(destFolder, obj.Class.IdentName, obj.Id.ToString());
 					Directory.CreateDirectory(destObjRoot);
 					foreach (string fileName in Directory.GetFiles(objRoot))
 						File.Copy(fileName, Path.Combine(destObjRoot, Path.GetFileName(fileName)), true);
@@ -151,7 +151,7 @@ namespace Sydaza.ObnoDex.Exchange
 			XmlDocument document = new XmlDocument();
 			document.AppendChild(document.CreateElement("Attachments"));
 			byte[] buffer = new byte[8192];
-			string attRoot = Path.Combine(FSession.Application.Settings.RootFolder, "Web\\Attachments");
+			string attRoot = Path.Combine(FSession.Application.Settings.RootFolder, "Web", "Attachments");
 			int index = 1;
 			foreach (DataExportDataObjectsOfSameClass objectsOfSameClass in FPreparedSet.ObjectsByClass)
 			{
@@ -163,7 +163,9 @@ namespace Sydaza.ObnoDex.Exchange
 						continue;
 					// прочитать описание файлов
 					XmlDocument attDoc = new XmlDocument();
-					attDoc.Load(Path.Combine(objRoot, "_sys_attachment_list.xml"));
+					attDoc.AppendChild(attDoc.CreateElement("attachments"));
+					foreach (FileAttachment attachment in obj.Attachments)
+						attachment.SaveToXml(XmlUtils.AppendElement(attDoc.DocumentElement, "attachment"));
 					XmlNodeList atts = attDoc.DocumentElement.SelectNodes("attachment");
 					if (atts.Count == 0)
 						continue;
