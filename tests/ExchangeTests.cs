@@ -52,10 +52,12 @@ namespace ObnoDex.Tests
                 attachments.Add(attachment);
                 attachments.Commit();
 
-                DataExport export = new DataExport(session);
+                DataExport export = new DataExport(session) { PreloadStorages = true };
                 export.AddObject(order);
                 export.AddObjects(session[OutputMessage.ClassName].Query(""));
                 export.SaveToZipFile(package, "secret");
+                export.CopyAttachments(folder);
+                Assert.True(File.Exists(Path.Combine(folder, "Sample_Order", orderId.ToString(), "scan.txt")));
             }
 
             using (DataSession session = target.CreateSession("manager"))

@@ -16,7 +16,7 @@ namespace Sydaza.ObnoDex.Exchange
                 if (result.Length > 0)
                     return result;
             }
-            throw new Exception(string.Format("У приложения {0} не задан идентификатор для подсистемы обмена сообщениями. \r\n Идентификатор должен быть задан в файле метаданных _config.xml в тексте элемента meta/config/exchange-uri.", application.Id));
+            throw new Exception(string.Format("У приложения {0} не задан идентификатор для подсистемы обмена сообщениями. \r\n Идентификатор должен быть задан в файле метаданных _config.xml в тексте элемента config/exchange/uri.", application.Id));
         }
     }
 }
