@@ -39,6 +39,17 @@ namespace Sydaza.ObnoDex.Runtime
 				idGroups.AddNewFieldDef("LastNumber", DataType.Bigint);
 				idGroups.PrimaryKey = idGroups.AddNewIndexDef("LocalId");
 				idGroups.ApplyChanges();
+				// Записи запуска утилит (012): что запустить и журнал выполнения.
+				InDbTableDef utilityLog = db.NewTable("_ObnoDexUtilityLog");
+				utilityLog.AddNewFieldDef("ID", DataType.String, 64);
+				utilityLog.PrimaryKey = utilityLog.AddNewIndexDef("ID");
+				foreach (string field in new[] { "Context", "ClassName", "MethodName", "State" })
+					utilityLog.AddNewFieldDef(field, DataType.String, 255);
+				utilityLog.AddNewFieldDef("Parameters", DataType.Text);
+				utilityLog.AddNewFieldDef("StartTime", DataType.DateTime);
+				utilityLog.AddNewFieldDef("EndTime", DataType.DateTime);
+				utilityLog.AddNewFieldDef("Log", DataType.Text);
+				utilityLog.ApplyChanges();
 				db.CommitTransaction();
 			}
 			catch
