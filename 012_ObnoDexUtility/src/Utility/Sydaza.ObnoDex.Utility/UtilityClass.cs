@@ -22,10 +22,10 @@ namespace Sydaza.ObnoDex.Utility {
 			Context = context;
 		}
 
-		public DataApplication Application { get; private set; }
-		public UtilityLog Log { get; private set; }
+		protected DataApplication Application { get; private set; }
+		protected UtilityLog Log { get; private set; }
 		/// <summary>Контекст запуска из записи запуска.</summary>
-		public string Context { get; private set; }
+		protected string Context { get; private set; }
 
 		public void Run(string methodName, XElement parameters) {
 			MethodInfo[] methods = GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
