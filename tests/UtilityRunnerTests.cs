@@ -29,6 +29,11 @@ namespace ObnoDex.Tests
         {
             throw new InvalidOperationException("Сбой утилиты");
         }
+
+        // Not a utility method: it overrides UtilityClass's.
+        public override void Dispose()
+        {
+        }
     }
 
     // 012's runner through its Main: the launch record in, the exit code and the record's state and log out.
@@ -85,7 +90,7 @@ namespace ObnoDex.Tests
         [Theory]
         [InlineData("Sample.Utilities.NoSuchUtility", "AddCustomers", "", 2, "Класс утилиты \"Sample.Utilities.NoSuchUtility\" не найден")]
         [InlineData("Sydaza.ObnoDex.Utility.UtilityClass", "Run", "", 2, "не найден")]
-        [InlineData(CustomerUtility, "Dispose", "", 3, "Метод \"Dispose\" не найден")]
+        [InlineData("ObnoDex.Tests.ProbeUtility", "Dispose", "", 3, "Метод \"Dispose\" не найден")]
         [InlineData(CustomerUtility, "AddCustomers", "<parameters><name>X</name><count>много</count></parameters>", 4, "значение \"много\" не подходит к аргументу \"count\" типа Int32")]
         [InlineData(CustomerUtility, "AddCustomers", "<parameters><name>X</name></parameters>", 4, "не задан аргумент \"count\"")]
         [InlineData(CustomerUtility, "AddCustomers", "<parameters><name>X</name><count>1</count><size/></parameters>", 4, "нет аргумента \"size\"")]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -29,7 +28,7 @@ namespace Sydaza.ObnoDex.Utility {
 
 		public void Run(string methodName, XElement parameters) {
 			MethodInfo[] methods = GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-				.Where(m => m.Name == methodName && !m.IsSpecialName && m.DeclaringType.IsSubclassOf(typeof(UtilityClass))).ToArray();
+				.Where(m => m.Name == methodName && !m.IsSpecialName && m.GetBaseDefinition().DeclaringType.IsSubclassOf(typeof(UtilityClass))).ToArray();
 			if (methods.Length == 0)
 				throw Fail(new UtilityFunctionNotFoundException(String.Format("Метод \"{0}\" не найден в классе утилиты {1}.", methodName, GetType().FullName)));
 			string error = null;
@@ -67,17 +66,22 @@ namespace Sydaza.ObnoDex.Utility {
 					result[i] = argument.DefaultValue;
 					continue;
 				}
-				try {
-					result[i] = XStrUtils.ToObject(parameter.Value, Type.GetTypeCode(argument.ParameterType));
-				} catch (Exception) {
-					result[i] = DBNull.Value;
-				}
-				if (result[i] == null ? argument.ParameterType.IsValueType : !argument.ParameterType.IsInstanceOfType(result[i])) {
+				if (!TryConvert(parameter.Value, argument.ParameterType, out result[i])) {
 					error = String.Format("значение \"{0}\" не подходит к аргументу \"{1}\" типа {2}", parameter.Value, argument.Name, argument.ParameterType.Name);
 					return null;
 				}
 			}
 			return result;
+		}
+
+		private static bool TryConvert(string text, Type type, out object value) {
+			try {
+				value = XStrUtils.ToObject(text, Type.GetTypeCode(type));
+			} catch (Exception) {
+				value = null;
+				return false;
+			}
+			return value == null ? !type.IsValueType : type.IsInstanceOfType(value);
 		}
 
 		private Exception Fail(Exception e) {
