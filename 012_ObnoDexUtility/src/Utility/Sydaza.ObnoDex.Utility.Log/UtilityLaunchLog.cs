@@ -8,7 +8,7 @@ namespace Sydaza.ObnoDex.Utility.Log {
 	/// Журнал в записи запуска утилиты (таблица _ObnoDexUtilityLog): записи дописываются в поле Log
 	/// элементами entry, Dispose ставит State (Completed или Failed, если были ошибки) и EndTime.
 	/// </summary>
-	public class UtilityLaunchLog : UtilityLog {
+	internal class UtilityLaunchLog : UtilityLog {
 		internal const string TableName = "_ObnoDexUtilityLog";
 
 		private readonly InDbDatabase FDb;
