@@ -16,7 +16,7 @@ namespace ServerConfiguratorExample
 
 		public void InformationLine(string text)
 		{
-			Console.WriteLine("   " + text);
+			Console.WriteLine(text == "" ? "" : "   " + text);
 		}
 
 		public void WarningLine(string text)
