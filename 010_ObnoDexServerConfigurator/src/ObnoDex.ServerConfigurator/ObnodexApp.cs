@@ -24,15 +24,9 @@ namespace ObnoDex.ServerConfigurator
     public string IisAppName { get; private set; }
     public string FolderPath { get; private set; }
 
-    /// <summary>Веб-каталог приложения, на который указывает его виртуальный каталог iis.</summary>
-    public string WebFolderPath
-    {
-      get { return Path.Combine(FolderPath, "Web"); }
-    }
-
     public string AttachmentsFolderPath
     {
-      get { return Path.Combine(WebFolderPath, "Attachments"); }
+      get { return Path.Combine(FolderPath, "Web", "Attachments"); }
     }
 
     /// <summary>

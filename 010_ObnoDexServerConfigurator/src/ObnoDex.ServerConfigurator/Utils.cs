@@ -218,8 +218,11 @@ namespace ObnoDex.ServerConfigurator
     /// <summary>Приложение ИнМеты, чей веб-каталог (Web) - путь виртуального каталога iis, если оно стоит в списке; иначе null.</summary>
     public static ObnodexApp TryGetObnodexAppFromObnoDexWebVirtualDir(List<string> enqueuedApplicationIds, DirectoryEntry virtualDir)
     {
-      var webFolderPath = virtualDir.Properties["Path"].Value as string;
-      string appFolderPath = webFolderPath == null ? null : Path.GetDirectoryName(webFolderPath.TrimEnd('\\', '/'));
+      if (virtualDir.SchemaClassName != "IIsWebVirtualDir")
+      {
+        return null;
+      }
+      string appFolderPath = Path.GetDirectoryName(((string) virtualDir.Properties["Path"].Value).TrimEnd('\\', '/'));
       if (appFolderPath == null || !IsObnoDexFolderPath(appFolderPath))
       {
         return null;
