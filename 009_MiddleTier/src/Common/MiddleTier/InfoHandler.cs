@@ -5,36 +5,15 @@ using System.Web;
 using System.Xml;
 using System.Xml.XPath;
 using Sydaza;
-using ObnoDex.DataAccess.Cryptography;
-using Sydaza.ObnoDex.Licensing.ModuleManager;
 using ObnoDex.MiddleTier.ObjectData;
-using ObnoDex.MiddleTier.SystemServices;
 using Sydaza.ObnoDex.Runtime;
-using Sydaza.ObnoDex.Scheme;
-using Sydaza.ObnoDex.Security;
-using Sydaza.Modeling.Scripting;
-using Sydaza.StringUtils;
 using Sydaza.Utils;
-using Sydaza.Utils.Xml;
-using Sydaza.Xml;
 using ObnoDex.MiddleTier.ObjectInfo;
-using ObnoDex.MiddleTier.Executors.Classes;
-using SR = ObnoDex.MiddleTier.Resources.RuntimeStrings;
 using Scripting;
-using Sydaza.ObnoDex.Remote;
 using System.IO.Compression;
 using Ionic.Zip;
-using Sydaza.ObnoDex.Arm;
 using System.Xml.Serialization;
-using Sydaza.ObnoDex.VisualModeling;
 using System.Xml.Linq;
-using Sydaza.ObnoDex.Repository.Delivery;
-using Sydaza.ObnoDex.Repository.Package;
-using Sydaza.ObnoDex.Repository.Package.Data;
-using Sydaza.ObnoDex.Repository.Integrity.Direct;
-using Sydaza.ObnoDex.Repository.Integrity;
-using Sydaza.ObnoDex.Repository.Protocol;
-using ObnoDex.Modeling.Scripting;
 
 namespace ObnoDex.MiddleTier.Metadata
 {

@@ -7,9 +7,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Web;
-using Sydaza.Exceptions;
-using Sydaza.Mail;
-using Sydaza.Threading;
 using System.Net.Mail;
 using System.Xml.XPath;
 

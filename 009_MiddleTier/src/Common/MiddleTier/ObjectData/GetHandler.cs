@@ -1,12 +1,9 @@
 using System;
 using System.Xml;
 using Sydaza.ObnoDex.Runtime;
-using Sydaza.ObnoDex.Scheme;
 using Sydaza.Utils;
-using Sydaza.Xml;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using ObnoDex.MiddleTier.Resources;
 
 namespace ObnoDex.MiddleTier.ObjectData
 {
