@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Xml;
 using Sydaza.InDbs;
 
 namespace Sydaza.ObnoDex.Runtime
@@ -77,6 +78,18 @@ namespace Sydaza.ObnoDex.Runtime
 
 		/// <summary>Режим журнала изменений; Commit сам журнал не пишет (его пишет MiddleTier).</summary>
 		public UpdateLogMode UpdateLogMode { get; set; }
+
+		/// <summary>Добавляет в скрипт библиотеки метаданных script-lib[@name] с перечисленными именами.</summary>
+		public void AddScriptLibs(Scripting.ScriptControl script, string[] libs)
+		{
+			foreach (string lib in libs)
+			{
+				XmlNode libNode = FApplication.Metadata.SourceNode.SelectSingleNode("script-lib[@name='" + lib.Trim() + "']");
+				if (libNode == null)
+					throw new ObnoDexException(string.Format("Не найдена библиотека скриптов \"{0}\".", lib.Trim()));
+				script.AddCode(libNode.InnerText);
+			}
+		}
 
 		/// <summary>Записывает новые, изменённые и удалённые объекты одной транзакцией.</summary>
 		public void Commit()

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using Scripting;
 
 namespace Sydaza.ObnoDex.Runtime
 {
@@ -10,6 +11,16 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		public ObnoDexException(string message)
 			: base(message)
+		{
+		}
+
+		/// <summary>
+		/// Ошибка скрипта: место (format, args) и последняя ошибка скриптового движка.
+		/// </summary>
+		public ObnoDexException(ScriptControl script, ScriptErrorOperation operation, string format, params object[] args)
+			: base(string.Format(format, args) + "\n" + string.Format(
+				operation == ScriptErrorOperation.Compile ? "Ошибка компиляции скрипта (строка {0}): {1}" : "Ошибка выполнения скрипта (строка {0}): {1}",
+				script.Error.Line, script.Error.Description) + (string.IsNullOrEmpty(script.Error.Text) ? "" : "\n" + script.Error.Text))
 		{
 		}
 
