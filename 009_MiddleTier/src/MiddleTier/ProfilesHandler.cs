@@ -47,7 +47,7 @@ namespace ObnoDex.MiddleTier.Profiles
       {
         string currentUserSettingsFileName = Session.CurrentUser.Account.Replace('\\', '_') + ".xml";
         return System.IO.Path.Combine(Session.Application.Settings.RootFolder,
-          @"UserProfiles\" + currentUserSettingsFileName);
+          "UserProfiles", currentUserSettingsFileName);
       }
     }
 

@@ -29,6 +29,7 @@ namespace ObnoDex.MiddleTier
             this.Session = session;
             this.Request = dispatchContext.Request.DocumentElement;
             this.Response = dispatchContext.Response.DocumentElement;
+            this.ClientIpAddress = dispatchContext.UserIpAddress;
         }
 
         public abstract void HandleRequest();

@@ -208,7 +208,7 @@ namespace ObnoDex.Events
             }
             if (handlerType == null)
             {
-                var assemblyPath = Path.Combine(_application.Settings.RootFolder + "\\Web\\bin", assemblyName);
+                var assemblyPath = Path.Combine(_application.Settings.RootFolder, "Web", "bin", assemblyName);
                 Assembly.LoadFrom(assemblyPath);
                 handlerType = Assembly.LoadFrom(assemblyPath).GetType(handlerTypeName);
             }

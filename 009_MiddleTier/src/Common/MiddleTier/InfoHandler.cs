@@ -11,7 +11,6 @@ using Sydaza.Utils;
 using ObnoDex.MiddleTier.ObjectInfo;
 using Scripting;
 using System.IO.Compression;
-using Ionic.Zip;
 using System.Xml.Serialization;
 using System.Xml.Linq;
 

@@ -45,7 +45,7 @@ namespace ObnoDex.MiddleTier
 		private static string LogToDirectory(DataApplication application, XmlDocument logEntry, DateTime logTime, string directoryRelativePath)
 		{
 			string directoryPath = application != null ? application.Settings.RootFolder : DataApplication.ObnoDexInstallPath;
-			directoryPath = Path.Combine(Path.Combine(directoryPath, @"Log\MiddleTier"), directoryRelativePath);
+			directoryPath = Path.Combine(Path.Combine(directoryPath, "Log", "MiddleTier"), directoryRelativePath);
 
 			InterprocessLogSync.WaitOne();
 			try

@@ -1,9 +1,6 @@
-using Sydaza.Utils.Xml;
-using Sydaza.Xml;
 using Sydaza.Utils;
 using System.Data.SqlClient;
 using ObnoDex.MiddleTier.ObjectInfo;
-using Sydaza.ObnoDex.Remote;
 using Sydaza.ObnoDex.Runtime;
 using System.Runtime.InteropServices;
 

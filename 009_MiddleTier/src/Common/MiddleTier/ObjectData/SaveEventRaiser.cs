@@ -3,11 +3,7 @@ using System.Xml;
 using Scripting;
 using Sydaza;
 using Sydaza.ObnoDex.Runtime;
-using Sydaza.ObnoDex.Security;
 using Sydaza.Utils;
-using Sydaza.Xml;
-using Sydaza.XmlBuilders;
-using ObnoDex.ServerRuntime;
 
 namespace ObnoDex.MiddleTier.ObjectData
 {

@@ -330,7 +330,7 @@ namespace ObnoDex.MiddleTier.ObjectData
 
         private static bool IsVirtualProperty(MetadataProperty property)
         {
-            return ((XmlElement)property.SourceNode).GetAttribute("is-virtual") != "false";
+            return ((XmlElement)property.SourceNode).GetAttribute("is-virtual") == "true";
         }
 
         private static XmlElement FindElement(IEnumerable<XmlElement> elements, string name)

@@ -1,0 +1,25 @@
+using System.Net;
+using System.Text;
+
+namespace ObnoDex.MiddleTier
+{
+	/// <summary>Построение HTML-текста подробностей ошибок.</summary>
+	public class HtmlFormatter
+	{
+		/// <summary>Кодирует текст для HTML; переводы строк становятся &lt;br&gt;.</summary>
+		public static string EncodeHtml(string text)
+		{
+			return WebUtility.HtmlEncode(text ?? "").Replace("\r\n", "<br>").Replace("\n", "<br>");
+		}
+
+		public static void AppendText(StringBuilder html, string text)
+		{
+			html.Append(EncodeHtml(text));
+		}
+
+		public static void AppendText(StringBuilder html, string text, string cssStyle)
+		{
+			html.Append("<span style=\"").Append(cssStyle).Append("\">").Append(EncodeHtml(text)).Append("</span>");
+		}
+	}
+}
