@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 
 namespace ObnoDex.MiddleTier
@@ -9,7 +8,7 @@ namespace ObnoDex.MiddleTier
 		/// <summary>Кодирует текст для HTML; переводы строк становятся &lt;br&gt;.</summary>
 		public static string EncodeHtml(string text)
 		{
-			return WebUtility.HtmlEncode(text ?? "").Replace("\r\n", "<br>").Replace("\n", "<br>");
+			return (text ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("\r\n", "<br>").Replace("\n", "<br>");
 		}
 
 		public static void AppendText(StringBuilder html, string text)

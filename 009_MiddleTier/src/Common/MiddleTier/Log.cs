@@ -33,7 +33,7 @@ namespace ObnoDex.MiddleTier
 							MutexSecurity mutexSecurity = new MutexSecurity();
 							MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier("S-1-1-0"), MutexRights.FullControl, AccessControlType.Allow);
 							mutexSecurity.AddAccessRule(rule);
-							FInterprocessLogSync.SetAccessControl(mutexSecurity);
+							try { FInterprocessLogSync.SetAccessControl(mutexSecurity); } catch (PlatformNotSupportedException) { }
 						}
 					}
 					return FInterprocessLogSync;
