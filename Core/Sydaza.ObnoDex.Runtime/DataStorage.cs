@@ -107,7 +107,7 @@ namespace Sydaza.ObnoDex.Runtime
 		public DataObjectList Query(string loadPlan, string condition, params object[] parameters)
 		{
 			int rows;
-			return Select(LoadPlan.Parse(FClass, loadPlan), FromWhere(condition) + OrderByClause(), parameters, out rows);
+			return Select(LoadPlan.Parse(FClass, loadPlan), FromWhere(condition) + OrderByClause(condition), parameters, out rows);
 		}
 
 		public DataObjectList Query(string loadPlan, DataId[] ids)
@@ -134,7 +134,7 @@ namespace Sydaza.ObnoDex.Runtime
 				reader.Read();
 				count = Convert.ToInt32(reader.GetValue(0));
 			}
-			return QueryPortions(portionSize, LoadPlan.Parse(FClass, loadPlan), fromWhere + OrderByClause(), parameters);
+			return QueryPortions(portionSize, LoadPlan.Parse(FClass, loadPlan), fromWhere + OrderByClause(condition), parameters);
 		}
 
 		private IEnumerable<DataObject> QueryPortions(int portionSize, LoadPlan plan, string sql, object[] parameters)
@@ -181,9 +181,10 @@ namespace Sydaza.ObnoDex.Runtime
 				refField, refClass.DataTable, refClass.IDProperty.DataField, field);
 		}
 
-		private string OrderByClause()
+		/// <summary>Порядок класса, если условие не задаёт свой (009 SelectHandler дописывает ORDER BY к условию).</summary>
+		private string OrderByClause(string condition)
 		{
-			return string.IsNullOrEmpty(FClass.OrderBy) ? "" : " ORDER BY " + FClass.OrderBy;
+			return string.IsNullOrEmpty(FClass.OrderBy) || Regex.IsMatch(condition ?? "", @"\bORDER\s+BY\b", RegexOptions.IgnoreCase) ? "" : " ORDER BY " + FClass.OrderBy;
 		}
 
 		/// <summary>Объекты по строкам запроса (без удалённых в сессии) с загрузкой по плану.</summary>
