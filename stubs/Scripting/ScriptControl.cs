@@ -1,14 +1,15 @@
 // Stand-in for the Windows COM Script Control (msscript.ocx), wrapped as IDisposable the way the project used it.
-// There is no VBScript here: the control runs the statements that the project's own code generates (SqlSelectHandler)
-// and that the sample's scripts use, and reports a script error for anything else.
+// There is no VBScript here: AddCode runs, through ScriptInterpreter, the statements that the project's own code
+// generates (SqlSelectHandler) and that the sample's scripts use; for anything else it fills Error and throws,
+// as the Script Control does.
 using System;
-using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace Scripting
 {
 	public class ScriptControl : IDisposable
 	{
-		private readonly Dictionary<string, object> FObjects = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+		private readonly ScriptInterpreter FInterpreter = new ScriptInterpreter();
 		private readonly Error FError = new Error();
 
 		public string Language { get; set; }
@@ -21,12 +22,25 @@ namespace Scripting
 
 		public void AddObject(string Name, object Object, bool AddMembers)
 		{
-			FObjects[Name] = Object;
+			FInterpreter.AddObject(Name, Object, AddMembers);
 		}
 
 		public void AddCode(string Code)
 		{
-			throw new NotImplementedException();
+			FError.Clear();
+			try
+			{
+				FInterpreter.Run(Code);
+			}
+			catch (ScriptException e)
+			{
+				FError.Number = e.Number;
+				FError.Description = e.Message;
+				FError.Line = FInterpreter.CurrentLine;
+				FError.Column = e.Column;
+				FError.Text = Code.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')[FInterpreter.CurrentLine - 1].Trim();
+				throw new COMException(e.Message, unchecked((int)0x800A0000) | e.Number);
+			}
 		}
 
 		public void Dispose()
