@@ -274,7 +274,7 @@ namespace Sydaza.ObnoDex.Runtime
 			return value;
 		}
 
-		private object GetOriginal(MetadataProperty property)
+		internal object GetOriginal(MetadataProperty property)
 		{
 			object value;
 			FOriginal.TryGetValue(property, out value);

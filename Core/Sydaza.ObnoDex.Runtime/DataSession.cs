@@ -76,7 +76,7 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Ошибки в виртуальных свойствах представлений дают пустой текст вместо исключения.</summary>
 		public bool IgnoreErrorsInObjectViewVirtualProperties { get; set; }
 
-		/// <summary>Режим журнала изменений; Commit сам журнал не пишет (его пишет MiddleTier).</summary>
+		/// <summary>Режим журнала изменений: при Enable Commit дописывает изменения в Log/yyyy-MM-dd.csv (UpdateLogWriter).</summary>
 		public UpdateLogMode UpdateLogMode { get; set; }
 
 		/// <summary>Добавляет в скрипт библиотеки метаданных script-lib[@name] с перечисленными именами.</summary>
@@ -94,6 +94,7 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Записывает новые, изменённые и удалённые объекты одной транзакцией.</summary>
 		public void Commit()
 		{
+			var updates = UpdateLogMode == UpdateLogMode.Enable ? UpdateLogWriter.CollectUpdates(FStorages.Values.ToList()) : null;
 			Db.BeginTransaction();
 			try
 			{
@@ -106,6 +107,8 @@ namespace Sydaza.ObnoDex.Runtime
 				Db.RollbackTransaction();
 				throw;
 			}
+			if (updates != null && updates.Count > 0)
+				UpdateLogWriter.Append(this, updates);
 			foreach (DataStorage storage in FStorages.Values)
 				storage.AcceptChanges();
 		}

@@ -161,7 +161,8 @@ namespace ObnoDex.MiddleTier.ObjectInfo
       }
       finally
       {
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(queryParams);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(queryParams))
+          System.Runtime.InteropServices.Marshal.ReleaseComObject(queryParams);
       }
     }
 

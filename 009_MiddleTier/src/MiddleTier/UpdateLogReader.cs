@@ -6,7 +6,6 @@ using System.Text;
 using Ionic.Zip;
 using Ionic.Zlib;
 using Sydaza;
-using Sydaza.ObnoDex.Db;
 using Sydaza.ObnoDex.Runtime;
 using Sydaza.ParserSupport;
 
@@ -46,7 +45,7 @@ namespace ObnoDex.MiddleTier {
                             continue;
                         }
 
-                        using (CrcCalculatorStream entryStream = zipEntry.OpenReader()) {
+                        using (var entryStream = zipEntry.OpenReader()) {
                             using (var stream = new StreamReader(entryStream)) {
                                 CollectRecordsFromCsvStream(records, stream, startDate, endDate, app, filter);
                             }

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Sydaza;
-using Sydaza.ObnoDex.Db;
-using Sydaza.ObnoDex.ObjectModel;
 using Sydaza.ObnoDex.Runtime;
 using Sydaza.ParserSupport;
 using ObnoDex.MiddleTier.UpdateLogViewer;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using Sydaza;
-using Sydaza.ObnoDex.Db;
-using Sydaza.ObnoDex.ObjectModel;
 using Sydaza.ObnoDex.Runtime;
 using Sydaza.ParserSupport;
 

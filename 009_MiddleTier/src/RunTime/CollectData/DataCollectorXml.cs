@@ -148,7 +148,7 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
     private static string NeedAttribute(XmlElement element, string name)
     {
       string result = element.GetAttribute(name);
-      if (string.IsNullOrEmpty(name))
+      if (string.IsNullOrEmpty(result))
       {
         throw new Exception(string.Format("Не задан обязательный атрибут \"{0}\".", name));
       }
