@@ -107,10 +107,10 @@ namespace Sydaza.ObnoDex.Runtime
 				Db.RollbackTransaction();
 				throw;
 			}
-			if (updates != null && updates.Count > 0)
-				UpdateLogWriter.Append(this, updates);
 			foreach (DataStorage storage in FStorages.Values)
 				storage.AcceptChanges();
+			if (updates != null && updates.Count > 0)
+				UpdateLogWriter.Append(this, updates);
 		}
 
 		/// <summary>Отменяет изменения: новые объекты исчезают, остальные получают прочитанные значения.</summary>
