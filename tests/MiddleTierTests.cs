@@ -130,6 +130,7 @@ namespace ObnoDex.Tests
                 "<select class='Sample/ContractStage' properties='Title,Contract' order-by='Title'>Due &gt; ?<param type='datetime'>01.02.2026 00:00:00</param></select>");
             Assert.Equal(new[] { "Монтаж", "Поставка" }, Texts(selected, "object/Title"));
             Assert.Equal(new[] { ids[0], ids[0] }, Texts(selected, "object/Contract"));
+            Assert.Equal("0", Post("manager", RequestDispatcher.ObjectInfoHandlers, "<select class='Sample/OrderLine'/>").GetAttribute("total-count"));
             XmlElement objects = Post("manager", RequestDispatcher.ObjectInfoHandlers,
                 "<objects class='Sample/ContractStage' properties='Due'><object id='" + ids[2] + "'/></objects>");
             Assert.Equal("Монтаж", objects.SelectSingleNode("object/text()").Value);
