@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Xml;
 using Sydaza.InDbs;
 
 namespace Sydaza.ObnoDex.Runtime
@@ -75,12 +76,25 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Ошибки в виртуальных свойствах представлений дают пустой текст вместо исключения.</summary>
 		public bool IgnoreErrorsInObjectViewVirtualProperties { get; set; }
 
-		/// <summary>Режим журнала изменений; Commit сам журнал не пишет (его пишет MiddleTier).</summary>
+		/// <summary>Режим журнала изменений: при Enable Commit дописывает изменения в Log/yyyy-MM-dd.csv (UpdateLogWriter).</summary>
 		public UpdateLogMode UpdateLogMode { get; set; }
+
+		/// <summary>Добавляет в скрипт библиотеки метаданных script-lib[@name] с перечисленными именами.</summary>
+		public void AddScriptLibs(Scripting.ScriptControl script, string[] libs)
+		{
+			foreach (string lib in libs)
+			{
+				XmlNode libNode = FApplication.Metadata.SourceNode.SelectSingleNode("script-lib[@name='" + lib.Trim() + "']");
+				if (libNode == null)
+					throw new ObnoDexException(string.Format("Не найдена библиотека скриптов \"{0}\".", lib.Trim()));
+				script.AddCode(libNode.InnerText);
+			}
+		}
 
 		/// <summary>Записывает новые, изменённые и удалённые объекты одной транзакцией.</summary>
 		public void Commit()
 		{
+			var updates = UpdateLogMode == UpdateLogMode.Enable ? UpdateLogWriter.CollectUpdates(FStorages.Values.ToList()) : null;
 			Db.BeginTransaction();
 			try
 			{
@@ -95,6 +109,8 @@ namespace Sydaza.ObnoDex.Runtime
 			}
 			foreach (DataStorage storage in FStorages.Values)
 				storage.AcceptChanges();
+			if (updates != null && updates.Count > 0)
+				UpdateLogWriter.Append(this, updates);
 		}
 
 		/// <summary>Отменяет изменения: новые объекты исчезают, остальные получают прочитанные значения.</summary>

@@ -107,7 +107,7 @@ namespace Sydaza.ObnoDex.Runtime
 		public DataObjectList Query(string loadPlan, string condition, params object[] parameters)
 		{
 			int rows;
-			return Select(LoadPlan.Parse(FClass, loadPlan), FromWhere(condition) + OrderByClause(), parameters, out rows);
+			return Select(LoadPlan.Parse(FClass, loadPlan), FromWhere(condition) + OrderByClause(condition), parameters, out rows);
 		}
 
 		public DataObjectList Query(string loadPlan, DataId[] ids)
@@ -138,7 +138,7 @@ namespace Sydaza.ObnoDex.Runtime
 				reader.Read();
 				count = Convert.ToInt32(reader.GetValue(0));
 			}
-			return QueryPortions(portionSize, LoadPlan.Parse(FClass, loadPlan), fromWhere + OrderByClause(), parameters);
+			return QueryPortions(portionSize, LoadPlan.Parse(FClass, loadPlan), fromWhere + OrderByClause(condition), parameters);
 		}
 
 		private IEnumerable<DataObject> QueryPortions(int portionSize, LoadPlan plan, string sql, object[] parameters)
@@ -161,12 +161,12 @@ namespace Sydaza.ObnoDex.Runtime
 
 		/// <summary>
 		/// Условие над свойствами - в SQL над полями: имя свойства (можно в [скобках]) становится [полем],
-		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...' и прочие слова не меняются.
+		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...', ORDER BY и прочие слова не меняются.
 		/// </summary>
 		private static string TranslateCondition(MetadataClass metadataClass, string condition)
 		{
-			return Regex.Replace(condition, @"'(?:[^']|'')*'|\[?[^\W\d]\w*\]?(?:\.\[?[^\W\d]\w*\]?)*", match =>
-				match.Value.StartsWith("'") ? match.Value : TranslatePath(metadataClass, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
+			return Regex.Replace(condition, @"'(?:[^']|'')*'|\b(?i:ORDER\s+BY)\b|\[?[^\W\d]\w*\]?(?:\.\[?[^\W\d]\w*\]?)*", match =>
+				Regex.IsMatch(match.Value, @"^'|\s") ? match.Value : TranslatePath(metadataClass, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
 		}
 
 		private static string TranslatePath(MetadataClass metadataClass, string[] path, int index)
@@ -201,9 +201,10 @@ namespace Sydaza.ObnoDex.Runtime
 			return result;
 		}
 
-		private string OrderByClause()
+		/// <summary>Порядок класса, если условие не задаёт свой (009 SelectHandler дописывает ORDER BY к условию).</summary>
+		private string OrderByClause(string condition)
 		{
-			return string.IsNullOrEmpty(FClass.OrderBy) ? "" : " ORDER BY " + FClass.OrderBy;
+			return string.IsNullOrEmpty(FClass.OrderBy) || Regex.IsMatch(condition ?? "", @"\bORDER\s+BY\b", RegexOptions.IgnoreCase) ? "" : " ORDER BY " + FClass.OrderBy;
 		}
 
 		/// <summary>Объекты по строкам запроса (без удалённых в сессии) с загрузкой по плану.</summary>

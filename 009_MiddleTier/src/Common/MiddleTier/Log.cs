@@ -7,9 +7,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Web;
-using Sydaza.Exceptions;
-using Sydaza.Mail;
-using Sydaza.Threading;
 using System.Net.Mail;
 using System.Xml.XPath;
 
@@ -36,7 +33,7 @@ namespace ObnoDex.MiddleTier
 							MutexSecurity mutexSecurity = new MutexSecurity();
 							MutexAccessRule rule = new MutexAccessRule(new SecurityIdentifier("S-1-1-0"), MutexRights.FullControl, AccessControlType.Allow);
 							mutexSecurity.AddAccessRule(rule);
-							FInterprocessLogSync.SetAccessControl(mutexSecurity);
+							try { FInterprocessLogSync.SetAccessControl(mutexSecurity); } catch (PlatformNotSupportedException) { }
 						}
 					}
 					return FInterprocessLogSync;
@@ -48,7 +45,7 @@ namespace ObnoDex.MiddleTier
 		private static string LogToDirectory(DataApplication application, XmlDocument logEntry, DateTime logTime, string directoryRelativePath)
 		{
 			string directoryPath = application != null ? application.Settings.RootFolder : DataApplication.ObnoDexInstallPath;
-			directoryPath = Path.Combine(Path.Combine(directoryPath, @"Log\MiddleTier"), directoryRelativePath);
+			directoryPath = Path.Combine(Path.Combine(directoryPath, "Log", "MiddleTier"), directoryRelativePath);
 
 			InterprocessLogSync.WaitOne();
 			try
