@@ -105,7 +105,7 @@ namespace ObnoDex.Spatial
 				}
 			catch (Exception ex)
 				{
-				var layer	= FSession.Db.LayerFromID(FSource.LayerId);
+				var layer	= FSession.Db.LayerFromID(FSession.GetLocalId(FSource.LayerId));
 				string	msg;
 
 				try
@@ -114,7 +114,7 @@ namespace ObnoDex.Spatial
 					}
 				finally
 					{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(layer);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(layer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(layer);
 					}
 
 				throw new Exception(msg, ex);

@@ -1,7 +1,6 @@
 namespace ObnoDex.Spatial
 {
   using System.Text;
-  using ObnoDex.Runtime;
   using Ingeo;
 
   public class SpatialContour

@@ -223,7 +223,7 @@ namespace ObnoDex.Spatial
 
     private static bool IsStyleDefineGeometry(IIngeoStyle style)
     {
-      return (style.Flags & TIngeoStyleFlags.isfOnlyHighlight) != 0;
+      return (style.Flags & TIngeoStyleFlags.isfOnlyHighlight) == 0;
     }
 
     private List<IIngeoStyle> CollectUsedStyles(SpatialLayerGroup layerGroup, double boundsX1, double boundsY1, double boundsX2, double boundsY2)

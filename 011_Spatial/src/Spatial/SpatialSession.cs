@@ -344,7 +344,7 @@ namespace ObnoDex.Spatial
 			{
 				associationLayer = null;
 				foreach (var associationLayer1 in association.Layers)
-					if (associationLayer1.Id == layerId)
+					if (GetLocalId(associationLayer1.Id) == GetLocalId(layerId))
 					{
 						associationLayer = associationLayer1;
 						break;
@@ -606,7 +606,7 @@ namespace ObnoDex.Spatial
 		{
 			if (FMapObjects != null)
 			{
-				Marshal.ReleaseComObject(FMapObjects);
+				if (Marshal.IsComObject(FMapObjects)) Marshal.ReleaseComObject(FMapObjects);
 				FMapObjects = null;
 			}
 		}

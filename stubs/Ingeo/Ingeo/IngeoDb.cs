@@ -64,10 +64,10 @@ namespace Ingeo
 			return e;
 		}
 
+		/// <summary>Объекты слоев; неизвестный слой - ошибка, как у ИнГео.</summary>
 		internal IEnumerable<XElement> Objects(IEnumerable<string> layerIds)
 		{
-			var layers = new HashSet<string>(layerIds, StringComparer.OrdinalIgnoreCase);
-			return Root.Descendants("layer").Where(l => layers.Contains((string)l.Attribute("id"))).SelectMany(l => l.Elements("object")).ToList();
+			return layerIds.Select(id => Need("layer", id)).ToList().SelectMany(l => l.Elements("object")).ToList();
 		}
 
 		/// <summary>Новый идентификатор в первом пространстве идентификаторов; счетчик - атрибут last-number корня.</summary>

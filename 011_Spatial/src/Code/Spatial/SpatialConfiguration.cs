@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Sydaza.Utils;
 using System.Xml;
-using Sydaza.ObnoDex.Metadata;
-using Sydaza.ObnoDex.Services;
 using Sydaza.ObnoDex.Runtime;
 
 namespace ObnoDex.Spatial
@@ -193,7 +191,7 @@ namespace ObnoDex.Spatial
 
 		internal static SpatialConfiguration Get(DataSession dataSession)
 		{
-			string configFileName = Path.Combine(dataSession.Application.Settings.RootFolder, "Web\\spatial-config.xml");
+			string configFileName = Path.Combine(dataSession.Application.Settings.RootFolder, "Web", "spatial-config.xml");
 			if (!File.Exists(configFileName))
 				throw new Exception(String.Format(@"Не найден файл настроек интеграции с ГИС ""{0}"" для приложения ""{1}"".", configFileName, dataSession.Application.Id));
 
