@@ -27,7 +27,7 @@ namespace ObnoDex.Tests
             return target;
         }
 
-        private static string FindSource()
+        public static string FindSource()
         {
             for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {
