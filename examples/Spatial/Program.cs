@@ -43,8 +43,8 @@ namespace SpatialExample
 
 				// Операции над контурами и буфер.
 				SpatialObject house = spatial[Space + "20"];
-				Console.WriteLine("Объединение участков 1 и 2: площадь {0:F1}, периметр {1:F1}", spatial.Combine(ContourOperation.Union, a, b).Square,
-					spatial.Combine(ContourOperation.Union, a, b).Perimeter);
+				SpatialContour union = spatial.Combine(ContourOperation.Union, a, b);
+				Console.WriteLine("Объединение участков 1 и 2: площадь {0:F1}, периметр {1:F1}", union.Square, union.Perimeter);
 				Console.WriteLine("Участок 1 без дома: площадь {0:F1}; пересечение: {1:F1}", spatial.Combine(ContourOperation.Subtract, a, house).Square,
 					spatial.Combine(ContourOperation.Intersect, a, house).Square);
 				Console.WriteLine("Буфер 10 м вокруг участка 1: площадь {0:F1}", spatial.CreateShapesUnion(a).BuildBufferZone(10).Square);
