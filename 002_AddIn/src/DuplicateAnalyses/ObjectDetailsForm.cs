@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Sydaza.ObnoDex.Runtime;
+using DataObject = Sydaza.ObnoDex.Runtime.DataObject;
 
 namespace DuplicateAnalyze
 {

@@ -15,6 +15,7 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DuplicateAnalyzeClassLibrary;
 using Sydaza.ObnoDex.Runtime;
+using DataObject = Sydaza.ObnoDex.Runtime.DataObject;
 using AccountingCardManagement.Client;
 
 namespace DuplicateAnalyze
@@ -111,7 +112,7 @@ namespace DuplicateAnalyze
                     FieldName = i.ToString(),
                     Caption = FValues[i].GetPathString(),
                     Tag = i + 2,
-                    ColumnEdit = this.PropertyTextEdit,
+                    ColumnEdit = this.propertyTextEdit,
                     UnboundType = UnboundColumnType.String,
                     Visible = true,
                     VisibleIndex = i + 2
@@ -664,7 +665,7 @@ namespace DuplicateAnalyze
             if (System.Windows.Forms.MessageBox.Show("Применить изменения в базе данных?\n", "", System.Windows.Forms.MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 string executablePath = Directory.GetParent(Application.ExecutablePath).FullName;
-                string logFile = executablePath + @"\Log\" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml";
+                string logFile = Path.Combine(executablePath, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
                 Directory.CreateDirectory(Directory.GetParent(logFile).FullName);
 
                 PrepareValues();
@@ -810,7 +811,7 @@ namespace DuplicateAnalyze
 
             DataTreeList lRemovingObjects = new DataTreeList();
             lRemovingObjects.AddRange(lGroup);
-            lRemovingObjects.Remove(lEtalon);
+            lRemovingObjects.Remove(lEtalon.Data);
 
             foreach (DataTree tree in lRemovingObjects)
             {

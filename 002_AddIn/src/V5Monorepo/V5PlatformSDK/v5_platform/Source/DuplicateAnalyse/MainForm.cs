@@ -488,7 +488,7 @@ namespace DuplicateAnalyze
                 ? FCurrentXmlClass.UseFullSearchCriteriaForAggregates
                 : true;
             FПроизводитьПерепоискToolStripMenuItem.Checked = l_configurationExists
-                ? FCurrentXmlClass.UseFullSearchCriteriaForAggregates
+                ? FCurrentXmlClass.RestartSearchAfterCommitted
                 : true;
         }
         #endregion
