@@ -40,6 +40,12 @@ namespace ObnoDex.Tests
                 DataTree etalon = DuplicateAnalyzer.GetEtalon(session, group);
                 Assert.Equal(second, etalon.Data.Id);
 
+                // The replace journal lists the group without the etalon (the trees are equal: removed by object).
+                DataTreeList removing = new DataTreeList();
+                removing.AddRange(group);
+                removing.Remove(etalon.Data);
+                Assert.Equal(first, Assert.Single(removing).Data.Id);
+
                 string log = DataTree.RemoveDuplicates(session,
                     new List<KeyValuePair<DataTree, DataTreeList>> { new KeyValuePair<DataTree, DataTreeList>(etalon, group) }, p => { });
                 Assert.Contains("old-id='" + first + "' new-id='" + second + "'", log);

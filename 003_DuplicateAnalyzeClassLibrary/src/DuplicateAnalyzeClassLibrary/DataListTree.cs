@@ -17,7 +17,7 @@ namespace DuplicateAnalyzeClassLibrary
         public bool Remove(Sydaza.ObnoDex.Runtime.DataObject dataObject)
         {
             DataTree tree = Find(dataObject);
-            return tree != null && base.Remove(tree);
+            return tree != null && RemoveAll(t => t == tree) > 0;
         }
     }
 }
