@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Web;
+using ObnoDex.Development.Web;
 using System.Linq;
 using System.Xml;
 using ObnoDex.Development.Web.ClassHtml;
@@ -150,6 +153,34 @@ namespace ObnoDex.Tests
             Assert.Equal(new[] { "caption=Текст", "data-type=string", "data-length=10" }, found.Attributes.Select(a => a.Name + "=" + a.Value));
             Assert.Equal("notes.xml", Assert.Single(ClassMemberDefinition.FindMemberDefinitions(SampleApp.Id, "Sample/Note", "", null)).File);
             Assert.Empty(ClassMemberDefinition.FindMemberDefinitions(SampleApp.Id, "Sample/Note", "property", "Text"));
+        }
+
+        [Fact]
+        public void ClassPageLinksKeepTheApplicationAndUnknownClassIsAnError()
+        {
+            ApplicationMetadata metadata = PrepareSample();
+            string html = ClassPage.GetBodyHtml(SampleApp.Id, "Sample/Order", metadata.Classes.Find("Sample/Order"));
+            Assert.Contains("href='class.aspx?app=sample&amp;class=Sample/Customer'", html);
+            Assert.DoesNotContain("href='class.aspx?class=", html);
+            Assert.Equal("<p class=error>Класс \"Sample/&lt;x&gt;\" не найден в приложении \"sample\".</p>", ClassPage.GetBodyHtml(SampleApp.Id, "Sample/<x>", null));
+        }
+
+        [Fact]
+        public void MemberFilesAnswer()
+        {
+            PrepareSample();
+            string found = MemberFiles("class=Sample/Tag&memberType=property&memberName=Text");
+            Assert.StartsWith("<div class=details-caption title='" + Path.Combine(Environment.GetEnvironmentVariable("OBNODEX_ROOT"), "Sample", "Meta", "tags.xml")
+                + "'>tags.xml</div><div class=details-body><table", found);
+            Assert.Contains("<span class=element-name>data-length</span></td><td valign=top style='padding-left: 4pt;'><span class=element-value>10</span>", found);
+            Assert.Equal("<div class=details-body>Не описан во включённых файлах метаданных</div>", MemberFiles("class=Sample/Order&memberType=property&memberName=Number"));
+        }
+
+        private static string MemberFiles(string query)
+        {
+            StringWriter writer = new StringWriter();
+            new MemberFilesHandler().ProcessRequest(new HttpContext(new HttpRequest("MemberFiles.ashx", "http://localhost/MemberFiles.ashx", "app=sample&" + query), new HttpResponse(writer)));
+            return writer.ToString();
         }
     }
 }
