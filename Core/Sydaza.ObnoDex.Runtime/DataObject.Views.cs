@@ -39,6 +39,14 @@ namespace Sydaza.ObnoDex.Runtime
 			return result.ToString();
 		}
 
+		/// <summary>Представление для вывода в HTML; для ненайденного объекта - исключение.</summary>
+		public string GetViewHtml(string viewName)
+		{
+			if (IsError)
+				throw new ObnoDexException(string.Format("Не найден объект {0}[{1}].", Class.Name, Id));
+			return System.Web.HttpUtility.HtmlEncode(GetView(viewName));
+		}
+
 		private string EvaluateViewExpression(MetadataObjectView view, string expression)
 		{
 			StringBuilder result = new StringBuilder();

@@ -161,12 +161,13 @@ namespace Sydaza.ObnoDex.Runtime
 
 		/// <summary>
 		/// Условие над свойствами - в SQL над полями: имя свойства (можно в [скобках]) становится [полем],
-		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...' и прочие слова не меняются.
+		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...' и прочие слова не меняются;
+		/// + рядом со строкой '...' - склейка строк SQLite ||.
 		/// </summary>
 		private static string TranslateCondition(MetadataClass metadataClass, string condition)
 		{
-			return Regex.Replace(condition, @"'(?:[^']|'')*'|\[?[^\W\d]\w*\]?(?:\.\[?[^\W\d]\w*\]?)*", match =>
-				match.Value.StartsWith("'") ? match.Value : TranslatePath(metadataClass, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
+			return Regex.Replace(condition, @"'(?:[^']|'')*'|\[?[^\W\d]\w*\]?(?:\.\[?[^\W\d]\w*\]?)*|(?<='\s*)\+|\+(?=\s*')", match =>
+				match.Value == "+" ? "||" : match.Value.StartsWith("'") ? match.Value : TranslatePath(metadataClass, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
 		}
 
 		private static string TranslatePath(MetadataClass metadataClass, string[] path, int index)

@@ -93,7 +93,9 @@ namespace ActivityWebApp
 
       }
 
-      foreach(StateHistory nextHist in history.Start.Count > 0 ? history.Start : history.Next)
+      foreach(StateHistory nextHist in history.Start)
+        ProcessStateHistory(row, nextHist);
+      foreach(StateHistory nextHist in history.Next)
         ProcessStateHistory(row, nextHist);
     }
 

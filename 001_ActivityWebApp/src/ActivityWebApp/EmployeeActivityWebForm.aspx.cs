@@ -15,7 +15,6 @@ namespace ActivityWebApp
 {
   using Sydaza.ObnoDex.Runtime;
   using Sydaza.ObnoDex.Activity;
-  using Sydaza.ObnoDex.Data;
   using Sydaza.ObnoDex.Web;
   
 	public class EmployeeActivityWebForm : WebPage

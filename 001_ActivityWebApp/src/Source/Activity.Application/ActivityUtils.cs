@@ -240,7 +240,7 @@ namespace Sydaza.ObnoDex.Activity
 			writer.Flush();
 			stream.Position = 0;
 			SoapFormatter deserializer = new SoapFormatter(new DataObject.DeserializationSurrogate(session), new StreamingContext());
-			deserializer.SurrogateSelector.ChainSelector(new SysUtils.SilentSurrogateSelector());
+			deserializer.SurrogateSelector.ChainSelector(new DateTimeSurrogate());
 			return deserializer.Deserialize(stream);
 		}
 
