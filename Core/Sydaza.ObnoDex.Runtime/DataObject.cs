@@ -272,7 +272,7 @@ namespace Sydaza.ObnoDex.Runtime
 			return Find(FValues, property);
 		}
 
-		private object GetOriginal(MetadataProperty property)
+		internal object GetOriginal(MetadataProperty property)
 		{
 			return Find(FOriginal, property);
 		}
