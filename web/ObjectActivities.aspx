@@ -1,0 +1,10 @@
+<%@ Page Language="C#" Inherits="ActivityWebApp.DataObjectActivitiesWebForm" %>
+<!DOCTYPE html>
+<html>
+<head><meta charset="utf-8"/><title>Техпроцессы объекта</title></head>
+<body>
+<form id="Form1" runat="server">
+<asp:PlaceHolder ID="PlaceHolder1" runat="server"/>
+</form>
+</body>
+</html>
