@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.ActivityHistoryWebForm" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.ActivityHistoryWebForm" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>История техпроцесса</title></head>

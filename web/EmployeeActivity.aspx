@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.EmployeeActivityWebForm" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.EmployeeActivityWebForm" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>Задача</title></head>

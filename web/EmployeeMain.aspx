@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.EmployeeMainWebForm" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.EmployeeMainWebForm" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>Техпроцессы</title></head>

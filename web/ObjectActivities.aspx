@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.DataObjectActivitiesWebForm" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.DataObjectActivitiesWebForm" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>Техпроцессы объекта</title></head>

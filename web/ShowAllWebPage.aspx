@@ -1,1 +1,1 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.ShowAllWebPage" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.ShowAllWebPage" %>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.Stat" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.Stat" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>Статистика техпроцессов</title></head>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.StepExecutorList" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.StepExecutorList" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>Исполнители шага</title></head>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ActivityWebApp.SearchWebForm" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ActivityWebApp.SearchWebForm" %>
 <!DOCTYPE html>
 <html>
 <head><meta charset="utf-8"/><title>Поиск техпроцессов</title></head>

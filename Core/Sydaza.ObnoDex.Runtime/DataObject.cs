@@ -15,7 +15,7 @@ namespace Sydaza.ObnoDex.Runtime
 		private readonly DataSession FSession;
 		private readonly DataStorage FStorage;
 		private readonly DataId FId;
-		private readonly bool FIsNull;
+		private bool FIsNull;
 		private bool FIsNew;
 		private bool FIsDeleted;
 		private bool FLoaded;
@@ -368,10 +368,12 @@ namespace Sydaza.ObnoDex.Runtime
 			FIsError = false;
 		}
 
+		/// <summary>Строки нет в базе: объект ошибочный и пустой (QueryObject по неизвестному id).</summary>
 		internal void SetNotFound()
 		{
 			FLoaded = true;
 			FIsError = true;
+			FIsNull = true;
 		}
 
 		internal bool IsModified
