@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Web;
 using ObnoDex.Development.Web;
 using System.Linq;
 using System.Xml;
@@ -178,9 +177,7 @@ namespace ObnoDex.Tests
 
         private static string MemberFiles(string query)
         {
-            StringWriter writer = new StringWriter();
-            new MemberFilesHandler().ProcessRequest(new HttpContext(new HttpRequest("MemberFiles.ashx", "http://localhost/MemberFiles.ashx", "app=sample&" + query), new HttpResponse(writer)));
-            return writer.ToString();
+            return HttpHandlerRun.Run(typeof(MemberFilesHandler), "http://localhost/MemberFiles.ashx", "app=sample&" + query);
         }
     }
 }

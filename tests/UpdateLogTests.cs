@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Web;
 using Ionic.Zip;
 using ObnoDex.MiddleTier;
 using Sydaza.ObnoDex.Runtime;
@@ -17,10 +16,7 @@ namespace ObnoDex.Tests
         private static object[] Query(string fields)
         {
             string today = DateTime.Today.ToString("yyyy-MM-dd");
-            HttpRequest request = new HttpRequest("", "http://127.0.0.1/UpdateLog.ashx", "App=sample&StartDate=" + today + "&EndDate=" + today + "&" + fields) { RequestType = "POST" };
-            StringWriter output = new StringWriter();
-            new UpdateLogService().ProcessRequest(new HttpContext(request, new HttpResponse(output)));
-            return (object[])Json.Decode(output.ToString());
+            return (object[])Json.Decode(HttpHandlerRun.Run(typeof(UpdateLogService), "http://127.0.0.1/UpdateLog.ashx", "App=sample&StartDate=" + today + "&EndDate=" + today + "&" + fields, "POST"));
         }
 
         private static object Path(object json, params object[] steps)
