@@ -160,7 +160,8 @@ namespace Sydaza.ObnoDex.Runtime
 		}
 
 		/// <summary>
-		/// Условие над свойствами - в SQL над полями: имя свойства (можно в [скобках]) становится [полем],
+		/// Условие над свойствами - в SQL над полями: имя свойства (можно в [скобках], можно с окончанием Property,
+		/// как пишет 015: HistoryEndDateProperty) становится [полем],
 		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...' и прочие слова не меняются.
 		/// </summary>
 		private static string TranslateCondition(MetadataClass metadataClass, string condition)
@@ -172,6 +173,8 @@ namespace Sydaza.ObnoDex.Runtime
 		private static string TranslatePath(MetadataClass metadataClass, string[] path, int index)
 		{
 			MetadataProperty property = metadataClass.Properties.Find(path[index]);
+			if (property == null && path[index].EndsWith("Property"))
+				property = metadataClass.Properties.Find(path[index].Substring(0, path[index].Length - 8));
 			if (property == null)
 				return null;
 			string field = string.Format("[{0}].[{1}]", metadataClass.DataTable, property.DataField);

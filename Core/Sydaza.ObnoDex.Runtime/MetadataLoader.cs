@@ -9,6 +9,8 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		/// <summary>
 		/// Meta/meta-app.xml (корень meta): элементы meta-data[@src] заменяются содержимым корня файла Meta/src;
+		/// class с именем уже описанного класса дополняет его (атрибуты и дочерние элементы, так 015 добавляет
+		/// классам history-class);
 		/// в классы вливаются именованные элементы из _developer.xml (шаблоны, сохранённые разработчиком);
 		/// в корень копируются элементы _db_info.xml.
 		/// </summary>
@@ -19,9 +21,20 @@ namespace Sydaza.ObnoDex.Runtime
 			XmlElement root = document.DocumentElement;
 			foreach (XmlElement include in root.SelectNodes("meta-data[@src]"))
 			{
-				foreach (XmlNode node in XmlUtils.LoadDocument(Path.Combine(metaFolder, include.GetAttribute("src"))).DocumentElement.ChildNodes)
+				foreach (XmlNode node in LoadInclude(Path.Combine(metaFolder, include.GetAttribute("src"))).DocumentElement.ChildNodes)
 					root.InsertBefore(document.ImportNode(node, true), include);
 				root.RemoveChild(include);
+			}
+			foreach (XmlElement completion in root.SelectNodes("class[@name]"))
+			{
+				XmlElement cls = FindNamed(root, "class", completion.GetAttribute("name"));
+				if (cls == completion)
+					continue;
+				foreach (XmlAttribute attribute in completion.Attributes)
+					cls.SetAttribute(attribute.Name, attribute.Value);
+				while (completion.HasChildNodes)
+					cls.AppendChild(completion.FirstChild);
+				root.RemoveChild(completion);
 			}
 			string developerFile = Path.Combine(rootFolder, "_developer.xml");
 			if (File.Exists(developerFile))
@@ -44,6 +57,14 @@ namespace Sydaza.ObnoDex.Runtime
 				if (node is XmlElement)
 					root.AppendChild(document.ImportNode(node, true));
 			return root;
+		}
+
+		/// <summary>Файл по его объявлению кодировки (015 пишет auto-history-metadata.xml в windows-1251).</summary>
+		private static XmlDocument LoadInclude(string fileName)
+		{
+			XmlDocument result = new XmlDocument();
+			result.Load(fileName);
+			return result;
 		}
 
 		private static XmlElement FindNamed(XmlNode parent, string elementName, string name)

@@ -11,6 +11,8 @@ namespace ObnoDexHistory
 {
     public class HistorySession
     {
+        private readonly Dictionary<string, DataObject> FCurrentArcCopyCache = new Dictionary<string, DataObject>();
+
         private static string GetCacheKey(DataObject actualObject)
         {
             return string.Concat(actualObject.Id, actualObject.Class.Name);
