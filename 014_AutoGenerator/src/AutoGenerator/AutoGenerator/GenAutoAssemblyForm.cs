@@ -1,0 +1,109 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Microsoft.CSharp;
+using ObnoDex.Development.Web.ClassHtml.CodeGenerator;
+using Sydaza.ObnoDex.Runtime;
+
+namespace AutoGenerator
+{
+	/// <summary>
+	/// Прикладная сборка приложения: абстрактные обёртки (013) всех его классов в том виде, который печатает
+	/// WrappersCodeGenerator (004), собранные в Web/bin/ObnoDex.Data.dll папки приложения.
+	/// </summary>
+	public class GenAutoAssemblyForm : Form
+	{
+		public const string AssemblyFileName = "ObnoDex.Data.dll";
+
+		private DataApplication FApplication;
+		private TextBox LogEdit;
+		private Button MakeButton;
+		private Button CloseButton;
+
+		public GenAutoAssemblyForm()
+		{
+			InitializeComponent();
+		}
+
+		private void InitializeComponent()
+		{
+			LogEdit = new TextBox();
+			MakeButton = new Button();
+			CloseButton = new Button();
+			Panel buttons = new Panel();
+			SuspendLayout();
+			LogEdit.Multiline = true;
+			LogEdit.ReadOnly = true;
+			LogEdit.ScrollBars = ScrollBars.Both;
+			LogEdit.WordWrap = false;
+			LogEdit.Dock = DockStyle.Fill;
+			MakeButton.Text = "Сгенерировать";
+			MakeButton.Size = new System.Drawing.Size(110, 23);
+			MakeButton.Location = new System.Drawing.Point(8, 8);
+			MakeButton.Click += delegate { Make(); };
+			CloseButton.Text = "Закрыть";
+			CloseButton.Size = new System.Drawing.Size(90, 23);
+			CloseButton.Location = new System.Drawing.Point(126, 8);
+			CloseButton.DialogResult = DialogResult.Cancel;
+			CloseButton.Click += delegate { Close(); };
+			buttons.Dock = DockStyle.Bottom;
+			buttons.Height = 39;
+			buttons.Controls.Add(MakeButton);
+			buttons.Controls.Add(CloseButton);
+			Controls.Add(LogEdit);
+			Controls.Add(buttons);
+			CancelButton = CloseButton;
+			ClientSize = new System.Drawing.Size(560, 320);
+			StartPosition = FormStartPosition.CenterParent;
+			Text = "Прикладная сборка";
+			ResumeLayout(false);
+		}
+
+		private void Log(string text)
+		{
+			LogEdit.AppendText(text + "\r\n");
+		}
+
+		/// <summary>Очищает журнал (запуск с ключом -genauto).</summary>
+		public void Init()
+		{
+			LogEdit.Clear();
+		}
+
+		public void SetCurrentApplication(DataApplication app)
+		{
+			FApplication = app;
+			Text = "Прикладная сборка приложения " + app.Id;
+			Log("Сборка: " + OutputFileName);
+		}
+
+		private string OutputFileName
+		{
+			get { return Path.Combine(FApplication.Settings.RootFolder, "Web", "bin", AssemblyFileName); }
+		}
+
+		/// <summary>Генерирует и собирает сборку; false - были ошибки (они в журнале формы).</summary>
+		public bool Make()
+		{
+			StringBuilder source = new StringBuilder("using System;\r\nusing Sydaza.ObnoDex;\r\n");
+			WrappersCodeGenerator generator = new WrappersCodeGenerator();
+			foreach (MetadataClass cls in FApplication.Metadata.Classes)
+				source.Append(WebUtility.HtmlDecode(Regex.Replace(generator.GenerateCode(cls), "<[^>]*>", "")).Replace("using Sydaza.ObnoDex;", ""));
+			Directory.CreateDirectory(Path.GetDirectoryName(OutputFileName));
+			CompilerParameters parameters = new CompilerParameters(
+				new string[] { "System.dll", typeof(Sydaza.ObnoDex.ObnoDexObject).Assembly.Location }, OutputFileName);
+			CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, source.ToString());
+			string[] lines = source.ToString().Split('\n');
+			foreach (CompilerError error in results.Errors)
+				Log(string.Format("{0} {1}: {2}\r\n    {3}", error.IsWarning ? "Предупреждение" : "Ошибка", error.Line, error.ErrorText,
+					error.Line > 0 && error.Line <= lines.Length ? lines[error.Line - 1].Trim() : ""));
+			bool result = !results.Errors.HasErrors;
+			Log(result ? string.Format("Готово: классов {0}.", FApplication.Metadata.Classes.Count) : "Сборка не создана.");
+			return result;
+		}
+	}
+}
