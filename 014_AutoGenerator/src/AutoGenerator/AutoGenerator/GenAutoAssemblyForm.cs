@@ -58,7 +58,7 @@ namespace AutoGenerator
 			Controls.Add(buttons);
 			CancelButton = CloseButton;
 			ClientSize = new System.Drawing.Size(560, 320);
-			StartPosition = FormStartPosition.CenterParent;
+			StartPosition = FormStartPosition.CenterScreen;
 			Text = "Прикладная сборка";
 			ResumeLayout(false);
 		}

@@ -47,7 +47,7 @@ namespace AutoGenerator
 			Controls.Add(buttons);
 			CancelButton = CloseButton;
 			ClientSize = new System.Drawing.Size(560, 320);
-			StartPosition = FormStartPosition.CenterParent;
+			StartPosition = FormStartPosition.CenterScreen;
 			Text = "Первичное заполнение исторических данных";
 			ResumeLayout(false);
 		}

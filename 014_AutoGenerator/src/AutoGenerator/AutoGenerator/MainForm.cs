@@ -599,8 +599,8 @@ namespace AutoGenerator
 				"<QueryApplicationMetadata AppID='" + appId + "' Reduced='true' Version='" + versionInfo.FileVersion + "'/>",
 				centralServerAddress));
 			string appRootFolder = XmlUtils.GetAttr(appDescr.DocumentElement, "AppRootFolder");
-			string metaDir = appRootFolder + @"\meta\";
-			string metaAppFileName = metaDir + "meta-app.xml";
+			string metaDir = Path.Combine(appRootFolder, "Meta");
+			string metaAppFileName = Path.Combine(metaDir, "meta-app.xml");
 			appDescr.Load(metaAppFileName);
 			XmlNode oldMetadata = appDescr.DocumentElement.SelectSingleNode(
 				"meta-data[@src='" + metaFileName + "']");
@@ -615,7 +615,7 @@ namespace AutoGenerator
 				"<QueryApplicationMetadata AppID='" + appId + "' Incomplete='true' Version='" + versionInfo.FileVersion + "'/>",
 				centralServerAddress));
 
-			StreamWriter output = new StreamWriter(metaDir + metaFileName, false, System.Text.Encoding.GetEncoding(1251));
+			StreamWriter output = new StreamWriter(Path.Combine(metaDir, metaFileName), false, System.Text.Encoding.GetEncoding(1251));
 			using(output)
 			{
 				output.Write(
