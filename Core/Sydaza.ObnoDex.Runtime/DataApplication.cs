@@ -9,9 +9,8 @@ namespace Sydaza.ObnoDex.Runtime
 {
 	/// <summary>
 	/// Приложение: папка под ObnoDexInstallPath, в которой Meta/_db_info.xml содержит его id.
-	/// Настройки и метаданные кешируются по паре (корневая папка, id), пока не изменились файлы папки Meta
-	/// (так новый экземпляр видит то, что записал другой процесс, например менеджер приложений 014);
-	/// Reload() читает их заново и дополняет базу данных недостающими таблицами и полями.
+	/// Настройки и метаданные кешируются по паре (корневая папка, id); Reload() читает их заново
+	/// и дополняет базу данных недостающими таблицами и полями.
 	/// </summary>
 	public partial class DataApplication
 	{
@@ -19,7 +18,6 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			public ApplicationSettings Settings;
 			public ApplicationMetadata Metadata;
-			public string FilesStamp;
 		}
 
 		private static readonly Dictionary<string, Loaded> FCache = new Dictionary<string, Loaded>(StringComparer.OrdinalIgnoreCase);
@@ -43,7 +41,7 @@ namespace Sydaza.ObnoDex.Runtime
 			FCentralServerAddress = server;
 			lock (FCache)
 			{
-				if (!FCache.TryGetValue(CacheKey, out FLoaded) || FLoaded.FilesStamp != FilesStamp(FLoaded.Settings.RootFolder))
+				if (!FCache.TryGetValue(CacheKey, out FLoaded))
 					Load();
 			}
 		}
@@ -119,22 +117,12 @@ namespace Sydaza.ObnoDex.Runtime
 			string rootFolder = FindRootFolder(FId);
 			XmlDocument dbInfo = XmlUtils.LoadDocument(DbInfoFileName(rootFolder));
 			Loaded loaded = new Loaded();
-			loaded.FilesStamp = FilesStamp(rootFolder);
 			loaded.Settings = new ApplicationSettings(FId, rootFolder, dbInfo);
 			loaded.Metadata = new ApplicationMetadata(MetadataLoader.Load(rootFolder, dbInfo));
 			FLoaded = loaded;
 			using (InDbDatabase db = OpenDatabase())
 				DatabaseBuilder.Update(db, loaded.Metadata);
 			FCache[CacheKey] = loaded;
-		}
-
-		/// <summary>Имена, размеры и время записи файлов папки Meta.</summary>
-		private static string FilesStamp(string rootFolder)
-		{
-			System.Text.StringBuilder result = new System.Text.StringBuilder();
-			foreach (FileInfo file in new DirectoryInfo(Path.Combine(rootFolder, "Meta")).GetFiles())
-				result.Append(file.Name).Append('|').Append(file.Length).Append('|').Append(file.LastWriteTimeUtc.Ticks).Append(';');
-			return result.ToString();
 		}
 
 		private static string FindRootFolder(string appId)

@@ -64,8 +64,8 @@ namespace AutoGenerator
 			Cursor = Cursors.WaitCursor;
 			try
 			{
-				// исторические метаданные могли быть только что созданы ("4."): приложение читается заново, если изменились его файлы
-				FApplication.Init(FApplication.Id, FApplication.CentralServerAddress);
+				// исторические метаданные могли быть только что созданы ("4."): приложение читается заново
+				FApplication.Reload();
 				HistoryUtils.InitHistoryTables(FApplication, delegate(string message)
 				{
 					LogEdit.AppendText(message + "\r\n");
