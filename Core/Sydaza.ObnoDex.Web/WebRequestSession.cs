@@ -1,12 +1,13 @@
-using System;
 using System.Web;
+using System.Web.Configuration;
 using Sydaza.ObnoDex.Runtime;
 
 namespace Sydaza.ObnoDex.Web
 {
 	/// <summary>
-	/// Сессия данных запроса к сайту: приложение - параметр app адреса (как у точек входа MiddleTier),
-	/// пользователь - REMOTE_USER, переданный входным сервером (вход подтверждает он).
+	/// Сессия данных запроса к сайту (WebPage, WebService): приложение - параметр app адреса (как у точек входа
+	/// MiddleTier), без него - appSetting ObnoDexApplication; пользователь - REMOTE_USER, переданный входным
+	/// сервером (вход подтверждает он).
 	/// </summary>
 	public static class WebRequestSession
 	{
@@ -14,10 +15,10 @@ namespace Sydaza.ObnoDex.Web
 		{
 			string appId = context.Request.QueryString["app"];
 			if (string.IsNullOrEmpty(appId))
-				throw new Exception("Не задано приложение: параметр app адреса.");
+				appId = WebConfigurationManager.AppSettings["ObnoDexApplication"];
 			string user = context.Request.ServerVariables["REMOTE_USER"];
-			if (string.IsNullOrEmpty(user) && context.User != null)
-				user = context.User.Identity.Name;
+			if (string.IsNullOrEmpty(user))
+				user = context.User != null ? context.User.Identity.Name : "";
 			return new DataApplication(appId).CreateSession(user);
 		}
 	}
