@@ -1,14 +1,12 @@
 using System;
-using System.Web.Configuration;
 using System.Web.UI;
 using Sydaza.ObnoDex.Runtime;
 
 namespace Sydaza.ObnoDex.Web
 {
 	/// <summary>
-	/// Страница сайта ObnoDex: Session - сессия данных приложения из appSetting ObnoDexApplication
-	/// от имени пользователя, которого передал входной сервер (REMOTE_USER). Сессия живёт до конца
-	/// OnUnload страницы: наследники сохраняют изменения в своём OnUnload до base.OnUnload.
+	/// Страница сайта ObnoDex: Session - сессия данных приложения и пользователя запроса (WebRequestSession).
+	/// Сессия живёт до конца OnUnload страницы: наследники сохраняют изменения в своём OnUnload до base.OnUnload.
 	/// </summary>
 	public class WebPage : Page
 	{
@@ -16,17 +14,7 @@ namespace Sydaza.ObnoDex.Web
 
 		public new DataSession Session
 		{
-			get
-			{
-				if (FSession == null)
-				{
-					string user = Request.ServerVariables["REMOTE_USER"];
-					if (string.IsNullOrEmpty(user))
-						user = User != null ? User.Identity.Name : "";
-					FSession = new DataApplication(WebConfigurationManager.AppSettings["ObnoDexApplication"]).CreateSession(user);
-				}
-				return FSession;
-			}
+			get { return FSession ?? (FSession = WebRequestSession.Create(Context)); }
 		}
 
 		protected override void OnUnload(EventArgs e)
