@@ -11,15 +11,6 @@ namespace ObnoDex.Tests
     // 009's SQL-template search and onsave scripts through the Scripting stand-in, as the dispatcher runs them.
     public class MiddleTierScriptingTests
     {
-        private static XmlElement Post(string user, MethodHandlerInfo[] handlers, string request)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(request);
-            XmlDocument response = new XmlDocument();
-            response.LoadXml(RequestDispatcher.HandleRequest(SampleApp.Id, "", user, "127.0.0.1", doc, handlers));
-            return response.DocumentElement;
-        }
-
         private static DataObject AddLine(DataObject order, string product, int quantity)
         {
             DataObject line = order.GetChilds("Sample/OrderLine").AddNew();
@@ -49,13 +40,13 @@ namespace ObnoDex.Tests
             }
             string search = "<sql-select class='Sample/OrderLine' template='ByProduct' scope-path='Sample/Order' scope-id='" + orderId + "'><param name='Product'>Чай%</param></sql-select>";
 
-            XmlElement managers = Post("manager", RequestDispatcher.ObjectInfoHandlers, search);
+            XmlElement managers = MiddleTierTests.Post("manager", RequestDispatcher.ObjectInfoHandlers, search);
             Assert.Equal("2", managers.GetAttribute("total-count"));
             Assert.Equal(new[] { tea, greenTea }.OrderBy(id => id), managers.SelectNodes("object/@id").Cast<XmlNode>().Select(a => a.Value).OrderBy(id => id));
-            XmlElement clerks = Post("clerk", RequestDispatcher.ObjectInfoHandlers, search);
+            XmlElement clerks = MiddleTierTests.Post("clerk", RequestDispatcher.ObjectInfoHandlers, search);
             Assert.Equal(new[] { tea }, clerks.SelectNodes("object/@id").Cast<XmlNode>().Select(a => a.Value));
 
-            XmlElement byCustomer = Post("manager", RequestDispatcher.ObjectInfoHandlers,
+            XmlElement byCustomer = MiddleTierTests.Post("manager", RequestDispatcher.ObjectInfoHandlers,
                 "<sql-select class='Sample/Order' template='ByCustomerName'><param name='CustomerName'>Ромашка</param></sql-select>");
             Assert.Equal(orderId.ToString(), byCustomer.SelectSingleNode("object/@id").Value);
         }
@@ -65,7 +56,7 @@ namespace ObnoDex.Tests
         {
             SampleApp.Copy();
             CentralServerStandIn.EnsureStarted();
-            XmlElement idMap = Post("manager", RequestDispatcher.ObjectDataHandlers,
+            XmlElement idMap = MiddleTierTests.Post("manager", RequestDispatcher.ObjectDataHandlers,
                 "<update><object class='Sample/Order' id='c1' state='created'><Number>17</Number></object></update>");
             Assert.Equal("id-map", idMap.Name);
             string id = idMap.SelectSingleNode("id[@old='c1']/@new").Value;
@@ -80,7 +71,7 @@ namespace ObnoDex.Tests
             string meta = System.IO.Path.Combine(SampleApp.Copy(), "Meta", "meta-app.xml");
             System.IO.File.WriteAllText(meta, System.IO.File.ReadAllText(meta).Replace("End If</input-event>", "End If\nFor i = 1 To 3</input-event>"));
             CentralServerStandIn.EnsureStarted();
-            XmlElement error = Post("manager", RequestDispatcher.ObjectDataHandlers,
+            XmlElement error = MiddleTierTests.Post("manager", RequestDispatcher.ObjectDataHandlers,
                 "<update><object class='Sample/Order' id='c1' state='created'><Number>17</Number></object></update>");
             Assert.Equal("Error", error.Name);
             Assert.Equal("Событие ввода \"onsave\" класса \"Sample/Order\".\nОшибка компиляции скрипта (строка 4): Синтаксическая ошибка\nFor i = 1 To 3",

@@ -20,12 +20,12 @@ namespace ObnoDex.Tests
 
         private readonly string FFolder = SampleApp.Copy();
 
-        private static XmlElement Post(string user, MethodHandlerInfo[] handlers, string request)
+        internal static XmlElement Post(string user, MethodHandlerInfo[] handlers, string request)
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(request);
             XmlDocument response = new XmlDocument();
-            response.LoadXml(RequestDispatcher.HandleRequest(SampleApp.Id, "", user, "10.0.0.7", doc, handlers));
+            response.LoadXml(RequestDispatcher.HandleRequest(SampleApp.Id, "", user, "127.0.0.2", doc, handlers));
             return response.DocumentElement;
         }
 
@@ -68,7 +68,7 @@ namespace ObnoDex.Tests
                 using (IDataReader reader = command.ExecuteReader())
                 {
                     Assert.True(reader.Read());
-                    Assert.Equal(new object[] { ids[0], "created", "10.0.0.7", "Managers" }, new[] { reader[2], reader[3], reader[4], reader[5] });
+                    Assert.Equal(new object[] { ids[0], "created", "127.0.0.2", "Managers" }, new[] { reader[2], reader[3], reader[4], reader[5] });
                     long minor = Convert.ToInt64(reader[1]);
                     Assert.True(reader.Read());
                     Assert.Equal("modified", reader[3]);
