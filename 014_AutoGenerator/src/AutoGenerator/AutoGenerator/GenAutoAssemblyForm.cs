@@ -15,57 +15,15 @@ namespace AutoGenerator
 	/// Прикладная сборка приложения: абстрактные обёртки (013) всех его классов в том виде, который печатает
 	/// WrappersCodeGenerator (004), собранные в Web/bin/ObnoDex.Data.dll папки приложения.
 	/// </summary>
-	public class GenAutoAssemblyForm : Form
+	public class GenAutoAssemblyForm : LogForm
 	{
 		public const string AssemblyFileName = "ObnoDex.Data.dll";
 
 		private DataApplication FApplication;
-		private TextBox LogEdit;
-		private Button MakeButton;
-		private Button CloseButton;
 
-		public GenAutoAssemblyForm()
+		public GenAutoAssemblyForm() : base("Сгенерировать", "Прикладная сборка")
 		{
-			InitializeComponent();
-		}
-
-		private void InitializeComponent()
-		{
-			LogEdit = new TextBox();
-			MakeButton = new Button();
-			CloseButton = new Button();
-			Panel buttons = new Panel();
-			SuspendLayout();
-			LogEdit.Multiline = true;
-			LogEdit.ReadOnly = true;
-			LogEdit.ScrollBars = ScrollBars.Both;
-			LogEdit.WordWrap = false;
-			LogEdit.Dock = DockStyle.Fill;
-			MakeButton.Text = "Сгенерировать";
-			MakeButton.Size = new System.Drawing.Size(110, 23);
-			MakeButton.Location = new System.Drawing.Point(8, 8);
-			MakeButton.Click += delegate { Make(); };
-			CloseButton.Text = "Закрыть";
-			CloseButton.Size = new System.Drawing.Size(90, 23);
-			CloseButton.Location = new System.Drawing.Point(126, 8);
-			CloseButton.DialogResult = DialogResult.Cancel;
-			CloseButton.Click += delegate { Close(); };
-			buttons.Dock = DockStyle.Bottom;
-			buttons.Height = 39;
-			buttons.Controls.Add(MakeButton);
-			buttons.Controls.Add(CloseButton);
-			Controls.Add(LogEdit);
-			Controls.Add(buttons);
-			CancelButton = CloseButton;
-			ClientSize = new System.Drawing.Size(560, 320);
-			StartPosition = FormStartPosition.CenterScreen;
-			Text = "Прикладная сборка";
-			ResumeLayout(false);
-		}
-
-		private void Log(string text)
-		{
-			LogEdit.AppendText(text + "\r\n");
+			ActionButton.Click += delegate { Make(); };
 		}
 
 		/// <summary>Очищает журнал (запуск с ключом -genauto).</summary>

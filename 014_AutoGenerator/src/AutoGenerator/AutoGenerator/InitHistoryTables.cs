@@ -6,50 +6,13 @@ using Sydaza.ObnoDex.Runtime;
 namespace AutoGenerator
 {
 	/// <summary>Первичное заполнение исторических таблиц: HistoryUtils.InitHistoryTables с журналом хода работы.</summary>
-	public class InitHistoryTables : Form
+	public class InitHistoryTables : LogForm
 	{
 		private DataApplication FApplication;
-		private TextBox LogEdit;
-		private Button StartButton;
-		private Button CloseButton;
 
-		public InitHistoryTables()
+		public InitHistoryTables() : base("Заполнить", "Первичное заполнение исторических данных")
 		{
-			InitializeComponent();
-		}
-
-		private void InitializeComponent()
-		{
-			LogEdit = new TextBox();
-			StartButton = new Button();
-			CloseButton = new Button();
-			Panel buttons = new Panel();
-			SuspendLayout();
-			LogEdit.Multiline = true;
-			LogEdit.ReadOnly = true;
-			LogEdit.ScrollBars = ScrollBars.Both;
-			LogEdit.WordWrap = false;
-			LogEdit.Dock = DockStyle.Fill;
-			StartButton.Text = "Заполнить";
-			StartButton.Size = new System.Drawing.Size(110, 23);
-			StartButton.Location = new System.Drawing.Point(8, 8);
-			StartButton.Click += StartButton_Click;
-			CloseButton.Text = "Закрыть";
-			CloseButton.Size = new System.Drawing.Size(90, 23);
-			CloseButton.Location = new System.Drawing.Point(126, 8);
-			CloseButton.DialogResult = DialogResult.Cancel;
-			CloseButton.Click += delegate { Close(); };
-			buttons.Dock = DockStyle.Bottom;
-			buttons.Height = 39;
-			buttons.Controls.Add(StartButton);
-			buttons.Controls.Add(CloseButton);
-			Controls.Add(LogEdit);
-			Controls.Add(buttons);
-			CancelButton = CloseButton;
-			ClientSize = new System.Drawing.Size(560, 320);
-			StartPosition = FormStartPosition.CenterScreen;
-			Text = "Первичное заполнение исторических данных";
-			ResumeLayout(false);
+			ActionButton.Click += StartButton_Click;
 		}
 
 		public void SetApplication(DataApplication app)
@@ -60,7 +23,7 @@ namespace AutoGenerator
 
 		private void StartButton_Click(object sender, EventArgs e)
 		{
-			StartButton.Enabled = CloseButton.Enabled = false;
+			ActionButton.Enabled = CloseButton.Enabled = false;
 			Cursor = Cursors.WaitCursor;
 			try
 			{
@@ -68,19 +31,19 @@ namespace AutoGenerator
 				FApplication.Reload();
 				HistoryUtils.InitHistoryTables(FApplication, delegate(string message)
 				{
-					LogEdit.AppendText(message + "\r\n");
+					Log(message);
 					Application.DoEvents();
 				});
-				LogEdit.AppendText("Готово.\r\n");
+				Log("Готово.");
 			}
 			catch (Exception error)
 			{
-				LogEdit.AppendText("Ошибка: " + error.Message + "\r\n");
+				Log("Ошибка: " + error.Message);
 			}
 			finally
 			{
 				Cursor = Cursors.Default;
-				StartButton.Enabled = CloseButton.Enabled = true;
+				ActionButton.Enabled = CloseButton.Enabled = true;
 			}
 		}
 	}
