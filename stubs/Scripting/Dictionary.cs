@@ -4,6 +4,6 @@ namespace Scripting
 	public interface Dictionary
 	{
 		void Add(object Key, object Item);
-		object this[object Key] { get; set; }
+		object this[object Key] { get; }
 	}
 }

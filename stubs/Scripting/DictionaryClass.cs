@@ -16,7 +16,6 @@ namespace Scripting
 		public object this[object Key]
 		{
 			get { object result; return FItems.TryGetValue(Key, out result) ? result : null; }
-			set { FItems[Key] = value; }
 		}
 	}
 }

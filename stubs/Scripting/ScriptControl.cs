@@ -27,19 +27,16 @@ namespace Scripting
 
 		public void AddCode(string Code)
 		{
-			FError.Clear();
 			try
 			{
 				FInterpreter.Run(Code);
 			}
 			catch (ScriptException e)
 			{
-				FError.Number = e.Number;
 				FError.Description = e.Message;
 				FError.Line = FInterpreter.CurrentLine;
-				FError.Column = e.Column;
 				FError.Text = Code.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')[FInterpreter.CurrentLine - 1].Trim();
-				throw new COMException(e.Message, unchecked((int)0x800A0000) | e.Number);
+				throw new COMException(e.Message);
 			}
 		}
 

@@ -1,23 +1,18 @@
-// Part of the stand-in for the Windows COM Script Control (msscript.ocx): a script error with its VBScript number.
+// Part of the stand-in for the Windows COM Script Control (msscript.ocx): a script error.
 using System;
 
 namespace Scripting
 {
 	internal class ScriptException : Exception
 	{
-		public ScriptException(int number, string description, int column)
+		public ScriptException(string description)
 			: base(description)
 		{
-			Number = number;
-			Column = column;
 		}
 
-		public int Number { get; private set; }
-		public int Column { get; private set; }
-
-		public static ScriptException Syntax(int column)
+		public static ScriptException Syntax()
 		{
-			return new ScriptException(1002, "Синтаксическая ошибка", column);
+			return new ScriptException("Синтаксическая ошибка");
 		}
 	}
 }

@@ -1,9 +1,9 @@
 // Part of the stand-in for the Windows COM Script Control (msscript.ocx). There is no VBScript here: this small
 // interpreter runs the statements that the project's own code generates and that the sample's scripts use:
 // Dim, assignments (to variables and to properties of host objects), calls of host methods with or without
-// parentheses, default-member calls (QueryParams("p")), If/ElseIf/Else/End If (and the one-line If ... Then ...),
-// string, number and True/False/Empty/vbCrLf/vbCr/vbLf literals, the operators & + - * / = <> < > <= >= Not And Or.
-// Anything else is a script error. Host objects are called through reflection (IReflect, as IDispatch does).
+// parentheses, default-member calls (QueryParams("p")), If ... Then / End If, string and integer literals,
+// Empty/vbCrLf/vbCr/vbLf, the operators & = Not. Anything else is a script error. Host objects are called through
+// reflection (IReflect, as IDispatch does).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,64 +47,40 @@ namespace Scripting
 					continue;
 				var line = CompileLine();
 				if (FPos < FTokens.Count)
-					throw ScriptException.Syntax(FTokens[FPos].Column);
+					throw ScriptException.Syntax();
 				depth += line.Kind == "If" ? 1 : line.Kind == "EndIf" ? -1 : 0;
-				if (depth < 0 || (depth == 0 && line.Kind == "ElseIf") || (depth == 0 && line.Kind == "Else"))
-					throw ScriptException.Syntax(1);
+				if (depth < 0)
+					throw ScriptException.Syntax();
 				program.Add((line.Kind, line.Code, CurrentLine));
 			}
 			if (depth > 0)
-				throw new ScriptException(1014, "Ожидается 'End If'", 1);
+				throw new ScriptException("Ожидается 'End If'");
 
-			var blocks = new Stack<(bool Parent, bool Taken)>();
+			var blocks = new Stack<bool>();
 			bool active = true;
 			foreach (var line in program)
 			{
 				CurrentLine = line.Line;
-				switch (line.Kind)
+				if (line.Kind == "If")
 				{
-					case "If":
-						bool condition = active && Truth(line.Code());
-						blocks.Push((active, condition));
-						active = condition;
-						break;
-					case "ElseIf":
-						var elseIf = blocks.Pop();
-						active = elseIf.Parent && !elseIf.Taken && Truth(line.Code());
-						blocks.Push((elseIf.Parent, elseIf.Taken || active));
-						break;
-					case "Else":
-						var block = blocks.Pop();
-						active = block.Parent && !block.Taken;
-						blocks.Push((block.Parent, true));
-						break;
-					case "EndIf":
-						active = blocks.Pop().Parent;
-						break;
-					default:
-						if (active)
-							line.Code();
-						break;
+					blocks.Push(active);
+					active = active && Truth(line.Code());
 				}
+				else if (line.Kind == "EndIf")
+					active = blocks.Pop();
+				else if (active)
+					line.Code();
 			}
 		}
 
 		private (string Kind, Func<object> Code) CompileLine()
 		{
-			if (Accept("If") || Accept("ElseIf"))
+			if (Accept("If"))
 			{
-				string kind = FTokens[FPos - 1].Text.Equals("If", StringComparison.OrdinalIgnoreCase) ? "If" : "ElseIf";
-				Func<object> condition = ParseOr();
+				Func<object> condition = ParseNot();
 				Expect("Then");
-				if (FPos == FTokens.Count)
-					return (kind, condition);
-				if (kind == "ElseIf")
-					throw ScriptException.Syntax(FTokens[FPos].Column);
-				Func<object> statement = ParseStatement();
-				return ("Statement", () => Truth(condition()) ? statement() : null);
+				return ("If", condition);
 			}
-			if (Accept("Else"))
-				return ("Else", null);
 			if (Accept("End"))
 			{
 				Expect("If");
@@ -114,7 +90,7 @@ namespace Scripting
 			{
 				var names = new List<string>();
 				do
-					names.Add(NextName().Text);
+					names.Add(NextName());
 				while (Accept(","));
 				return ("Statement", () =>
 				{
@@ -124,40 +100,35 @@ namespace Scripting
 					return null;
 				});
 			}
-			return ("Statement", ParseStatement());
-		}
-
-		private Func<object> ParseStatement()
-		{
 			var chain = ParseChain();
 			if (Accept("="))
 			{
-				Func<object> value = ParseOr();
+				Func<object> value = ParseNot();
 				var last = chain[chain.Count - 1];
 				if (last.Args != null)
-					throw ScriptException.Syntax(last.Column);
+					throw ScriptException.Syntax();
 				if (chain.Count == 1)
-					return () => FVariables[last.Name] = value();
+					return ("Statement", () => FVariables[last.Name] = value());
 				var owner = chain.GetRange(0, chain.Count - 1);
-				return () => Invoke(EvalChain(owner, null), last.Name, new[] { value() }, BindingFlags.SetProperty, last.Column);
+				return ("Statement", () => Invoke(EvalChain(owner, null), last.Name, new[] { value() }, BindingFlags.SetProperty));
 			}
 			if (FPos == FTokens.Count)
-				return () => EvalChain(chain, null);
+				return ("Statement", () => EvalChain(chain, null));
 			if (chain[chain.Count - 1].Args != null)
-				throw ScriptException.Syntax(FTokens[FPos].Column);
+				throw ScriptException.Syntax();
 			var args = new List<Func<object>>();
 			do
-				args.Add(ParseOr());
+				args.Add(ParseNot());
 			while (Accept(","));
-			return () => EvalChain(chain, args);
+			return ("Statement", () => EvalChain(chain, args));
 		}
 
-		private List<(string Name, List<Func<object>> Args, int Column)> ParseChain()
+		private List<(string Name, List<Func<object>> Args)> ParseChain()
 		{
-			var chain = new List<(string Name, List<Func<object>> Args, int Column)>();
+			var chain = new List<(string Name, List<Func<object>> Args)>();
 			do
 			{
-				ScriptToken name = NextName();
+				string name = NextName();
 				List<Func<object>> args = null;
 				if (Accept("("))
 				{
@@ -165,74 +136,48 @@ namespace Scripting
 					if (!Accept(")"))
 					{
 						do
-							args.Add(ParseOr());
+							args.Add(ParseNot());
 						while (Accept(","));
 						Expect(")");
 					}
 				}
-				chain.Add((name.Text, args, name.Column));
+				chain.Add((name, args));
 			}
 			while (Accept("."));
 			return chain;
 		}
 
-		private Func<object> ParseOr()
-		{
-			Func<object> left = ParseAnd();
-			while (Accept("Or"))
-			{
-				Func<object> a = left, b = ParseAnd();
-				left = () => Truth(a()) | Truth(b());
-			}
-			return left;
-		}
-
-		private Func<object> ParseAnd()
-		{
-			Func<object> left = ParseNot();
-			while (Accept("And"))
-			{
-				Func<object> a = left, b = ParseNot();
-				left = () => Truth(a()) & Truth(b());
-			}
-			return left;
-		}
-
 		private Func<object> ParseNot()
 		{
-			if (!Accept("Not"))
-				return ParseBinary(0);
-			Func<object> operand = ParseNot();
-			return () => !Truth(operand());
-		}
-
-		private static readonly string[][] FLevels = { new[] { "=", "<>", "<", ">", "<=", ">=" }, new[] { "&" }, new[] { "+", "-" }, new[] { "*", "/" } };
-
-		private Func<object> ParseBinary(int level)
-		{
-			if (level == FLevels.Length)
-				return ParseUnary();
-			Func<object> left = ParseBinary(level + 1);
-			string op;
-			while (FPos < FTokens.Count && FTokens[FPos].Kind == 'o' && (op = FLevels[level].FirstOrDefault(FTokens[FPos].Is)) != null)
+			if (Accept("Not"))
 			{
-				FPos++;
-				string opText = op;
-				Func<object> a = left, b = ParseBinary(level + 1);
-				left = () => Operate(opText, a(), b());
+				Func<object> operand = ParseNot();
+				return () => !Truth(operand());
+			}
+			Func<object> left = ParseConcat();
+			while (Accept("="))
+			{
+				Func<object> a = left, b = ParseConcat();
+				left = () => Equal(a(), b());
 			}
 			return left;
 		}
 
-		private Func<object> ParseUnary()
+		private Func<object> ParseConcat()
 		{
-			if (Accept("-"))
+			Func<object> left = ParseValue();
+			while (Accept("&"))
 			{
-				Func<object> operand = ParseUnary();
-				return () => Operate("-", 0, operand());
+				Func<object> a = left, b = ParseValue();
+				left = () => Str(a()) + Str(b());
 			}
+			return left;
+		}
+
+		private Func<object> ParseValue()
+		{
 			if (FPos == FTokens.Count)
-				throw ScriptException.Syntax(FTokens.Last().Column + FTokens.Last().Text.Length);
+				throw ScriptException.Syntax();
 			ScriptToken token = FTokens[FPos];
 			object constant = null;
 			if (token.Kind == 'v' || TryConstant(token.Text, out constant))
@@ -240,12 +185,6 @@ namespace Scripting
 				FPos++;
 				object value = token.Kind == 'v' ? token.Value : constant;
 				return () => value;
-			}
-			if (Accept("("))
-			{
-				Func<object> inner = ParseOr();
-				Expect(")");
-				return inner;
 			}
 			var chain = ParseChain();
 			return () => EvalChain(chain, null);
@@ -255,8 +194,6 @@ namespace Scripting
 		{
 			switch (name.ToLowerInvariant())
 			{
-				case "true": value = true; return true;
-				case "false": value = false; return true;
 				case "empty": value = null; return true;
 				case "vbcrlf": value = "\r\n"; return true;
 				case "vbcr": value = "\r"; return true;
@@ -265,7 +202,7 @@ namespace Scripting
 			}
 		}
 
-		private object EvalChain(List<(string Name, List<Func<object>> Args, int Column)> chain, List<Func<object>> tailArgs)
+		private object EvalChain(List<(string Name, List<Func<object>> Args)> chain, List<Func<object>> tailArgs)
 		{
 			object current = null;
 			for (int i = 0; i < chain.Count; i++)
@@ -273,12 +210,12 @@ namespace Scripting
 				var part = chain[i];
 				var argList = i == chain.Count - 1 && tailArgs != null ? tailArgs : part.Args;
 				object[] args = argList == null ? null : argList.Select(a => a()).ToArray();
-				current = i == 0 ? Resolve(part.Name, args, part.Column) : Invoke(current, part.Name, args ?? new object[0], BindingFlags.InvokeMethod | BindingFlags.GetProperty, part.Column);
+				current = i == 0 ? Resolve(part.Name, args) : Invoke(current, part.Name, args ?? new object[0], BindingFlags.InvokeMethod | BindingFlags.GetProperty);
 			}
 			return current;
 		}
 
-		private object Resolve(string name, object[] args, int column)
+		private object Resolve(string name, object[] args)
 		{
 			object value;
 			if (FVariables.TryGetValue(name, out value) || FObjects.TryGetValue(name, out value))
@@ -287,21 +224,21 @@ namespace Scripting
 					return value;
 				DefaultMemberAttribute defaultMember = value == null ? null : (DefaultMemberAttribute)Attribute.GetCustomAttribute(value.GetType(), typeof(DefaultMemberAttribute));
 				if (defaultMember == null)
-					throw new ScriptException(13, "Несоответствие типа: '" + name + "'", column);
-				return Invoke(value, defaultMember.MemberName, args, BindingFlags.InvokeMethod | BindingFlags.GetProperty, column);
+					throw new ScriptException("Несоответствие типа: '" + name + "'");
+				return Invoke(value, defaultMember.MemberName, args, BindingFlags.InvokeMethod | BindingFlags.GetProperty);
 			}
 			foreach (object owner in FGlobalMembers)
 				if ((owner as IReflect ?? owner.GetType()).GetMember(name, MemberFlags).Length > 0)
-					return Invoke(owner, name, args ?? new object[0], BindingFlags.InvokeMethod | BindingFlags.GetProperty, column);
+					return Invoke(owner, name, args ?? new object[0], BindingFlags.InvokeMethod | BindingFlags.GetProperty);
 			if (args != null)
-				throw new ScriptException(13, "Несоответствие типа: '" + name + "'", column);
+				throw new ScriptException("Несоответствие типа: '" + name + "'");
 			return null;
 		}
 
-		private static object Invoke(object target, string name, object[] args, BindingFlags flags, int column)
+		private static object Invoke(object target, string name, object[] args, BindingFlags flags)
 		{
 			if (target == null)
-				throw new ScriptException(424, "Требуется объект: '" + name + "'", column);
+				throw new ScriptException("Требуется объект: '" + name + "'");
 			try
 			{
 				return (target as IReflect ?? target.GetType()).InvokeMember(name, flags | MemberFlags | BindingFlags.OptionalParamBinding,
@@ -309,53 +246,25 @@ namespace Scripting
 			}
 			catch (MissingMemberException)
 			{
-				throw new ScriptException(438, "Объект не поддерживает это свойство или метод: '" + name + "'", column);
+				throw new ScriptException("Объект не поддерживает это свойство или метод: '" + name + "'");
 			}
 			catch (TargetInvocationException e)
 			{
-				throw new ScriptException(440, e.InnerException.Message, column);
+				throw new ScriptException(e.InnerException.Message);
 			}
 			catch (Exception e) when (!(e is ScriptException))
 			{
-				throw new ScriptException(440, e.Message, column);
+				throw new ScriptException(e.Message);
 			}
 		}
 
-		private static object Operate(string op, object a, object b)
-		{
-			switch (op)
-			{
-				case "&":
-					return Str(a) + Str(b);
-				case "+":
-					if (a is string && b is string)
-						return (string)a + b;
-					goto default;
-				case "=": return Compare(a, b) == 0;
-				case "<>": return Compare(a, b) != 0;
-				case "<": return Compare(a, b) < 0;
-				case ">": return Compare(a, b) > 0;
-				case "<=": return Compare(a, b) <= 0;
-				case ">=": return Compare(a, b) >= 0;
-				default:
-					if ((a ?? 0) is int && (b ?? 0) is int && op != "/")
-					{
-						long x = (int)(a ?? 0), y = (int)(b ?? 0);
-						long r = op == "+" ? x + y : op == "-" ? x - y : x * y;
-						return r >= int.MinValue && r <= int.MaxValue ? (object)(int)r : (double)r;
-					}
-					double p = Number(a), q = Number(b);
-					return op == "+" ? p + q : op == "-" ? p - q : op == "*" ? p * q : p / q;
-			}
-		}
-
-		private static int Compare(object a, object b)
+		private static bool Equal(object a, object b)
 		{
 			if (a != null && b != null && a.GetType() == b.GetType() && a is IComparable)
-				return ((IComparable)a).CompareTo(b);
+				return ((IComparable)a).CompareTo(b) == 0;
 			if (IsNumeric(a) && IsNumeric(b))
-				return Number(a).CompareTo(Number(b));
-			return string.CompareOrdinal(Str(a), Str(b));
+				return Number(a) == Number(b);
+			return Str(a) == Str(b);
 		}
 
 		private static bool IsNumeric(object value)
@@ -371,7 +280,7 @@ namespace Scripting
 			}
 			catch (Exception e) when (e is FormatException || e is InvalidCastException)
 			{
-				throw new ScriptException(13, "Несоответствие типа", 1);
+				throw new ScriptException("Несоответствие типа");
 			}
 		}
 
@@ -403,15 +312,14 @@ namespace Scripting
 		private void Expect(string text)
 		{
 			if (!Accept(text))
-				throw new ScriptException(1002, "Синтаксическая ошибка: ожидается '" + text + "'",
-					FPos < FTokens.Count ? FTokens[FPos].Column : FTokens.Last().Column + FTokens.Last().Text.Length);
+				throw new ScriptException("Синтаксическая ошибка: ожидается '" + text + "'");
 		}
 
-		private ScriptToken NextName()
+		private string NextName()
 		{
 			if (FPos == FTokens.Count || FTokens[FPos].Kind != 'i' || FKeywords.Any(FTokens[FPos].Is))
-				throw ScriptException.Syntax(FPos < FTokens.Count ? FTokens[FPos].Column : FTokens.Last().Column + FTokens.Last().Text.Length);
-			return FTokens[FPos++];
+				throw ScriptException.Syntax();
+			return FTokens[FPos++].Text;
 		}
 
 		private static List<ScriptToken> Tokenize(string line)
@@ -424,15 +332,13 @@ namespace Scripting
 				int start = i;
 				if (char.IsWhiteSpace(c))
 					i++;
-				else if (c == '\'')
-					break;
 				else if (c == '"')
 				{
 					var text = new System.Text.StringBuilder();
 					for (i++; ; i++)
 					{
 						if (i == line.Length)
-							throw new ScriptException(1033, "Незавершённая строковая константа", start + 1);
+							throw new ScriptException("Незавершённая строковая константа");
 						if (line[i] == '"' && (i + 1 == line.Length || line[i + 1] != '"'))
 							break;
 						if (line[i] == '"')
@@ -440,38 +346,27 @@ namespace Scripting
 						text.Append(line[i]);
 					}
 					i++;
-					tokens.Add(new ScriptToken('v', line.Substring(start, i - start), text.ToString(), start + 1));
+					tokens.Add(new ScriptToken('v', null, text.ToString()));
 				}
 				else if (char.IsDigit(c))
 				{
-					while (i < line.Length && (char.IsDigit(line[i]) || line[i] == '.'))
+					while (i < line.Length && char.IsDigit(line[i]))
 						i++;
-					string text = line.Substring(start, i - start);
 					int integer;
-					double real;
-					if (!double.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out real))
-						throw ScriptException.Syntax(start + 1);
-					object value = int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out integer) ? (object)integer : real;
-					tokens.Add(new ScriptToken('v', text, value, start + 1));
+					if (!int.TryParse(line.Substring(start, i - start), NumberStyles.None, CultureInfo.InvariantCulture, out integer))
+						throw ScriptException.Syntax();
+					tokens.Add(new ScriptToken('v', null, integer));
 				}
 				else if (char.IsLetter(c) || c == '_')
 				{
 					while (i < line.Length && (char.IsLetterOrDigit(line[i]) || line[i] == '_'))
 						i++;
-					string name = line.Substring(start, i - start);
-					if (name.Equals("Rem", StringComparison.OrdinalIgnoreCase))
-						break;
-					tokens.Add(new ScriptToken('i', name, null, start + 1));
+					tokens.Add(new ScriptToken('i', line.Substring(start, i - start), null));
 				}
+				else if ("&=(),.".IndexOf(c) >= 0)
+					tokens.Add(new ScriptToken('o', line[i++].ToString(), null));
 				else
-				{
-					string pair = i + 1 < line.Length ? line.Substring(i, 2) : null;
-					string op = pair == "<>" || pair == "<=" || pair == ">=" ? pair : "&+-*/=<>(),.".IndexOf(c) >= 0 ? c.ToString() : null;
-					if (op == null)
-						throw new ScriptException(1032, "Недопустимый знак", start + 1);
-					i += op.Length;
-					tokens.Add(new ScriptToken('o', op, null, start + 1));
-				}
+					throw new ScriptException("Недопустимый знак");
 			}
 			return tokens;
 		}

@@ -12,7 +12,6 @@ namespace DevExpress.Utils
     public enum WordWrap
     {
         Default,
-        Wrap,
-        NoWrap
+        Wrap
     }
 }

@@ -9,9 +9,6 @@ namespace DevExpress.XtraEditors.Registrator
     {
         public UserRepositoryItemAttribute(string registrationMethodName)
         {
-            RegistrationMethodName = registrationMethodName;
         }
-
-        public string RegistrationMethodName { get; }
     }
 }

@@ -3,7 +3,6 @@ namespace DevExpress.XtraEditors
 {
     public enum NavigatorButtonsTextLocation
     {
-        None,
         Center
     }
 }

@@ -12,8 +12,8 @@ namespace DevExpress.XtraGrid.Columns
         public bool AllowEdit { get; set; } = true;
         public bool ReadOnly { get; set; }
         public DefaultBoolean AllowSort { get; set; } = DefaultBoolean.Default;
-        public DefaultBoolean AllowGroup { get; set; } = DefaultBoolean.Default;
-        public bool AllowIncrementalSearch { get; set; } = true;
-        public bool AllowMove { get; set; } = true;
+        public DefaultBoolean AllowGroup { get; set; }
+        public bool AllowIncrementalSearch { get; set; }
+        public bool AllowMove { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace DevExpress.XtraGrid.Columns
     /// <summary>Held only: the grid here has no filter.</summary>
     public class OptionsColumnFilter
     {
-        public bool AllowFilter { get; set; } = true;
+        public bool AllowFilter { get; set; }
     }
 }

@@ -3,13 +3,11 @@ namespace DevExpress.XtraGrid.Views.Base
 {
     public enum ShowFilterPanelMode
     {
-        Default,
         Never
     }
 
     public enum ShowButtonModeEnum
     {
-        Default,
         ShowForFocusedCell
     }
 }

@@ -4,7 +4,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     /// <summary>Held only: the grid here always focuses whole rows.</summary>
     public enum DrawFocusRectStyle
     {
-        CellFocus,
         RowFocus
     }
 }

@@ -5,8 +5,8 @@ namespace DevExpress.XtraGrid.Views.Grid
     public class GridOptionsCustomization
     {
         public bool AllowColumnMoving { get; set; } = true;
-        public bool AllowFilter { get; set; } = true;
-        public bool AllowGroup { get; set; } = true;
+        public bool AllowFilter { get; set; }
+        public bool AllowGroup { get; set; }
         public bool AllowSort { get; set; } = true;
     }
 }

@@ -4,7 +4,7 @@ namespace DevExpress.XtraGrid.Views.Grid
     /// <summary>Held only: the grid here has no filter.</summary>
     public class GridOptionsFilter
     {
-        public bool AllowColumnMRUFilterList { get; set; } = true;
-        public bool AllowMRUFilterList { get; set; } = true;
+        public bool AllowColumnMRUFilterList { get; set; }
+        public bool AllowMRUFilterList { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace DevExpress.XtraGrid.Views.Grid
     /// <summary>Held only: the grid here highlights the focused row, and keeps it highlighted when it loses the focus.</summary>
     public class GridOptionsSelection
     {
-        public bool EnableAppearanceFocusedCell { get; set; } = true;
-        public bool EnableAppearanceHideSelection { get; set; } = true;
+        public bool EnableAppearanceFocusedCell { get; set; }
+        public bool EnableAppearanceHideSelection { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace DevExpress.XtraGrid.Views.Grid
     {
         public bool AutoCalcPreviewLineCount { get; set; }
         public ShowFilterPanelMode ShowFilterPanelMode { get; set; }
-        public bool ShowGroupPanel { get; set; } = true;
+        public bool ShowGroupPanel { get; set; }
         public bool ShowIndicator { get; set; } = true;
     }
 }
