@@ -10,7 +10,6 @@ namespace Microsoft.Web.Administration
 
 		public string ManagedRuntimeVersion
 		{
-			get { throw ServerManager.NotAvailable(); }
 			set { throw ServerManager.NotAvailable(); }
 		}
 	}
