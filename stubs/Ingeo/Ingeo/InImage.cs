@@ -13,8 +13,8 @@ namespace Ingeo
 
 		public int Width { get; set; }
 		public int Height { get; set; }
-		public int ResolutionX { get; set; } = 96;
-		public int ResolutionY { get; set; } = 96;
+		public int ResolutionX { get; set; }
+		public int ResolutionY { get; set; }
 
 		public IIngeoPaintSurface Surface
 		{

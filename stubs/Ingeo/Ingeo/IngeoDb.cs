@@ -173,7 +173,7 @@ namespace Ingeo
 
 		/// <summary>
 		/// Рисует &lt;paint&gt;: слои (&lt;layer oid&gt;, объекты в стилях их фигур) и контуры (&lt;contour&gt; с &lt;pen&gt;,
-		/// &lt;brush&gt; и &lt;polygon&gt;/&lt;polyline&gt; из &lt;point x y convexity&gt;). Растровых данных в базе нет: &lt;map&gt; ничего не рисует.
+		/// &lt;brush&gt; и &lt;polygon&gt; из &lt;point x y convexity&gt;). Растровых данных в базе нет: &lt;map&gt; ничего не рисует.
 		/// </summary>
 		public void PaintXml(IIngeoPaintSurface surface, string xml)
 		{
@@ -193,7 +193,7 @@ namespace Ingeo
 				else if (e.Name == "contour")
 				{
 					var contour = new IngeoContour();
-					foreach (var line in e.Elements().Where(x => x.Name == "polygon" || x.Name == "polyline"))
+					foreach (var line in e.Elements("polygon"))
 					{
 						var part = contour.Insert(-1);
 						part.Closed = (string)line.Attribute("closed") == "yes";
@@ -203,8 +203,8 @@ namespace Ingeo
 					var pen = e.Element("pen");
 					var brush = e.Element("brush");
 					target.Draw(contour,
-						pen == null || (string)pen.Attribute("style") == "none" ? null : target.CreatePen(PaintSurface.ParseColor(pen, "color"), PaintSurface.ParseDouble(pen, "width")),
-						brush == null || (string)brush.Attribute("style") == "none" ? null : new System.Drawing.SolidBrush(PaintSurface.ParseColor(brush, "color")));
+						(string)pen.Attribute("style") == "none" ? null : target.CreatePen(PaintSurface.ParseColor(pen, "color"), PaintSurface.ParseDouble(pen, "width")),
+						(string)brush.Attribute("style") == "none" ? null : new System.Drawing.SolidBrush(PaintSurface.ParseColor(brush, "color")));
 				}
 			}
 		}

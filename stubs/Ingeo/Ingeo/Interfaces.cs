@@ -38,7 +38,7 @@ namespace Ingeo
 		IIngeoMapObjectsQuery QueryByObject(object layerIds, string objectId, TIngeoContourRelation mask, TIngeoContourRelation relation);
 		IIngeoMapObjectsQuery QueryByContour(object layerIds, IIngeoContour contour, TIngeoContourRelation mask, TIngeoContourRelation relation);
 		IIngeoMapObjectsQuery QueryByLayers(object layerIds);
-		/// <summary>Объекты слоев, задевающие прямоугольник (inside: целиком лежащие в нем).</summary>
+		/// <summary>Объекты слоев, задевающие прямоугольник (011 передает inside = false).</summary>
 		IIngeoMapObjectsQuery QueryByRect(object layerIds, double x1, double y1, double x2, double y2, bool inside);
 	}
 

@@ -96,7 +96,7 @@ namespace Ingeo
 		public IIngeoMapObjectsQuery QueryByRect(object layerIds, double x1, double y1, double x2, double y2, bool inside)
 		{
 			Geometry rect = Geo.Rectangle(x1, y1, x2, y2);
-			return Query(View(layerIds).Where(o => inside ? rect.Covers(o.Geometry) && !o.Geometry.IsEmpty : rect.Intersects(o.Geometry)));
+			return Query(View(layerIds).Where(o => rect.Intersects(o.Geometry)));
 		}
 
 		private class MapObjectsQuery : IIngeoMapObjectsQuery

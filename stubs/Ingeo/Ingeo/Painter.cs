@@ -87,8 +87,8 @@ namespace Ingeo
 
 		internal class InBrush : IInBrush
 		{
-			public TInBrushStyle Style { get; set; } = TInBrushStyle.ibs_clear;
-			public Color Color = System.Drawing.Color.White;
+			public TInBrushStyle Style { get; set; }
+			public Color Color;
 		}
 	}
 
