@@ -30,14 +30,9 @@ namespace DevExpress.XtraEditors.Registrator
             Editors.Add(new EditorClassInfo(editorType.Name, editorType, propertiesType, typeof(PopupBaseEditViewInfo), new ButtonEditPainter(), true));
         }
 
-        internal EditorClassInfo Find(Predicate<EditorClassInfo> match)
-        {
-            return Editors.FindLast(match);
-        }
-
         internal RepositoryItem CreateRepositoryItem(string editorName)
         {
-            EditorClassInfo info = Find(i => i.Name == editorName);
+            EditorClassInfo info = Editors.FindLast(i => i.Name == editorName);
             if (info == null)
                 throw new InvalidOperationException("Редактор " + editorName + " не зарегистрирован");
             return (RepositoryItem)Activator.CreateInstance(info.PropertiesType);

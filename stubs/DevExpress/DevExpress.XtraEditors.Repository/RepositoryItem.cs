@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using DevExpress.Utils;
 using DevExpress.XtraEditors.Controls;
-using DevExpress.XtraEditors.Registrator;
 
 namespace DevExpress.XtraEditors.Repository
 {
@@ -15,23 +14,20 @@ namespace DevExpress.XtraEditors.Repository
     {
         private int FUpdateCount;
 
+        /// <summary>Overridden by RepositoryItemFilterEdit; nothing here reads it (an editor finds its item by BaseEdit.EditorTypeName).</summary>
         public virtual string EditorTypeName
         {
-            get
-            {
-                EditorClassInfo info = EditorRegistrationInfo.Default.Find(i => i.PropertiesType == GetType());
-                return info == null ? "" : info.Name;
-            }
+            get { return ""; }
         }
 
         public BaseEdit OwnerEdit { get; internal set; }
         public string Name { get; set; }
         public string NullText { get; set; } = "";
         public bool ReadOnly { get; set; }
-        public bool AutoHeight { get; set; } = true;
+        public bool AutoHeight { get; set; }
         public BorderStyles BorderStyle { get; set; }
         public AccessibleRole AccessibleRole { get; set; }
-        public DefaultBoolean AllowNullInput { get; set; } = DefaultBoolean.Default;
+        public DefaultBoolean AllowNullInput { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
 
         public virtual string GetDisplayText(object editValue)
@@ -44,22 +40,9 @@ namespace DevExpress.XtraEditors.Repository
             return GetDisplayText(editValue);
         }
 
+        /// <summary>Overridden by RepositoryItemFilterEdit; nothing here calls it (a grid cell's editor gets the column's item itself).</summary>
         public virtual void Assign(RepositoryItem item)
         {
-            BeginUpdate();
-            try
-            {
-                NullText = item.NullText;
-                ReadOnly = item.ReadOnly;
-                AutoHeight = item.AutoHeight;
-                BorderStyle = item.BorderStyle;
-                AccessibleRole = item.AccessibleRole;
-                AllowNullInput = item.AllowNullInput;
-            }
-            finally
-            {
-                EndUpdate();
-            }
         }
 
         public void BeginUpdate()

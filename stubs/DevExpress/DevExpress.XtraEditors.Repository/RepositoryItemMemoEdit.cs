@@ -4,6 +4,6 @@ namespace DevExpress.XtraEditors.Repository
     /// <summary>A multi-line text column editor. The grid wraps its text as its Appearance says; WordWrap is the editing setting.</summary>
     public class RepositoryItemMemoEdit : RepositoryItemTextEdit
     {
-        public bool WordWrap { get; set; } = true;
+        public bool WordWrap { get; set; }
     }
 }
