@@ -15,12 +15,13 @@ namespace Scripting
 	internal class ScriptInterpreter
 	{
 		private const BindingFlags MemberFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
+		// Else, ElseIf, And, Or, True, False are not supported: as names they give a syntax error.
 		private static readonly string[] FKeywords = { "If", "Then", "Else", "ElseIf", "End", "Dim", "And", "Or", "Not", "True", "False", "Empty" };
 
 		private readonly Dictionary<string, object> FObjects = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 		private readonly List<object> FGlobalMembers = new List<object>();
 		private readonly Dictionary<string, object> FVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-		private List<ScriptToken> FTokens;
+		private List<(char Kind, string Text, object Value)> FTokens; // Kind: 'i' - имя, 'v' - строка или число (Text - null), 'o' - знак
 		private int FPos;
 
 		/// <summary>Номер строки (с 1), которая компилируется или выполняется.</summary>
@@ -178,7 +179,7 @@ namespace Scripting
 		{
 			if (FPos == FTokens.Count)
 				throw ScriptException.Syntax();
-			ScriptToken token = FTokens[FPos];
+			var token = FTokens[FPos];
 			object constant = null;
 			if (token.Kind == 'v' || TryConstant(token.Text, out constant))
 			{
@@ -291,17 +292,12 @@ namespace Scripting
 
 		private static bool Truth(object value)
 		{
-			if (value is bool)
-				return (bool)value;
-			bool result;
-			if (value is string && bool.TryParse((string)value, out result))
-				return result;
-			return Number(value) != 0;
+			return value is bool ? (bool)value : Number(value) != 0;
 		}
 
 		private bool Accept(string text)
 		{
-			if (FPos < FTokens.Count && FTokens[FPos].Is(text))
+			if (FPos < FTokens.Count && Is(FTokens[FPos].Text, text))
 			{
 				FPos++;
 				return true;
@@ -317,14 +313,19 @@ namespace Scripting
 
 		private string NextName()
 		{
-			if (FPos == FTokens.Count || FTokens[FPos].Kind != 'i' || FKeywords.Any(FTokens[FPos].Is))
+			if (FPos == FTokens.Count || FTokens[FPos].Kind != 'i' || FKeywords.Any(k => Is(FTokens[FPos].Text, k)))
 				throw ScriptException.Syntax();
 			return FTokens[FPos++].Text;
 		}
 
-		private static List<ScriptToken> Tokenize(string line)
+		private static bool Is(string token, string text)
 		{
-			var tokens = new List<ScriptToken>();
+			return string.Equals(token, text, StringComparison.OrdinalIgnoreCase);
+		}
+
+		private static List<(char, string, object)> Tokenize(string line)
+		{
+			var tokens = new List<(char, string, object)>();
 			int i = 0;
 			while (i < line.Length)
 			{
@@ -346,7 +347,7 @@ namespace Scripting
 						text.Append(line[i]);
 					}
 					i++;
-					tokens.Add(new ScriptToken('v', null, text.ToString()));
+					tokens.Add(('v', null, text.ToString()));
 				}
 				else if (char.IsDigit(c))
 				{
@@ -355,16 +356,16 @@ namespace Scripting
 					int integer;
 					if (!int.TryParse(line.Substring(start, i - start), NumberStyles.None, CultureInfo.InvariantCulture, out integer))
 						throw ScriptException.Syntax();
-					tokens.Add(new ScriptToken('v', null, integer));
+					tokens.Add(('v', null, integer));
 				}
 				else if (char.IsLetter(c) || c == '_')
 				{
 					while (i < line.Length && (char.IsLetterOrDigit(line[i]) || line[i] == '_'))
 						i++;
-					tokens.Add(new ScriptToken('i', line.Substring(start, i - start), null));
+					tokens.Add(('i', line.Substring(start, i - start), null));
 				}
 				else if ("&=(),.".IndexOf(c) >= 0)
-					tokens.Add(new ScriptToken('o', line[i++].ToString(), null));
+					tokens.Add(('o', line[i++].ToString(), null));
 				else
 					throw new ScriptException("Недопустимый знак");
 			}
