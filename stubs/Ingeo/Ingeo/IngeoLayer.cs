@@ -7,13 +7,31 @@ using System.Xml.Linq;
 
 namespace Ingeo
 {
-	internal class IngeoMap : IIngeoVectorMap
+	/// <summary>An element of the database file, with its id and name.</summary>
+	internal abstract class DbElement
 	{
 		protected readonly XElement FElement;
 
-		internal IngeoMap(XElement element)
+		protected DbElement(XElement element)
 		{
 			FElement = element;
+		}
+
+		public string ID
+		{
+			get { return (string)FElement.Attribute("id"); }
+		}
+
+		public string Name
+		{
+			get { return (string)FElement.Attribute("name"); }
+		}
+	}
+
+	internal class IngeoMap : DbElement, IIngeoVectorMap
+	{
+		internal IngeoMap(XElement element) : base(element)
+		{
 		}
 
 		public double VisibleMin
@@ -34,16 +52,6 @@ namespace Ingeo
 		internal IngeoLayer(IngeoDb db, XElement element) : base(element)
 		{
 			FDb = db;
-		}
-
-		public string ID
-		{
-			get { return (string)FElement.Attribute("id"); }
-		}
-
-		public string Name
-		{
-			get { return (string)FElement.Attribute("name"); }
 		}
 
 		public IIngeoVectorMap Map

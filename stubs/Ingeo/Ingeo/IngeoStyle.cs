@@ -5,23 +5,10 @@ using System.Xml.Linq;
 
 namespace Ingeo
 {
-	internal class IngeoStyle : IIngeoStyle
+	internal class IngeoStyle : DbElement, IIngeoStyle
 	{
-		private readonly XElement FElement;
-
-		internal IngeoStyle(XElement element)
+		internal IngeoStyle(XElement element) : base(element)
 		{
-			FElement = element;
-		}
-
-		public string ID
-		{
-			get { return (string)FElement.Attribute("id"); }
-		}
-
-		public string Name
-		{
-			get { return (string)FElement.Attribute("name"); }
 		}
 
 		public TIngeoStyleFlags Flags

@@ -11,27 +11,13 @@ using Mono.Data.Sqlite;
 
 namespace Ingeo
 {
-	internal class SemTable : IIngeoSemTable, IIngeoRefBook, IIngeoSemDbTable
+	internal class SemTable : DbElement, IIngeoSemTable, IIngeoRefBook, IIngeoSemDbTable
 	{
-		private readonly IngeoDb FDb;
-		private readonly XElement FElement;
 		internal readonly List<SemField> Fields;
 
-		internal SemTable(IngeoDb db, XElement element)
+		internal SemTable(IngeoDb db, XElement element) : base(element)
 		{
-			FDb = db;
-			FElement = element;
 			Fields = element.Elements("field").Select(e => new SemField(db, e)).ToList();
-		}
-
-		public string ID
-		{
-			get { return (string)FElement.Attribute("id"); }
-		}
-
-		public string Name
-		{
-			get { return (string)FElement.Attribute("name"); }
 		}
 
 		public string SemDbTableName
