@@ -10,6 +10,6 @@ namespace Sydaza.ObnoDex.Runtime
 			SourceNode = sourceNode;
 		}
 
-		public XmlNode SourceNode { get; private set; }
+		public XmlNode SourceNode { get; }
 	}
 }

@@ -25,9 +25,9 @@ namespace Sydaza.ObnoDex.Runtime
 			IsPasswordEncrypted = dbInfo.SelectSingleNode("password[@encrypted='true']") != null;
 		}
 
-		public string DriverName { get; private set; }
+		public string DriverName { get; }
 		public readonly Dictionary<string, string> Parameters = new Dictionary<string, string>();
-		internal bool IsPasswordEncrypted { get; private set; }
+		internal bool IsPasswordEncrypted { get; }
 
 		/// <summary>
 		/// Строка подключения SQLite: Data Source относительно папки приложения. Логин и пароль в неё не входят:

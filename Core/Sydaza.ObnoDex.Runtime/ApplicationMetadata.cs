@@ -21,7 +21,7 @@ namespace Sydaza.ObnoDex.Runtime
 				cls.ResolveVirtualProperties();
 		}
 
-		public XmlElement SourceNode { get; private set; }
+		public XmlElement SourceNode { get; }
 		public readonly MetadataClassList Classes = new MetadataClassList();
 	}
 }

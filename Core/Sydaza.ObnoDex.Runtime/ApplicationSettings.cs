@@ -36,14 +36,14 @@ namespace Sydaza.ObnoDex.Runtime
 			return (File.Exists(fileName) ? XmlUtils.LoadDocument(fileName) : XmlUtils.CreateDocument(rootName)).DocumentElement;
 		}
 
-		public string RootFolder { get; private set; }
-		public string Name { get; private set; }
+		public string RootFolder { get; }
+		public string Name { get; }
 		/// <summary>Виртуальный путь веб-приложения (config/app-path).</summary>
-		public string Url { get; private set; }
-		public XmlNode SourceNode { get; private set; }
-		public ApplicationConfig Config { get; private set; }
-		public ApplicationDbConfig DbConfig { get; private set; }
-		public ApplicationUserList Users { get; private set; }
-		public ApplicationAttachments Attachments { get; private set; }
+		public string Url { get; }
+		public XmlNode SourceNode { get; }
+		public ApplicationConfig Config { get; }
+		public ApplicationDbConfig DbConfig { get; }
+		public ApplicationUserList Users { get; }
+		public ApplicationAttachments Attachments { get; }
 	}
 }

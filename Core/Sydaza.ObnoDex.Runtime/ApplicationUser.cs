@@ -13,8 +13,8 @@ namespace Sydaza.ObnoDex.Runtime
 			ContextName = XmlUtils.GetAttr(node, "context");
 		}
 
-		public string Account { get; private set; }
-		public string Caption { get; private set; }
-		public string ContextName { get; private set; }
+		public string Account { get; }
+		public string Caption { get; }
+		public string ContextName { get; }
 	}
 }

@@ -184,11 +184,6 @@ namespace Sydaza.ObnoDex.Runtime
 			return GetChilds(NeedClass().Childs.Need(childClassName));
 		}
 
-		public DataObjectChildList GetChilds(MetadataClass childClass)
-		{
-			return GetChilds(NeedClass().Childs.Need(childClass));
-		}
-
 		public DataObjectChildList GetChilds(MetadataChildRef childRef)
 		{
 			DataObjectChildList result;

@@ -9,8 +9,8 @@ namespace Sydaza.ObnoDex.Runtime
 			Objects = objects;
 		}
 
-		public MetadataAssociationRef Ref { get; private set; }
+		public MetadataAssociationRef Ref { get; }
 
-		public DataObject[] Objects { get; private set; }
+		public DataObject[] Objects { get; }
 	}
 }

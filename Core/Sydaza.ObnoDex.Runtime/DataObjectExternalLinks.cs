@@ -14,7 +14,7 @@ namespace Sydaza.ObnoDex.Runtime
 			FLinks = links;
 		}
 
-		public DataObject Object { get; private set; }
+		public DataObject Object { get; }
 
 		public IEnumerable<DataObjectExternalLink> Links
 		{

@@ -9,8 +9,8 @@ namespace Sydaza.ObnoDex.Runtime
 			LocalId = localId;
 		}
 
-		public string GlobalId { get; private set; }
+		public string GlobalId { get; }
 
-		public int LocalId { get; private set; }
+		public int LocalId { get; }
 	}
 }

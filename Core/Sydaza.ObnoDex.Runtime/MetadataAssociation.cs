@@ -28,7 +28,7 @@ namespace Sydaza.ObnoDex.Runtime
 				Refs.Items.Add(new MetadataAssociationRef(this, classes.Need(XmlUtils.NeedAttr(caseNode, "ref-class")), caseNode));
 		}
 
-		public MetadataProperty Property { get; private set; }
+		public MetadataProperty Property { get; }
 
 		public MetadataClass Class
 		{
@@ -36,8 +36,8 @@ namespace Sydaza.ObnoDex.Runtime
 		}
 
 		/// <summary>Свойство-селектор, выбирающее класс ссылки, или null.</summary>
-		public MetadataProperty Selector { get; private set; }
+		public MetadataProperty Selector { get; }
 
-		public MetadataAssociationRefList Refs { get; private set; }
+		public MetadataAssociationRefList Refs { get; }
 	}
 }

@@ -21,15 +21,15 @@ namespace Sydaza.ObnoDex.Runtime
 						AggregationBuiltIn = XmlUtils.GetBoolAttr(aggregation, "is-built-in", false);
 		}
 
-		public MetadataAssociation Association { get; private set; }
-		public MetadataClass RefClass { get; private set; }
-		public string SelectorValue { get; private set; }
+		public MetadataAssociation Association { get; }
+		public MetadataClass RefClass { get; }
+		public string SelectorValue { get; }
 		/// <summary>Представление объекта ссылки, которое показывается в ссылающемся объекте (null - по умолчанию).</summary>
-		public string AssociationObjectView { get; private set; }
+		public string AssociationObjectView { get; }
 		/// <summary>
 		/// У ссылки на владельца: потомки встроены во владельца - элемент владельца
 		/// aggregation[@ref-class=класс потомка @ref-property=свойство @is-built-in='true'].
 		/// </summary>
-		public bool AggregationBuiltIn { get; private set; }
+		public bool AggregationBuiltIn { get; }
 	}
 }

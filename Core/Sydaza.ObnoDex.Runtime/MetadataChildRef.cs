@@ -8,7 +8,7 @@ namespace Sydaza.ObnoDex.Runtime
 			AggregationRef = aggregationRef;
 		}
 
-		public MetadataAssociationRef AggregationRef { get; private set; }
+		public MetadataAssociationRef AggregationRef { get; }
 
 		public MetadataClass ChildClass
 		{

@@ -75,17 +75,17 @@ namespace Sydaza.ObnoDex.Runtime
 
 		private readonly List<MetadataAssociationRef> FExternalRefs = new List<MetadataAssociationRef>();
 
-		public ApplicationMetadata Metadata { get; private set; }
-		public XmlNode SourceNode { get; private set; }
-		public string Name { get; private set; }
-		public string Caption { get; private set; }
+		public ApplicationMetadata Metadata { get; }
+		public XmlNode SourceNode { get; }
+		public string Name { get; }
+		public string Caption { get; }
 		/// <summary>Имя, годное для имени элемента XML: Name с '/' заменённым на '_'.</summary>
-		public string IdentName { get; private set; }
-		public string DataTable { get; private set; }
-		public string OrderBy { get; private set; }
-		public bool IsRoot { get; private set; }
-		public string SessionMemberProgId { get; private set; }
-		public MetadataProperty IDProperty { get; private set; }
+		public string IdentName { get; }
+		public string DataTable { get; }
+		public string OrderBy { get; }
+		public bool IsRoot { get; }
+		public string SessionMemberProgId { get; }
+		public MetadataProperty IDProperty { get; }
 		/// <summary>Свойства с полями таблицы, начиная с ID.</summary>
 		public readonly MetadataPropertyList Properties = new MetadataPropertyList();
 		/// <summary>Properties и виртуальные свойства.</summary>

@@ -12,7 +12,7 @@ namespace Sydaza.ObnoDex.Runtime
 			Caption = XmlUtils.GetAttr(node, "caption", Value);
 		}
 
-		public string Value { get; private set; }
-		public string Caption { get; private set; }
+		public string Value { get; }
+		public string Caption { get; }
 	}
 }

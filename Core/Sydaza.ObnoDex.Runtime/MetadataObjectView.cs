@@ -15,10 +15,10 @@ namespace Sydaza.ObnoDex.Runtime
 			VirtualProperties = new MetadataList<MetadataVirtualProperty>();
 		}
 
-		public string Name { get; private set; }
-		public string Caption { get; private set; }
-		public string Script { get; private set; }
-		public XmlNode SourceNode { get; private set; }
-		public MetadataList<MetadataVirtualProperty> VirtualProperties { get; private set; }
+		public string Name { get; }
+		public string Caption { get; }
+		public string Script { get; }
+		public XmlNode SourceNode { get; }
+		public MetadataList<MetadataVirtualProperty> VirtualProperties { get; }
 	}
 }

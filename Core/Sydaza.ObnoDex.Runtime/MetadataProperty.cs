@@ -35,22 +35,22 @@ namespace Sydaza.ObnoDex.Runtime
 				LookupValues.Items.Add(new MetadataLookupValue(valueNode));
 		}
 
-		public MetadataClass Class { get; private set; }
-		public XmlNode SourceNode { get; private set; }
-		public string Name { get; private set; }
-		public string Caption { get; private set; }
-		public string DataField { get; private set; }
-		public DataType DataType { get; private set; }
-		public int DataLength { get; private set; }
-		public MetadataPropertyPurpose Purpose { get; private set; }
+		public MetadataClass Class { get; }
+		public XmlNode SourceNode { get; }
+		public string Name { get; }
+		public string Caption { get; }
+		public string DataField { get; }
+		public DataType DataType { get; }
+		public int DataLength { get; }
+		public MetadataPropertyPurpose Purpose { get; }
 		/// <summary>Ссылка свойства-ссылки (null у свойств данных).</summary>
 		public MetadataAssociation Association { get; internal set; }
-		public MetadataLookupValueList LookupValues { get; private set; }
+		public MetadataLookupValueList LookupValues { get; }
 		/// <summary>Свойство выбирает класс ссылки другого свойства.</summary>
 		public bool IsSelector { get; internal set; }
-		public bool IsExtension { get; private set; }
+		public bool IsExtension { get; }
 		/// <summary>Виртуальное свойство (is-virtual): нет поля в таблице, нет в Properties, есть в AllProperties.</summary>
-		internal bool IsVirtual { get; private set; }
+		internal bool IsVirtual { get; }
 
 		public bool IsId
 		{

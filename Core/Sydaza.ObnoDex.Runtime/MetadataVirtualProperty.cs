@@ -58,11 +58,11 @@ namespace Sydaza.ObnoDex.Runtime
 			return memberName == "" || target.ObjectViews.Find(memberName) != null ? MetadataClassMember.ObjectView : MetadataClassMember.ChildRef;
 		}
 
-		public string Name { get; private set; }
-		public XmlNode SourceNode { get; private set; }
+		public string Name { get; }
+		public XmlNode SourceNode { get; }
 		/// <summary>MetadataAssociation или MetadataChildRef, через которые получается значение.</summary>
-		public object SourceMember { get; private set; }
-		public string RefMemberName { get; private set; }
-		public MetadataClassMember RefMemberType { get; private set; }
+		public object SourceMember { get; }
+		public string RefMemberName { get; }
+		public MetadataClassMember RefMemberType { get; }
 	}
 }
