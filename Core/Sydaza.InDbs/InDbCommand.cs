@@ -9,14 +9,12 @@ namespace Sydaza.InDbs
 	{
 		private readonly InDbDatabase FDatabase;
 		private readonly string FSql;
-		private readonly DataType[] FParamTypes;
 		private SqliteCommand FCommand;
 
-		internal InDbCommand(InDbDatabase database, string sql, DataType[] paramTypes)
+		internal InDbCommand(InDbDatabase database, string sql)
 		{
 			FDatabase = database;
 			FSql = sql;
-			FParamTypes = paramTypes ?? new DataType[0];
 		}
 
 		public void Execute(params object[] values)
@@ -38,14 +36,14 @@ namespace Sydaza.InDbs
 			for (int i = 0; i < values.Length; i++)
 			{
 				SqliteParameter parameter = FCommand.CreateParameter();
-				parameter.Value = ToDbValue(values[i], i < FParamTypes.Length ? FParamTypes[i] : DataType.Var);
+				parameter.Value = ToDbValue(values[i]);
 				FCommand.Parameters.Add(parameter);
 			}
 			return FCommand;
 		}
 
 		/// <summary>Значение для SQLite: идентификаторы и прочие объекты - строкой, bool - 1/0.</summary>
-		private static object ToDbValue(object value, DataType type)
+		private static object ToDbValue(object value)
 		{
 			if (value == null || value is DBNull)
 				return DBNull.Value;

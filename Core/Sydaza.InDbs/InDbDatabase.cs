@@ -21,22 +21,29 @@ namespace Sydaza.InDbs
 			FConnection.Open();
 		}
 
+		/// <summary>Типы параметров не нужны SQLite: значение передаётся как есть (InDbCommand.ToDbValue).</summary>
 		public InDbCommand CreateCommand(string sql, params DataType[] paramTypes)
 		{
-			return new InDbCommand(this, sql, paramTypes);
+			return new InDbCommand(this, sql);
 		}
 
-		public void Execute(string sql)
+		public void Execute(string sql, params object[] values)
 		{
 			using (InDbCommand command = CreateCommand(sql))
-				command.Execute();
+				command.Execute(values);
+		}
+
+		/// <summary>Первое поле первой строки запроса; нет строки или NULL - null.</summary>
+		internal object QueryValue(string sql, params object[] values)
+		{
+			using (InDbCommand command = CreateCommand(sql))
+			using (IDataReader reader = command.ExecuteReader(values))
+				return reader.Read() && !reader.IsDBNull(0) ? reader.GetValue(0) : null;
 		}
 
 		public bool TableExists(string tableName)
 		{
-			using (InDbCommand command = CreateCommand("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ? COLLATE NOCASE", DataType.String))
-			using (IDataReader reader = command.ExecuteReader(tableName))
-				return reader.Read() && reader.GetInt64(0) > 0;
+			return Convert.ToInt64(QueryValue("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ? COLLATE NOCASE", tableName)) > 0;
 		}
 
 		/// <summary>Описание таблицы; ApplyChanges создаёт её или добавляет недостающие поля.</summary>

@@ -73,12 +73,10 @@ namespace Sydaza.ObnoDex.Attachments
 					{
 						attachment.Id = FObject.Session.GenerateId().ToString();
 						attachment.UserAccount = FObject.Session.UserAccount;
-						using (InDbCommand command = db.CreateCommand("INSERT INTO [" + TableName + "] ([OID], [ObjectId], [ObjectClass], [ReadOnly], [FileName], [FileCaption], [Description], [UserAccount]) VALUES (?, ?, ?, 0, ?, ?, ?, ?)"))
-							command.Execute(attachment.Id, FObject.Id, FObject.Class.Name, attachment.FileName, attachment.Caption, attachment.Description, attachment.UserAccount);
+						db.Execute("INSERT INTO [" + TableName + "] ([OID], [ObjectId], [ObjectClass], [ReadOnly], [FileName], [FileCaption], [Description], [UserAccount]) VALUES (?, ?, ?, 0, ?, ?, ?, ?)", attachment.Id, FObject.Id, FObject.Class.Name, attachment.FileName, attachment.Caption, attachment.Description, attachment.UserAccount);
 					}
 					else
-						using (InDbCommand command = db.CreateCommand("UPDATE [" + TableName + "] SET [FileCaption] = ?, [Description] = ? WHERE [OID] = ?"))
-							command.Execute(attachment.Caption, attachment.Description, attachment.Id);
+						db.Execute("UPDATE [" + TableName + "] SET [FileCaption] = ?, [Description] = ? WHERE [OID] = ?", attachment.Caption, attachment.Description, attachment.Id);
 					if (attachment.DataFile != null)
 					{
 						Directory.CreateDirectory(folder);

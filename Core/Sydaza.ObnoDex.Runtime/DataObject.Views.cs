@@ -100,7 +100,7 @@ namespace Sydaza.ObnoDex.Runtime
 				return this[property].ToString();
 			if (Class.ObjectViews.Find(member) != null)
 				return GetView(member);
-			IEnumerable<DataObject> children = GetChilds(member).Cast<DataObject>();
+			IEnumerable<DataObject> children = GetChilds(member);
 			return string.Join(", ", children.Select(child => rest == null ? child.GetView(null) : child.GetPathText(rest)));
 		}
 	}

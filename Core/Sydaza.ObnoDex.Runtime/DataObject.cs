@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using Sydaza.InDbs;
 
 namespace Sydaza.ObnoDex.Runtime
@@ -371,12 +372,13 @@ namespace Sydaza.ObnoDex.Runtime
 			FIsNull = true;
 		}
 
+		/// <summary>Есть что записать: объект новый или удалённый (но не то и другое сразу) или его значения изменены.</summary>
 		internal bool IsModified
 		{
 			get
 			{
 				if (FIsNew || FIsDeleted)
-					return true;
+					return FIsNew != FIsDeleted;
 				foreach (KeyValuePair<MetadataProperty, object> pair in FValues)
 					if (!Equals(pair.Value, GetOriginal(pair.Key)))
 						return true;

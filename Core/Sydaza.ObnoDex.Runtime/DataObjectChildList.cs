@@ -49,7 +49,7 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			Load();
 			DataObject child = FParent.Session[FChildRef.ChildClass].AddNew();
-			child.SetLink(FChildRef.AggregationRef.Association.Property, FParent);
+			child.SetLink(ParentProperty, FParent);
 			FItems.Add(child);
 			return child;
 		}
@@ -102,11 +102,6 @@ namespace Sydaza.ObnoDex.Runtime
 		IEnumerator<DataObject> IEnumerable<DataObject>.GetEnumerator()
 		{
 			return Items.GetEnumerator();
-		}
-
-		internal DataObject[] ToArray()
-		{
-			return Items.ToArray();
 		}
 
 		private MetadataProperty ParentProperty

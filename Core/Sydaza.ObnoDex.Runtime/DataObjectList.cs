@@ -13,11 +13,6 @@ namespace Sydaza.ObnoDex.Runtime
 			get { return (DataObject)base[index]; }
 		}
 
-		public int Add(DataObject obj)
-		{
-			return base.Add(obj);
-		}
-
 		IEnumerator<DataObject> IEnumerable<DataObject>.GetEnumerator()
 		{
 			foreach (object item in (ArrayList)this)

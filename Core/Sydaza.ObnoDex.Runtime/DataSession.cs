@@ -159,7 +159,7 @@ namespace Sydaza.ObnoDex.Runtime
 					MetadataProperty property = reference.Association.Property;
 					DataObject[] linked = this[reference.Association.Class]
 						.Query(null, string.Format("[{0}] = ?", property.DataField), obj.Id)
-						.Cast<DataObject>().Where(o => obj.SameObject(o.GetLink(property))).ToArray();
+						.Where(o => obj.SameObject(o.GetLink(property))).ToArray();
 					if (linked.Length > 0)
 						links.Add(new DataObjectExternalLink(reference, linked));
 				}
@@ -183,8 +183,8 @@ namespace Sydaza.ObnoDex.Runtime
 			try
 			{
 				GetIdGroups();
-				ExecuteSql("UPDATE [_ObnoDexIdGroups] SET [LastNumber] = [LastNumber] + ? WHERE [LocalId] = ?", count, OwnIdGroup);
-				last = Convert.ToInt64(QueryValue("SELECT [LastNumber] FROM [_ObnoDexIdGroups] WHERE [LocalId] = ?", OwnIdGroup));
+				Db.Execute("UPDATE [_ObnoDexIdGroups] SET [LastNumber] = [LastNumber] + ? WHERE [LocalId] = ?", count, OwnIdGroup);
+				last = Convert.ToInt64(Db.QueryValue("SELECT [LastNumber] FROM [_ObnoDexIdGroups] WHERE [LocalId] = ?", OwnIdGroup));
 				Db.CommitTransaction();
 			}
 			catch
@@ -201,20 +201,20 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Регистрационный номер: следующее значение счётчика RegNo в _ObnoDexCustomNoObject.</summary>
 		public string GenerateRegNo()
 		{
-			object last = QueryValue("SELECT [LastObjectNumber] FROM [_ObnoDexCustomNoObject] WHERE [ObjectKindShortcut] = ?", "RegNo");
+			object last = Db.QueryValue("SELECT [LastObjectNumber] FROM [_ObnoDexCustomNoObject] WHERE [ObjectKindShortcut] = ?", "RegNo");
 			long number = last == null ? 1 : Convert.ToInt64(last) + 1;
 			if (last == null)
-				ExecuteSql("INSERT INTO [_ObnoDexCustomNoObject] ([ObjectKindShortcut], [GroupNumber], [LastObjectNumber]) VALUES (?, 1, ?)", "RegNo", number);
+				Db.Execute("INSERT INTO [_ObnoDexCustomNoObject] ([ObjectKindShortcut], [GroupNumber], [LastObjectNumber]) VALUES (?, 1, ?)", "RegNo", number);
 			else
-				ExecuteSql("UPDATE [_ObnoDexCustomNoObject] SET [LastObjectNumber] = ? WHERE [ObjectKindShortcut] = ?", number, "RegNo");
+				Db.Execute("UPDATE [_ObnoDexCustomNoObject] SET [LastObjectNumber] = ? WHERE [ObjectKindShortcut] = ?", number, "RegNo");
 			return number.ToString();
 		}
 
 		/// <summary>Группы идентификаторов базы; собственная группа (номер 1, глобальный id - GUID) создаётся при первом обращении.</summary>
 		public IdGroupList GetIdGroups()
 		{
-			if (QueryValue("SELECT [GlobalId] FROM [_ObnoDexIdGroups] WHERE [LocalId] = ?", OwnIdGroup) == null)
-				ExecuteSql("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", OwnIdGroup, Guid.NewGuid().ToString("B").ToUpperInvariant());
+			if (Db.QueryValue("SELECT [GlobalId] FROM [_ObnoDexIdGroups] WHERE [LocalId] = ?", OwnIdGroup) == null)
+				Db.Execute("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", OwnIdGroup, Guid.NewGuid().ToString("B").ToUpperInvariant());
 			IdGroupList result = new IdGroupList();
 			using (InDbCommand command = Db.CreateCommand("SELECT [GlobalId], [LocalId] FROM [_ObnoDexIdGroups] ORDER BY [LocalId]"))
 			using (IDataReader reader = command.ExecuteReader())
@@ -234,25 +234,12 @@ namespace Sydaza.ObnoDex.Runtime
 			{
 				IdGroup foreign = foreignGroups[i];
 				IdGroup local = GetIdGroups().Cast<IdGroup>().FirstOrDefault(g => g.GlobalId == foreign.GlobalId);
-				int localId = local != null ? local.LocalId : Convert.ToInt32(QueryValue("SELECT MAX([LocalId]) FROM [_ObnoDexIdGroups]")) + 1;
+				int localId = local != null ? local.LocalId : Convert.ToInt32(Db.QueryValue("SELECT MAX([LocalId]) FROM [_ObnoDexIdGroups]")) + 1;
 				if (local == null)
-					ExecuteSql("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", localId, foreign.GlobalId);
+					Db.Execute("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", localId, foreign.GlobalId);
 				map[foreign.LocalId] = localId;
 			}
 			return new IdConverter(map);
-		}
-
-		private void ExecuteSql(string sql, params object[] parameters)
-		{
-			using (InDbCommand command = Db.CreateCommand(sql))
-				command.Execute(parameters);
-		}
-
-		private object QueryValue(string sql, params object[] parameters)
-		{
-			using (InDbCommand command = Db.CreateCommand(sql))
-			using (IDataReader reader = command.ExecuteReader(parameters))
-				return reader.Read() && !reader.IsDBNull(0) ? reader.GetValue(0) : null;
 		}
 
 		#endregion

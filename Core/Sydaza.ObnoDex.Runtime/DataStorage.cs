@@ -132,12 +132,7 @@ namespace Sydaza.ObnoDex.Runtime
 		public IEnumerable<DataObject> Query(int portionSize, out int count, string loadPlan, string condition, params object[] parameters)
 		{
 			string fromWhere = FromWhere(condition);
-			using (InDbCommand command = FSession.Db.CreateCommand("SELECT COUNT(*)" + fromWhere))
-			using (IDataReader reader = command.ExecuteReader(parameters))
-			{
-				reader.Read();
-				count = Convert.ToInt32(reader.GetValue(0));
-			}
+			count = Convert.ToInt32(FSession.Db.QueryValue("SELECT COUNT(*)" + fromWhere, parameters));
 			return QueryPortions(portionSize, LoadPlan.Parse(FClass, loadPlan), fromWhere + OrderByClause(condition), parameters);
 		}
 
@@ -229,7 +224,7 @@ namespace Sydaza.ObnoDex.Runtime
 						result.Add(obj);
 				}
 			}
-			plan.Apply(result.Cast<DataObject>());
+			plan.Apply(result);
 			return result;
 		}
 
@@ -269,11 +264,11 @@ namespace Sydaza.ObnoDex.Runtime
 			string idField = FClass.IDProperty.DataField;
 			foreach (DataObject obj in FObjects.Values)
 			{
-				if (!obj.IsModified || (obj.IsNew && obj.IsDeleted))
+				if (!obj.IsModified)
 					continue;
 				if (obj.IsDeleted)
 				{
-					Execute(string.Format("DELETE FROM [{0}] WHERE [{1}] = ?", FClass.DataTable, idField), new[] { DataType.String }, obj.Id);
+					FSession.Db.Execute(string.Format("DELETE FROM [{0}] WHERE [{1}] = ?", FClass.DataTable, idField), obj.Id);
 					continue;
 				}
 				var values = obj.GetChangedValues(obj.IsNew).ToList();
@@ -287,20 +282,10 @@ namespace Sydaza.ObnoDex.Runtime
 					sql.AppendFormat("UPDATE [{0}] SET {1} WHERE [{2}] = ?", FClass.DataTable,
 						string.Join(", ", values.Select(v => "[" + v.Key.DataField + "] = ?")), idField);
 				List<object> parameters = values.Select(v => v.Value).ToList();
-				List<DataType> types = values.Select(v => v.Key.DataType).ToList();
 				if (!obj.IsNew)
-				{
 					parameters.Add(obj.Id);
-					types.Add(DataType.String);
-				}
-				Execute(sql.ToString(), types.ToArray(), parameters.ToArray());
+				FSession.Db.Execute(sql.ToString(), parameters.ToArray());
 			}
-		}
-
-		private void Execute(string sql, DataType[] types, params object[] parameters)
-		{
-			using (InDbCommand command = FSession.Db.CreateCommand(sql, types))
-				command.Execute(parameters);
 		}
 
 		internal void AcceptChanges()

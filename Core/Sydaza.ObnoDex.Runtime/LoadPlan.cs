@@ -51,7 +51,7 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			foreach (KeyValuePair<MetadataChildRef, LoadPlan> child in FChildRefs)
 				foreach (DataObject obj in objects)
-					child.Value.Apply(obj.GetChilds(child.Key).Cast<DataObject>());
+					child.Value.Apply(obj.GetChilds(child.Key));
 			foreach (KeyValuePair<MetadataAssociationRef, LoadPlan> reference in FAssociationRefs)
 			{
 				List<DataObject> linked = new List<DataObject>();
@@ -80,7 +80,7 @@ namespace Sydaza.ObnoDex.Runtime
 				if (item.Name == "query-all-properties" || item.Name == "query-view")
 					continue;
 				MetadataProperty property = metadataClass.Properties.Find(item.Name);
-				MetadataChildRef childRef = metadataClass.Childs.Cast<MetadataChildRef>().FirstOrDefault(c => c.ChildClass.IdentName == item.Name);
+				MetadataChildRef childRef = metadataClass.Childs.FirstOrDefault(c => c.ChildClass.IdentName == item.Name);
 				if (property != null && property.IsLink)
 					foreach (MetadataAssociationRef reference in property.Association.Refs)
 						result.EnsureAssociationRef(reference, Parse(reference.RefClass, item));

@@ -28,7 +28,7 @@ namespace Sydaza.ObnoDex.Runtime
 				var operations = new[] { "New", "Modified", "Deleted" }.ToDictionary(name => name, name => new Dictionary<string, object>());
 				foreach (DataObject obj in storage.CachedObjects)
 				{
-					if (!obj.IsModified || (obj.IsNew && obj.IsDeleted))
+					if (!obj.IsModified)
 						continue;
 					var values = new Dictionary<string, object>();
 					foreach (MetadataProperty property in storage.StoredProperties)
