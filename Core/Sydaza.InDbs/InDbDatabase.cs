@@ -75,6 +75,22 @@ namespace Sydaza.InDbs
 			EndTransaction(false);
 		}
 
+		/// <summary>Действие в транзакции; исключение откатывает её.</summary>
+		internal void InTransaction(Action action)
+		{
+			BeginTransaction();
+			try
+			{
+				action();
+				CommitTransaction();
+			}
+			catch
+			{
+				RollbackTransaction();
+				throw;
+			}
+		}
+
 		private void EndTransaction(bool commit)
 		{
 			SqliteTransaction transaction = FTransaction;

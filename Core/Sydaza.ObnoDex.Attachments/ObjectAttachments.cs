@@ -63,8 +63,7 @@ namespace Sydaza.ObnoDex.Attachments
 		{
 			InDbDatabase db = FObject.Session.Db;
 			string folder = Path.Combine(FObject.Session.Application.Settings.Attachments.GetClassFolder(FObject.Class), FObject.Id.ToString());
-			db.BeginTransaction();
-			try
+			db.InTransaction(() =>
 			{
 				EnsureTable(db);
 				foreach (ObjectAttachment attachment in FItems)
@@ -83,13 +82,7 @@ namespace Sydaza.ObnoDex.Attachments
 						File.Copy(attachment.DataFile, Path.Combine(folder, attachment.FileName), true);
 					}
 				}
-				db.CommitTransaction();
-			}
-			catch
-			{
-				db.RollbackTransaction();
-				throw;
-			}
+			});
 		}
 
 		/// <summary>Таблица с полями, которые создаёт 017 (moveSysAttachmentListXmlToDb).</summary>

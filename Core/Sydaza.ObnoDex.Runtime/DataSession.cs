@@ -95,18 +95,11 @@ namespace Sydaza.ObnoDex.Runtime
 		public void Commit()
 		{
 			var updates = UpdateLogMode == UpdateLogMode.Enable ? UpdateLogWriter.CollectUpdates(FStorages.Values.ToList()) : null;
-			Db.BeginTransaction();
-			try
+			Db.InTransaction(() =>
 			{
 				foreach (DataStorage storage in FStorages.Values)
 					storage.WriteChanges();
-				Db.CommitTransaction();
-			}
-			catch
-			{
-				Db.RollbackTransaction();
-				throw;
-			}
+			});
 			foreach (DataStorage storage in FStorages.Values)
 				storage.AcceptChanges();
 			if (updates != null && updates.Count > 0)
@@ -178,20 +171,13 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Новые id собственной группы базы (счётчик в _ObnoDexIdGroups).</summary>
 		public DataId[] GenerateIds(int count)
 		{
-			long last;
-			Db.BeginTransaction();
-			try
+			long last = 0;
+			Db.InTransaction(() =>
 			{
 				GetIdGroups();
 				Db.Execute("UPDATE [_ObnoDexIdGroups] SET [LastNumber] = [LastNumber] + ? WHERE [LocalId] = ?", count, OwnIdGroup);
 				last = Convert.ToInt64(Db.QueryValue("SELECT [LastNumber] FROM [_ObnoDexIdGroups] WHERE [LocalId] = ?", OwnIdGroup));
-				Db.CommitTransaction();
-			}
-			catch
-			{
-				Db.RollbackTransaction();
-				throw;
-			}
+			});
 			DataId[] result = new DataId[count];
 			for (int i = 0; i < count; i++)
 				result[i] = new DataId(DataId.ToBase36(OwnIdGroup, DataId.GroupLength) + DataId.ToBase36(last - count + 1 + i, DataId.Length - DataId.GroupLength));

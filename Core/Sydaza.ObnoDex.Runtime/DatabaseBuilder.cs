@@ -7,8 +7,7 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		public static void Update(InDbDatabase db, ApplicationMetadata metadata)
 		{
-			db.BeginTransaction();
-			try
+			db.InTransaction(() =>
 			{
 				foreach (MetadataClass cls in metadata.Classes)
 				{
@@ -50,13 +49,7 @@ namespace Sydaza.ObnoDex.Runtime
 				utilityLog.AddNewFieldDef("EndTime", DataType.DateTime);
 				utilityLog.AddNewFieldDef("Log", DataType.Text);
 				utilityLog.ApplyChanges();
-				db.CommitTransaction();
-			}
-			catch
-			{
-				db.RollbackTransaction();
-				throw;
-			}
+			});
 		}
 	}
 }
