@@ -14,7 +14,7 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public string GetClassFolder(MetadataClass metadataClass)
 		{
-			return Path.Combine(Path.Combine(FRootFolder, "Web", "Attachments"), metadataClass.IdentName);
+			return Path.Combine(FRootFolder, "Web", "Attachments", metadataClass.IdentName);
 		}
 	}
 }

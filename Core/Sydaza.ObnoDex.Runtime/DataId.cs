@@ -12,6 +12,7 @@ namespace Sydaza.ObnoDex.Runtime
 		public const int Length = 12;
 		public const int GroupLength = 4;
 		public static readonly DataId Empty = new DataId("");
+		private const string Digits = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 
 		private readonly string FValue;
 
@@ -60,7 +61,7 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			char[] chars = new char[length];
 			for (int i = length - 1; i >= 0; i--, value /= 36)
-				chars[i] = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ"[(int)(value % 36)];
+				chars[i] = Digits[(int)(value % 36)];
 			if (value != 0)
 				throw new ObnoDexException("Исчерпан диапазон идентификаторов.");
 			return new string(chars);
@@ -71,7 +72,7 @@ namespace Sydaza.ObnoDex.Runtime
 			long result = 0;
 			foreach (char ch in text.ToUpperInvariant())
 			{
-				int digit = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(ch);
+				int digit = Digits.IndexOf(ch);
 				if (digit < 0)
 					throw new ObnoDexException(string.Format("Неверный идентификатор \"{0}\".", text));
 				result = result * 36 + digit;

@@ -342,8 +342,6 @@ namespace Sydaza.ObnoDex.Runtime
 			TypeCode typeCode = ValueTypeCode(property);
 			if (typeCode == TypeCode.Object)
 				return value;
-			if (typeCode == TypeCode.DateTime && value is string)
-				return DateTime.Parse((string)value, CultureInfo.InvariantCulture);
 			return Convert.ChangeType(value, typeCode, CultureInfo.InvariantCulture);
 		}
 

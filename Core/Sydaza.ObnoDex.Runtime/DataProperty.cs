@@ -24,7 +24,6 @@ namespace Sydaza.ObnoDex.Runtime
 			switch (DataObject.ValueTypeCode(metadata))
 			{
 				case TypeCode.String: return new StringProperty(obj, metadata);
-				case TypeCode.Int16:
 				case TypeCode.Int32:
 				case TypeCode.Int64: return new IntegerProperty(obj, metadata);
 				case TypeCode.Boolean: return new BooleanProperty(obj, metadata);

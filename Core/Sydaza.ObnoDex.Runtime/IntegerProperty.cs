@@ -1,5 +1,3 @@
-using System;
-
 namespace Sydaza.ObnoDex.Runtime
 {
 	public class IntegerProperty : ValueProperty<int>
