@@ -28,11 +28,8 @@ namespace Sydaza.ObnoDex.Attachments
 			using (IDataReader reader = command.ExecuteReader(obj.Id, obj.Class.Name))
 				while (reader.Read())
 				{
-					ObjectAttachment attachment = new ObjectAttachment();
+					ObjectAttachment attachment = new ObjectAttachment(Text(reader, 1), Text(reader, 2), Text(reader, 3));
 					attachment.Id = reader.GetString(0);
-					attachment.SetFileName(Text(reader, 1));
-					attachment.Caption = Text(reader, 2);
-					attachment.Description = Text(reader, 3);
 					attachment.ReadOnly = !reader.IsDBNull(4) && Convert.ToBoolean(reader.GetValue(4));
 					attachment.CertSubject = Text(reader, 5);
 					attachment.CertIssuer = Text(reader, 6);
