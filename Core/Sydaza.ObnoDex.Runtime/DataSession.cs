@@ -200,7 +200,7 @@ namespace Sydaza.ObnoDex.Runtime
 		public IdGroupList GetIdGroups()
 		{
 			if (Db.QueryValue("SELECT [GlobalId] FROM [_ObnoDexIdGroups] WHERE [LocalId] = ?", OwnIdGroup) == null)
-				Db.Execute("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", OwnIdGroup, Guid.NewGuid().ToString("B").ToUpperInvariant());
+				AddIdGroup(OwnIdGroup, Guid.NewGuid().ToString("B").ToUpperInvariant());
 			IdGroupList result = new IdGroupList();
 			using (InDbCommand command = Db.CreateCommand("SELECT [GlobalId], [LocalId] FROM [_ObnoDexIdGroups] ORDER BY [LocalId]"))
 			using (IDataReader reader = command.ExecuteReader())
@@ -222,10 +222,15 @@ namespace Sydaza.ObnoDex.Runtime
 				IdGroup local = GetIdGroups().Cast<IdGroup>().FirstOrDefault(g => g.GlobalId == foreign.GlobalId);
 				int localId = local != null ? local.LocalId : Convert.ToInt32(Db.QueryValue("SELECT MAX([LocalId]) FROM [_ObnoDexIdGroups]")) + 1;
 				if (local == null)
-					Db.Execute("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", localId, foreign.GlobalId);
+					AddIdGroup(localId, foreign.GlobalId);
 				map[foreign.LocalId] = localId;
 			}
 			return new IdConverter(map);
+		}
+
+		private void AddIdGroup(int localId, string globalId)
+		{
+			Db.Execute("INSERT INTO [_ObnoDexIdGroups] ([LocalId], [GlobalId], [LastNumber]) VALUES (?, ?, 0)", localId, globalId);
 		}
 
 		#endregion
