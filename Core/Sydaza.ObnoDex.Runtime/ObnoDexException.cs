@@ -27,7 +27,7 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>
 		/// Подробности ошибки в виде HTML.
 		/// </summary>
-		public virtual string DetailsHtml
+		public string DetailsHtml
 		{
 			get { return WebUtility.HtmlEncode(Message).Replace("\n", "<br>"); }
 		}
