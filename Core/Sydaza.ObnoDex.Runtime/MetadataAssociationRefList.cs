@@ -7,7 +7,7 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		public MetadataAssociationRef Find(MetadataClass refClass)
 		{
-			return FindItem(item => item.RefClass == refClass);
+			return Items.Find(item => item.RefClass == refClass);
 		}
 
 		public MetadataAssociationRef Need(MetadataClass refClass)
@@ -19,7 +19,7 @@ namespace Sydaza.ObnoDex.Runtime
 		public MetadataAssociationRef FindBySelectorValue(object value)
 		{
 			string text = value as string ?? XStrUtils.ToXStr(value);
-			return FindItem(item => item.SelectorValue == text);
+			return Items.Find(item => item.SelectorValue == text);
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		public MetadataChildRef Find(MetadataClass childClass)
 		{
-			return FindItem(item => item.ChildClass == childClass);
+			return Items.Find(item => item.ChildClass == childClass);
 		}
 
 		public MetadataChildRef Need(MetadataClass childClass)
@@ -18,7 +18,7 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Потомок по имени класса (или IdentName).</summary>
 		public MetadataChildRef Need(string childClassName)
 		{
-			return Required(FindItem(item => string.Equals(item.ChildClass.Name, childClassName, StringComparison.OrdinalIgnoreCase)
+			return Required(Items.Find(item => string.Equals(item.ChildClass.Name, childClassName, StringComparison.OrdinalIgnoreCase)
 				|| string.Equals(item.ChildClass.IdentName, childClassName, StringComparison.OrdinalIgnoreCase)), "Не найден класс-потомок \"{0}\".", childClassName);
 		}
 	}

@@ -6,7 +6,7 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		public MetadataClass Find(string name)
 		{
-			return FindItem(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+			return Items.Find(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
 		}
 
 		public MetadataClass Need(string name)
@@ -16,7 +16,7 @@ namespace Sydaza.ObnoDex.Runtime
 
 		public MetadataClass FindByIdentName(string identName)
 		{
-			return FindItem(item => string.Equals(item.IdentName, identName, StringComparison.OrdinalIgnoreCase));
+			return Items.Find(item => string.Equals(item.IdentName, identName, StringComparison.OrdinalIgnoreCase));
 		}
 	}
 }

@@ -29,11 +29,6 @@ namespace Sydaza.ObnoDex.Runtime
 			return Items.GetEnumerator();
 		}
 
-		protected T FindItem(Predicate<T> match)
-		{
-			return Items.Find(match);
-		}
-
 		protected static T Required(T item, string message, params object[] args)
 		{
 			if (item == null)

@@ -5,7 +5,7 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Значение перечисления по его значению (строкой) или null.</summary>
 		public MetadataLookupValue Find(string value)
 		{
-			return FindItem(item => item.Value == value);
+			return Items.Find(item => item.Value == value);
 		}
 	}
 }

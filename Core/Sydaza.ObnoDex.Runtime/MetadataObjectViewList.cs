@@ -6,7 +6,7 @@ namespace Sydaza.ObnoDex.Runtime
 	{
 		public MetadataObjectView Find(string name)
 		{
-			return FindItem(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+			return Items.Find(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
 		}
 	}
 }
