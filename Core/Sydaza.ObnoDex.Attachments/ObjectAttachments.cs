@@ -28,11 +28,8 @@ namespace Sydaza.ObnoDex.Attachments
 			using (IDataReader reader = command.ExecuteReader(obj.Id, obj.Class.Name))
 				while (reader.Read())
 				{
-					ObjectAttachment attachment = new ObjectAttachment();
+					ObjectAttachment attachment = new ObjectAttachment(Text(reader, 1), Text(reader, 2), Text(reader, 3));
 					attachment.Id = reader.GetString(0);
-					attachment.SetFileName(Text(reader, 1));
-					attachment.Caption = Text(reader, 2);
-					attachment.Description = Text(reader, 3);
 					attachment.ReadOnly = !reader.IsDBNull(4) && Convert.ToBoolean(reader.GetValue(4));
 					attachment.CertSubject = Text(reader, 5);
 					attachment.CertIssuer = Text(reader, 6);
@@ -63,8 +60,7 @@ namespace Sydaza.ObnoDex.Attachments
 		{
 			InDbDatabase db = FObject.Session.Db;
 			string folder = Path.Combine(FObject.Session.Application.Settings.Attachments.GetClassFolder(FObject.Class), FObject.Id.ToString());
-			db.BeginTransaction();
-			try
+			db.InTransaction(() =>
 			{
 				EnsureTable(db);
 				foreach (ObjectAttachment attachment in FItems)
@@ -73,25 +69,17 @@ namespace Sydaza.ObnoDex.Attachments
 					{
 						attachment.Id = FObject.Session.GenerateId().ToString();
 						attachment.UserAccount = FObject.Session.UserAccount;
-						using (InDbCommand command = db.CreateCommand("INSERT INTO [" + TableName + "] ([OID], [ObjectId], [ObjectClass], [ReadOnly], [FileName], [FileCaption], [Description], [UserAccount]) VALUES (?, ?, ?, 0, ?, ?, ?, ?)"))
-							command.Execute(attachment.Id, FObject.Id, FObject.Class.Name, attachment.FileName, attachment.Caption, attachment.Description, attachment.UserAccount);
+						db.Execute("INSERT INTO [" + TableName + "] ([OID], [ObjectId], [ObjectClass], [ReadOnly], [FileName], [FileCaption], [Description], [UserAccount]) VALUES (?, ?, ?, 0, ?, ?, ?, ?)", attachment.Id, FObject.Id, FObject.Class.Name, attachment.FileName, attachment.Caption, attachment.Description, attachment.UserAccount);
 					}
 					else
-						using (InDbCommand command = db.CreateCommand("UPDATE [" + TableName + "] SET [FileCaption] = ?, [Description] = ? WHERE [OID] = ?"))
-							command.Execute(attachment.Caption, attachment.Description, attachment.Id);
+						db.Execute("UPDATE [" + TableName + "] SET [FileCaption] = ?, [Description] = ? WHERE [OID] = ?", attachment.Caption, attachment.Description, attachment.Id);
 					if (attachment.DataFile != null)
 					{
 						Directory.CreateDirectory(folder);
 						File.Copy(attachment.DataFile, Path.Combine(folder, attachment.FileName), true);
 					}
 				}
-				db.CommitTransaction();
-			}
-			catch
-			{
-				db.RollbackTransaction();
-				throw;
-			}
+			});
 		}
 
 		/// <summary>Таблица с полями, которые создаёт 017 (moveSysAttachmentListXmlToDb).</summary>

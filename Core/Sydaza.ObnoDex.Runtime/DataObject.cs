@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using Sydaza.InDbs;
 
 namespace Sydaza.ObnoDex.Runtime
@@ -184,11 +185,6 @@ namespace Sydaza.ObnoDex.Runtime
 			return GetChilds(NeedClass().Childs.Need(childClassName));
 		}
 
-		public DataObjectChildList GetChilds(MetadataClass childClass)
-		{
-			return GetChilds(NeedClass().Childs.Need(childClass));
-		}
-
 		public DataObjectChildList GetChilds(MetadataChildRef childRef)
 		{
 			DataObjectChildList result;
@@ -346,8 +342,6 @@ namespace Sydaza.ObnoDex.Runtime
 			TypeCode typeCode = ValueTypeCode(property);
 			if (typeCode == TypeCode.Object)
 				return value;
-			if (typeCode == TypeCode.DateTime && value is string)
-				return DateTime.Parse((string)value, CultureInfo.InvariantCulture);
 			return Convert.ChangeType(value, typeCode, CultureInfo.InvariantCulture);
 		}
 
@@ -376,12 +370,13 @@ namespace Sydaza.ObnoDex.Runtime
 			FIsNull = true;
 		}
 
+		/// <summary>Есть что записать: объект новый или удалённый (но не то и другое сразу) или его значения изменены.</summary>
 		internal bool IsModified
 		{
 			get
 			{
 				if (FIsNew || FIsDeleted)
-					return true;
+					return FIsNew != FIsDeleted;
 				foreach (KeyValuePair<MetadataProperty, object> pair in FValues)
 					if (!Equals(pair.Value, GetOriginal(pair.Key)))
 						return true;
