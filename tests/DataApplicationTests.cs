@@ -133,7 +133,7 @@ namespace ObnoDex.Tests
             Assert.Equal("Product", virtuals[1].RefMemberName);
             Assert.Equal(MetadataClassMember.ObjectView, virtuals[2].RefMemberType);
             Assert.Null(order.Properties.Find("LineProducts"));
-            Assert.Equal("Lines", order.AllProperties.Need("LineProducts").SourceNode.Attributes["virtual-aggregation"].Value);
+            Assert.Equal("Sample/OrderLine", order.AllProperties.Need("LineProducts").SourceNode.Attributes["virtual-aggregation"].Value);
             Assert.Equal("Заказ <%=Number%>", order.ObjectViews.Find("default").Script);
         }
 

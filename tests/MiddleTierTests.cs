@@ -138,6 +138,19 @@ namespace ObnoDex.Tests
         }
 
         [Fact]
+        public void SelectConditionsFollowLinksToTheSameClassAndFirstChildren()
+        {
+            string first = CreateContract()[0];
+            Post("manager", RequestDispatcher.ObjectDataHandlers, "<update><object class='Sample/Contract' id='m' state='created'><Number>Д-2</Number><Previous>" + first
+                + "</Previous><aggregation role='Sample/ContractStage'><object class='Sample/ContractStage' id='s' state='created'><Title>Поставка</Title></object></aggregation></object></update>");
+            Func<string, string, string[]> select = (condition, param) => Texts(Post("manager", RequestDispatcher.ObjectInfoHandlers, "<select class='Sample/Contract' properties='Number'>"
+                + "<virtual-property name='FS' aggregation='Sample/ContractStage' ref-property='Title'/>" + condition + "<param>" + param + "</param></select>"), "object/Number");
+            Assert.Equal(new[] { "Д-2" }, select("Previous.Number = ?", "Д-1"));
+            Assert.Equal(new[] { "Д-1" }, select("FSProperty = ?", "Монтаж"));
+            Assert.Equal(new[] { "Д-2" }, select("FSProperty = ?", "Поставка"));
+        }
+
+        [Fact]
         public void CustomSqlSelectAnswersInXmlOrCsvAndOnlySelects()
         {
             CreateContract();

@@ -157,31 +157,44 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>
 		/// Условие над свойствами - в SQL над полями: имя свойства (можно в [скобках], можно с окончанием Property,
 		/// как пишет 015: HistoryEndDateProperty) становится [полем],
-		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки. Строки '...', ORDER BY и прочие слова не меняются;
-		/// + рядом со строкой '...' - склейка строк SQLite ||.
+		/// путь Ссылка.Свойство - подзапросом к таблице класса ссылки, путь IdentNameПотомка.Свойство (009 SelectHandler) -
+		/// подзапросом к первому потомку в порядке его класса. У таблицы подзапроса свой псевдоним [_1], [_2] ...
+		/// Строки '...', ORDER BY и прочие слова не меняются; + рядом со строкой '...' - склейка строк SQLite ||.
 		/// </summary>
 		private static string TranslateCondition(MetadataClass metadataClass, string condition)
 		{
 			return Regex.Replace(condition, @"'(?:[^']|'')*'|\b(?i:ORDER\s+BY)\b|\[?[^\W\d]\w*\]?(?:\.\[?[^\W\d]\w*\]?)*|(?<='\s*)\+|\+(?=\s*')", match =>
-				match.Value == "+" ? "||" : Regex.IsMatch(match.Value, @"^'|\s") ? match.Value : TranslatePath(metadataClass, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
+				match.Value == "+" ? "||" : Regex.IsMatch(match.Value, @"^'|\s") ? match.Value : TranslatePath(metadataClass, metadataClass.DataTable, match.Value.Replace("[", "").Replace("]", "").Split('.'), 0) ?? match.Value);
 		}
 
-		private static string TranslatePath(MetadataClass metadataClass, string[] path, int index)
+		private static string TranslatePath(MetadataClass metadataClass, string table, string[] path, int index)
 		{
+			string alias = "_" + (index + 1);
 			MetadataProperty property = metadataClass.Properties.Find(path[index]);
 			if (property == null && path[index].EndsWith("Property"))
 				property = metadataClass.Properties.Find(path[index].Substring(0, path[index].Length - 8));
+			if (property == null && index < path.Length - 1)
+			{
+				MetadataChildRef childRef = metadataClass.Childs.FirstOrDefault(c => c.ChildClass.IdentName == path[index]);
+				if (childRef == null)
+					return null;
+				MetadataClass childClass = childRef.ChildClass;
+				string childField = TranslatePath(childClass, alias, path, index + 1);
+				return childField == null ? null : string.Format("(SELECT {0} FROM [{1}] AS [{2}] WHERE [{2}].[{3}] = [{4}].[{5}] ORDER BY {6} LIMIT 1)",
+					childField, childClass.DataTable, alias, childRef.AggregationRef.Association.Property.DataField, table, metadataClass.IDProperty.DataField,
+					string.IsNullOrEmpty(childClass.OrderBy) ? childClass.IDProperty.DataField : childClass.OrderBy);
+			}
 			if (property == null)
 				return null;
-			string field = string.Format("[{0}].[{1}]", metadataClass.DataTable, property.DataField);
+			string field = string.Format("[{0}].[{1}]", table, property.DataField);
 			if (index == path.Length - 1)
 				return field;
 			if (!property.IsLink || property.Association.Refs.Count != 1)
 				return null;
 			MetadataClass refClass = property.Association.Refs[0].RefClass;
-			string refField = TranslatePath(refClass, path, index + 1);
-			return refField == null ? null : string.Format("(SELECT {0} FROM [{1}] WHERE [{1}].[{2}] = {3})",
-				refField, refClass.DataTable, refClass.IDProperty.DataField, field);
+			string refField = TranslatePath(refClass, alias, path, index + 1);
+			return refField == null ? null : string.Format("(SELECT {0} FROM [{1}] AS [{2}] WHERE [{2}].[{3}] = {4})",
+				refField, refClass.DataTable, alias, refClass.IDProperty.DataField, field);
 		}
 
 		/// <summary>Итоги: SELECT выражение (над свойствами, как условие) по строкам таблицы класса.</summary>
