@@ -87,7 +87,7 @@ namespace ObnoDex.Tests
         [Fact]
         public void ProcessGoesThroughItsStepsAndLeavesItsHistory()
         {
-            DataId requestId = StartRequest("manager", "срочно");
+            DataId requestId = StartRequest("manager", "Срочно");
             ActivityState approval = SendForApproval("manager", requestId);
             // Next gives the successor to the previous executor when he has its role.
             Assert.Equal("manager", approval.Executor.GetString("Account"));
@@ -127,7 +127,7 @@ namespace ObnoDex.Tests
                 var stages = ExecutionStage.GetExecutionStages(session["Activity/State"][approval.Id].GetChilds("Activity/ExecutionStage"));
                 Assert.Equal(new[] { "manager name", "clerk name" }, stages.Select(s => s.ExecutorName));
                 Assert.NotEqual(DateTime.MinValue, stages[1].EndDate);
-                // The search page's condition: '%' + ? + '%' joins strings in SQLite.
+                // The search page's condition (its query lower-cased): '%' + ? + '%' joins strings in SQLite, LIKE ignores the case of any letter.
                 Assert.Single(session["Activity/State"].Query("", "[SearchIndex] like '%' + ? + '%'", "срочно"));
             }
         }

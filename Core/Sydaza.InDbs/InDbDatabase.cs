@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 namespace Sydaza.InDbs
@@ -119,6 +120,22 @@ namespace Sydaza.InDbs
 				while (reader.Read())
 					result.Add(reader.GetString(1));
 			return result;
+		}
+
+		/// <summary>
+		/// LIKE без учёта регистра любых букв, как сравнивала исходная СУБД (встроенный LIKE SQLite - только латинских):
+		/// x LIKE y вызывает like(y, x); % - любые символы, _ - один символ. Mono.Data.Sqlite находит функцию по атрибуту.
+		/// </summary>
+		[SqliteFunction(Name = "like", Arguments = 2, FuncType = FunctionType.Scalar)]
+		private class LikeFunction : SqliteFunction
+		{
+			public override object Invoke(object[] args)
+			{
+				if (args[0] is DBNull || args[1] is DBNull)
+					return null;
+				string pattern = "^" + Regex.Escape(Convert.ToString(args[0])).Replace("%", ".*").Replace("_", ".") + "$";
+				return Regex.IsMatch(Convert.ToString(args[1]), pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline) ? 1 : 0;
+			}
 		}
 
 		public void Dispose()
