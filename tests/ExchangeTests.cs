@@ -95,6 +95,25 @@ namespace ObnoDex.Tests
         }
 
         [Fact]
+        public void ImportChecksStringLengthsAsTheColumnsHoldThem()
+        {
+            string meta = Path.Combine(SampleApp.Copy(), "Meta", "meta-app.xml");
+            File.WriteAllText(meta, File.ReadAllText(meta).Replace("<property name=\"Phone\" caption=\"Телефон\" data-type=\"string\" data-length=\"32\"/>",
+                "<property name=\"Phone\" caption=\"Телефон\" data-type=\"string\"/>"));
+            string file = Path.GetTempFileName();
+            string name = new string('А', 101), phone = new string('1', 40);
+            File.WriteAllText(file, "<Data><IdGroups/><Sample_Customer Id='00010000000B'><Name>" + name + "</Name><Phone>" + phone + "</Phone></Sample_Customer></Data>");
+            using (DataSession session = new DataApplication(SampleApp.Id).CreateSession("manager"))
+            {
+                DataImport import = new DataImport(session);
+                import.ImportFile(file);
+                Assert.Equal("Ошибка импорта свойства \"Name\" объекта \"Sample/Customer\": Количество символов 101 значения \"" + name
+                    + "\" свойства \"Sample/Customer.Name\" превышает максимальную длинну 100.", import.Errors.Single());
+                Assert.Equal(phone, session["Sample/Customer"][new DataId("00010000000B")].GetString("Phone"));
+            }
+        }
+
+        [Fact]
         public void MessageIsDeliveredHandledAndConfirmed()
         {
             string folder = SampleApp.Copy();

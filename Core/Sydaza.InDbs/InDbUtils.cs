@@ -52,12 +52,18 @@ namespace Sydaza.InDbs
 			}
 		}
 
+		/// <summary>Длина поля: у строки без заданной длины - 255.</summary>
+		internal static int FieldLength(DataType dataType, int length)
+		{
+			return (dataType & DataType.TypeMask) == DataType.String && length <= 0 ? 255 : length;
+		}
+
 		/// <summary>Тип столбца SQLite; от объявленного типа зависит тип, который возвращает чтение.</summary>
 		internal static string SqlTypeName(DataType dataType, int length)
 		{
 			switch (dataType & DataType.TypeMask)
 			{
-				case DataType.String: return "VARCHAR(" + (length > 0 ? length : 255) + ")";
+				case DataType.String: return "VARCHAR(" + FieldLength(dataType, length) + ")";
 				case DataType.Integer: return dataType == DataType.Bigint ? "BIGINT" : "INT";
 				case DataType.Float: return dataType == DataType.MetaCurrency ? "DECIMAL" : "FLOAT";
 				case DataType.DateTime: return "DATETIME";

@@ -27,7 +27,7 @@ namespace Sydaza.ObnoDex.Runtime
 			}
 			bool idLike = IsId || IsLink;
 			DataType = idLike ? DataType.MetaString : InDbUtils.ObnoDexDataTypeToDataType(XmlUtils.GetAttr(node, "data-type", "string"));
-			DataLength = idLike ? 12 : XmlUtils.GetIntAttr(node, "data-length", 0);
+			DataLength = idLike ? 12 : InDbUtils.FieldLength(DataType, XmlUtils.GetIntAttr(node, "data-length", 0));
 			IsVirtual = XmlUtils.GetBoolAttr(node, "is-virtual", false);
 			IsExtension = XmlUtils.GetBoolAttr(node, "is-extension", false);
 			LookupValues = new MetadataLookupValueList();
@@ -81,6 +81,12 @@ namespace Sydaza.ObnoDex.Runtime
 		public bool IsUserField
 		{
 			get { return !IsId && !IsSelector && !IsExtension && !IsVirtual; }
+		}
+
+		/// <summary>Класс и имя свойства (их называют сообщения 006): Sample/Customer.Name.</summary>
+		public override string ToString()
+		{
+			return Class.Name + "." + Name;
 		}
 	}
 }

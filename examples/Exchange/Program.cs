@@ -129,7 +129,12 @@ namespace ExchangeExample
 					continue;
 				string copy = Path.Combine(root, id, file.Substring(source.Length + 1));
 				Directory.CreateDirectory(Path.GetDirectoryName(copy));
-				File.WriteAllText(copy, File.ReadAllText(file).Replace("<id>sample</id>", "<id>" + id + "</id>").Replace("<uri>sample</uri>", "<uri>" + id + "</uri>"));
+				File.Copy(file, copy);
+			}
+			foreach (string settings in new[] { "_db_info.xml", "_config.xml" })
+			{
+				string copy = Path.Combine(root, id, "Meta", settings);
+				File.WriteAllText(copy, File.ReadAllText(copy).Replace("<id>sample</id>", "<id>" + id + "</id>").Replace("<uri>sample</uri>", "<uri>" + id + "</uri>"));
 			}
 			return new DataApplication(id);
 		}
