@@ -121,6 +121,24 @@ namespace ObnoDex.Tests
         }
 
         [Fact]
+        public void InsertingBeforeShapesAndPartsKeepsTheLaterOnesOnTheirOwn()
+        {
+            using (SpatialSession spatial = Open())
+            using (DataSession session = spatial.DataSession)
+            {
+                // Parcel 1: its area (style 5, one part of 4 vertices) and its label (style 6).
+                SpatialObject parcel1 = spatial[Space + "16"];
+                SpatialShape area = parcel1.Shapes[0], label = parcel1.Shapes[1];
+                SpatialContourPart outline = area.Contour.Parts[0];
+                parcel1.Shapes.Insert(0, Space + "6");
+                Assert.Equal(Space + "5", area.StyleId);
+                Assert.Equal(Space + "6", label.StyleId);
+                area.Contour.Parts.Insert(0);
+                Assert.Equal(4, outline.VertexCount);
+            }
+        }
+
+        [Fact]
         public void AdjacentsSearchReportsAnUnknownLayerWithTheSourceLayer()
         {
             using (SpatialSession spatial = Open())

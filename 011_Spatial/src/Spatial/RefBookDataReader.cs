@@ -154,7 +154,7 @@ namespace ObnoDex.Spatial
 
 		int IDataRecord.FieldCount
 		{
-			get { return FValues.Length > 0 ? FValues[0].Length : 0; }
+			get { return FNames.Length; }
 		}
 
 		object IDataRecord.this[int i]

@@ -8,7 +8,7 @@ namespace ObnoDex.Spatial
   {
     public readonly SpatialContour Contour;
 
-    private readonly int FIndex;
+    private int FIndex;
     private IIngeoContourPart FIngeoPart;
 
     internal SpatialContourPart(SpatialContour contour, int index)
@@ -22,6 +22,11 @@ namespace ObnoDex.Spatial
       Contour = contour;
       FIndex = index;
       FIngeoPart = ingeoPart;
+    }
+
+    internal void SetIndex(int index)
+    {
+      FIndex = index;
     }
 
     internal IIngeoContourPart IngeoPart

@@ -36,6 +36,9 @@ namespace ObnoDex.Spatial
       }
       SpatialContourPart item = new SpatialContourPart(Contour, index, Contour.IngeoContour.Insert(index));
       FItems.Insert(index, item);
+      for (int i = index + 1; i < FItems.Count; i++) {
+        FItems[i].SetIndex(i);
+      }
       return item;
     }
 

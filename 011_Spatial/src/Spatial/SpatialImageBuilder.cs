@@ -2,6 +2,7 @@ namespace ObnoDex.Spatial
 {
   using System;
   using System.Collections.Generic;
+  using System.Globalization;
   using Ingeo;
   using InScripting;
 
@@ -327,13 +328,13 @@ namespace ObnoDex.Spatial
     
     private static string CircleXML(double centerX, double centerY, double radius, string penXml, string brushXml)
     {
-      return string.Format("<contour>{0}{1}<polygon closed='yes'><point x='{2}' y='{3}' convexity='1'/><point x='{4}' y='{5}' convexity='1'/></polygon></contour>",
+      return string.Format(CultureInfo.InvariantCulture, "<contour>{0}{1}<polygon closed='yes'><point x='{2}' y='{3}' convexity='1'/><point x='{4}' y='{5}' convexity='1'/></polygon></contour>",
         penXml, brushXml, centerX, centerY - radius, centerX, centerY + radius);
     }
 
     private static string SolidPenXML(int color, double widthInMm, double forZoomScale)
     {
-      return string.Format("<pen style='solid' color='{0}' width='{1}' for-zoom-scale='{2}'/>",
+      return string.Format(CultureInfo.InvariantCulture, "<pen style='solid' color='{0}' width='{1}' for-zoom-scale='{2}'/>",
         ColorXML(color), widthInMm, forZoomScale);
     }
 

@@ -255,6 +255,7 @@ namespace ObnoDex.Spatial
 					result.Add(this[(string)dataSet.Fields[0].Value]);
 					dataSet.MoveNext();
 				}
+				dataSet.Close();
 			}
 
 			return result;
@@ -478,6 +479,7 @@ namespace ObnoDex.Spatial
 					selected.Add(obj);
 				dataSet.MoveNext();
 			}
+			dataSet.Close();
 		}
 
 		/// <summary>

@@ -89,6 +89,10 @@ namespace ObnoDex.Spatial
 
 			SpatialShape ss = new SpatialShape(Object, index);
 			FItems.Insert(index, ss);
+			for (int i = index + 1; i < FItems.Count; i++)
+			{
+				FItems[i].SetIndex(i);
+			}
 
 			return ss;
 		}
