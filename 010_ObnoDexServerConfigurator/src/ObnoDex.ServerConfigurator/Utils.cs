@@ -213,6 +213,7 @@ namespace ObnoDex.ServerConfigurator
       dir.Properties["Path"].Value = folderPath;
       dir.Properties["AccessRead"].Value = true;
       dir.CommitChanges();
+      dir.Dispose();
     }
 
     /// <summary>Приложение ИнМеты, чей веб-каталог (Web) - путь виртуального каталога iis, если оно стоит в списке; иначе null.</summary>
