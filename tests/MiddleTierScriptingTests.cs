@@ -57,10 +57,14 @@ namespace ObnoDex.Tests
             SampleApp.Copy();
             CentralServerStandIn.EnsureStarted();
             XmlElement idMap = MiddleTierTests.Post("manager", RequestDispatcher.ObjectDataHandlers,
-                "<update><object class='Sample/Order' id='c1' state='created'><Number>17</Number></object></update>");
+                "<update><object class='Sample/Order' id='c1' state='created'><Number>17</Number></object>"
+                + "<object class='Sample/Order' id='c2' state='created'><Number>18</Number><Notes>Срочно</Notes></object></update>");
             Assert.Equal("id-map", idMap.Name);
             string id = idMap.SelectSingleNode("id[@old='c1']/@new").Value;
             Assert.Equal("Заказ 17 оформил Иванов И. И.", idMap.SelectSingleNode("additional-server-updates/object[@id='" + id + "']/Notes").InnerText);
+            // Only what the server changed comes back: not the client's own values, not the unchanged second order.
+            Assert.Null(idMap.SelectSingleNode("additional-server-updates/object[@id='" + id + "']/Number"));
+            Assert.Single(idMap.SelectNodes("additional-server-updates/object"));
             using (DataSession session = new DataApplication(SampleApp.Id).CreateSession("manager"))
                 Assert.Equal("Заказ 17 оформил Иванов И. И.", session["Sample/Order"][new DataId(id)].GetString("Notes"));
         }

@@ -138,6 +138,19 @@ namespace ObnoDex.Tests
         }
 
         [Fact]
+        public void SelectHidesTheValuesOfAClassTheUserMayNotGet()
+        {
+            string meta = Path.Combine(FFolder, "Meta", "middletier.xml");
+            File.WriteAllText(meta, File.ReadAllText(meta).Replace("<property name=\"Due\"", "<deny class=\"Sample/ContractStage\" operation=\"get\" for=\"Clerk\"/><property name=\"Due\""));
+            CreateContract();
+            const string denied = "У Вас нет прав на просмотр данной информации.";
+            XmlElement selected = Post("clerk", RequestDispatcher.ObjectInfoHandlers, "<select class='Sample/ContractStage' properties='Title'/>");
+            Assert.Equal(new[] { denied, denied }, Texts(selected, "object/text()"));
+            Assert.Equal(new[] { denied, denied }, Texts(selected, "object/Title"));
+            Assert.Equal(new[] { "Монтаж", "Поставка" }, Texts(Post("manager", RequestDispatcher.ObjectInfoHandlers, "<select class='Sample/ContractStage' properties='Title'/>"), "object/Title"));
+        }
+
+        [Fact]
         public void SelectConditionsFollowLinksToTheSameClassAndFirstChildren()
         {
             string first = CreateContract()[0];
@@ -163,6 +176,9 @@ namespace ObnoDex.Tests
             Assert.Equal("\"Title\"" + Environment.NewLine + "\"Монтаж\"", csv.InnerText);
             Assert.Equal("Обработчик custom-sql-select допускает использование только запросов SELECT.",
                 Message(Post("manager", RequestDispatcher.ObjectInfoHandlers, "<custom-sql-select>DELETE FROM [Sample_ContractStage]</custom-sql-select>")));
+            Assert.Equal("Обработчик custom-sql-select допускает использование только запросов SELECT.", Message(Post("manager", RequestDispatcher.ObjectInfoHandlers,
+                "<custom-sql-select>SELECT [Title] FROM [Sample_ContractStage]; DELETE FROM [Sample_ContractStage]</custom-sql-select>")));
+            Assert.Equal("2", Post("manager", RequestDispatcher.ObjectInfoHandlers, "<custom-sql-select>" + sql + ";</custom-sql-select>").GetAttribute("total-count"));
         }
 
         [Fact]
@@ -177,6 +193,9 @@ namespace ObnoDex.Tests
             File.WriteAllText(template, "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'><xsl:template match='/'>"
                 + "<p><xsl:value-of select='count(//object)'/><xsl:text>: </xsl:text><xsl:value-of select='//property[name=\"Number\"]/value'/></p></xsl:template></xsl:stylesheet>");
             Assert.Equal("3: Д-1", Post("manager", RequestDispatcher.ObjectInfoHandlers, request + " template='" + template + "'/>").InnerText);
+            string outside = Path.Combine(Path.GetDirectoryName(FFolder), "contract.xsl");
+            File.Copy(template, outside);
+            Assert.Equal("get-readable-object-data", Post("manager", RequestDispatcher.ObjectInfoHandlers, request + " template='" + outside + "'/>").Name);
         }
 
         [Fact]

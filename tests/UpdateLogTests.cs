@@ -67,6 +67,8 @@ namespace ObnoDex.Tests
             Assert.Single((IList)Path(newCustomers, 0, "Classes"));
             Assert.Equal("Ромашка", Path(newCustomers, 0, "Classes", 0, "New", 0, "Properties", 0, "Value"));
             Assert.Empty(Query("NeedDeleted=true"));
+            string openEnded = "App=sample&StartDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&ClassName=Sample/Customer&NeedNew=true";
+            Assert.Single((object[])Json.Decode(HttpHandlerRun.Run(typeof(UpdateLogService), "http://127.0.0.1/UpdateLog.ashx", openEnded, "POST")));
 
             string csv = Directory.GetFiles(System.IO.Path.Combine(folder, "Log"), "*.csv").Single();
             using (ZipFile zip = new ZipFile())

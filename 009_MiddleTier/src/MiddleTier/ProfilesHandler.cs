@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
 using Sydaza.ObnoDex.Runtime;
@@ -186,7 +187,7 @@ namespace ObnoDex.MiddleTier.Profiles
     private void HandleDelete(XmlNode deleteElement)
     {
       string path = deleteElement.NeedAttr("path");
-      foreach (XmlNode xmlNode in CurrentUserProfile.DocumentElement.SelectNodes(path))
+      foreach (XmlNode xmlNode in CurrentUserProfile.DocumentElement.SelectNodes(path).Cast<XmlNode>().ToList())
       {
         xmlNode.ParentNode.RemoveChild(xmlNode);
         FHasChanges = true;

@@ -14,8 +14,8 @@ namespace ObnoDex.MiddleTier {
             
             context.Response.ContentType = "application/json";
             UpdateLogQueryParams queryParams = new UpdateLogQueryParams {
-                StartDate = Convert.ToDateTime(context.Request["StartDate"]),
-                EndDate = Convert.ToDateTime(context.Request["EndDate"]),
+                StartDate = string.IsNullOrEmpty(context.Request["StartDate"]) ? (DateTime?)null : Convert.ToDateTime(context.Request["StartDate"]),
+                EndDate = string.IsNullOrEmpty(context.Request["EndDate"]) ? (DateTime?)null : Convert.ToDateTime(context.Request["EndDate"]),
                 User = context.Request["User"],
                 Stack = context.Request["Stack"],
                 ClassName = context.Request["ClassName"],

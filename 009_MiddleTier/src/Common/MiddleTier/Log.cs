@@ -53,7 +53,7 @@ namespace ObnoDex.MiddleTier
 				if (!Directory.Exists(directoryPath))
 					Directory.CreateDirectory(directoryPath);
 
-				string filePathWithoutIndex = Path.Combine(directoryPath, logTime.ToString("yyyy-MM-dd hh-mm-ss"));
+				string filePathWithoutIndex = Path.Combine(directoryPath, logTime.ToString("yyyy-MM-dd HH-mm-ss"));
 				string filePath = filePathWithoutIndex + ".xml";
 				int index = 1;
 

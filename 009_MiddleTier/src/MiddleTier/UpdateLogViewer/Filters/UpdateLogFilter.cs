@@ -55,10 +55,10 @@ namespace ObnoDex.MiddleTier.UpdateLogViewer.Filters
                 Caption = classUpdates.Caption,
                 New = (needNew ? classUpdates.New : UpdateLogNewObject.EmptyArray).Where(o => matches(o.ObjectId))
                     .Select(o => new UpdateLogNewObject { ObjectId = o.ObjectId, Properties = SelectProperties(o.Properties, p => p.PropertyName, propertyMatch) })
-                    .Where(o => o.Properties != null).ToArray(),
+                    .Where(o => propertyMatch == null || o.Properties != null).ToArray(),
                 Modified = (needModified ? classUpdates.Modified : UpdateLogModifiedObject.EmptyArray).Where(o => matches(o.ObjectId))
                     .Select(o => new UpdateLogModifiedObject { ObjectId = o.ObjectId, Properties = SelectProperties(o.Properties, p => p.PropertyName, propertyMatch) })
-                    .Where(o => o.Properties != null).ToArray(),
+                    .Where(o => propertyMatch == null || o.Properties != null).ToArray(),
                 Deleted = (needDeleted ? classUpdates.Deleted : UpdateLogDeletedObject.EmptyArray).Where(o => matches(o.ObjectId))
                     .Select(o => new UpdateLogDeletedObject { ObjectId = o.ObjectId, Properties = SelectProperties(o.Properties, p => p.PropertyName, propertyMatch) })
                     .Where(o => propertyMatch == null || o.Properties != null).ToArray()

@@ -30,7 +30,8 @@ namespace ObnoDex.MiddleTier.ObjectInfo
             }
 
             string commandText = XmlUtils.GetOwnText( Request );
-            bool isSelectOnly = !String.IsNullOrEmpty( commandText ) && commandText.Trim().StartsWith( "select", StringComparison.InvariantCultureIgnoreCase );
+            bool isSelectOnly = !String.IsNullOrEmpty( commandText ) && commandText.Trim().StartsWith( "select", StringComparison.InvariantCultureIgnoreCase )
+                && commandText.Trim().TrimEnd( ';' ).IndexOf( ';' ) < 0; // только одна инструкция
             if( !isSelectOnly )
             {
                 throw new ObnoDexException( "Обработчик custom-sql-select допускает использование только запросов SELECT." );

@@ -24,7 +24,8 @@ namespace ObnoDex.MiddleTier.ObjectInfo
 
             if( !string.IsNullOrEmpty( templateFileFullName ) )
             {
-                if( File.Exists( templateFileFullName ) )
+                string templateFolder = Path.GetFullPath( this.Session.Application.Settings.RootFolder ) + Path.DirectorySeparatorChar;
+                if( Path.GetFullPath( templateFileFullName ).StartsWith( templateFolder, System.StringComparison.Ordinal ) && File.Exists( templateFileFullName ) )
                 {
                     XmlDocument tempDoc = new XmlDocument();
                     tempDoc.XmlResolver = null;

@@ -162,9 +162,17 @@ namespace ObnoDex.MiddleTier.ObjectInfo
             {
                 return;
             }
+            bool classDenied = !ClassOperationEnabled( classPath, ClassOperation.Get );
             foreach( XmlElement elem in this.Response.SelectNodes( "object" ) )
             {
                 ReplaceOwnText( elem, "У Вас нет прав на просмотр данной информации." );
+                if( classDenied )
+                {
+                    foreach( XmlElement propertyElem in elem.SelectNodes( "*" ) )
+                    {
+                        propertyElem.InnerText = "У Вас нет прав на просмотр данной информации.";
+                    }
+                }
             }
         }
     }

@@ -68,7 +68,7 @@ namespace ObnoDex.MiddleTier.ObjectData
             Session.QueryCachedObjects(cachedObjects);
             foreach (DataObject cachedObject in cachedObjects)
             {
-                var sourceObjectUpdate = FindElementByAttribute(Request, "//object", "id", UnmapId(cachedObject.Id.ToString()));
+                var sourceObjectUpdate = FindElementByAttribute(Request, "//object", "id", cachedObject.Id.ToString());
                 if (cachedObject.IsDeleted)
                     TryAppendAdditionalDeletion(cachedObject, sourceObjectUpdate);
                 else if (cachedObject.IsNew)
@@ -108,7 +108,7 @@ namespace ObnoDex.MiddleTier.ObjectData
             XmlElement addObjectUpdate = null;
             foreach (MetadataProperty property in cachedObject.Class.Properties)
             {
-                if (cachedObject.IsPropertyModified(property))
+                if (cachedObject.IsPropertyModified(property) && (property.IsLink || property.IsUserField))
                 {
                     var sourcePropertyUpdate = SelectSourcePropertyUpdate(sourceObjectUpdate, property);
                     if (sourcePropertyUpdate != null)
