@@ -46,5 +46,24 @@ namespace ObnoDex.Tests
                 Assert.Equal("Скан", element.InnerText);
             }
         }
+
+        [Fact]
+        public void CommitAfterFailedCommitInsertsTheNewRow()
+        {
+            string folder = SampleApp.Copy();
+            using (DataSession session = new DataApplication(SampleApp.Id).CreateSession("manager"))
+            {
+                DataObject customer = session["Sample/Customer"].AddNew();
+                session.Commit();
+                ObjectAttachments attachments = new ObjectAttachments(customer);
+                ObjectAttachment attachment = new ObjectAttachment("b.txt", "Счёт", null);
+                attachment.SetDataFile(Path.Combine(folder, "b.txt"));
+                attachments.Add(attachment);
+                Assert.ThrowsAny<IOException>(() => attachments.Commit());
+                File.WriteAllText(Path.Combine(folder, "b.txt"), "счёт");
+                attachments.Commit();
+                Assert.Equal("Счёт", new ObjectAttachments(customer).Single().Caption);
+            }
+        }
     }
 }

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Soap;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Sydaza.ObnoDex.Runtime;
 using Xunit;
@@ -136,6 +138,57 @@ namespace ObnoDex.Tests
                 Assert.Equal("2", target.GenerateRegNo() == "1" ? target.GenerateRegNo() : null);
             }
             source.Dispose();
+        }
+
+        [Fact]
+        public void RegNoOfTwoSessionsAtOnceDiffer()
+        {
+            SampleApp.Copy();
+            using (DataSession first = NewSession())
+            using (DataSession second = NewSession())
+            using (DataSession writer = NewSession())
+            {
+                Assert.Equal("1", first.GenerateRegNo());
+                Assert.NotNull(second.Db);
+                writer.Db.BeginTransaction();
+                Task<string>[] numbers = { Task.Run(() => first.GenerateRegNo()), Task.Run(() => second.GenerateRegNo()) };
+                Thread.Sleep(500);
+                writer.Db.CommitTransaction();
+                Assert.Equal(new[] { "2", "3" }, numbers.Select(t => t.Result).OrderBy(n => n));
+            }
+        }
+
+        // A child class aggregated twice into the same parent class, told apart by a selector.
+        [Fact]
+        public void ChildListsOfSelectorCasesKeepApart()
+        {
+            string folder = SampleApp.Copy();
+            File.WriteAllText(Path.Combine(folder, "Meta", "notes.xml"),
+                "<meta><class name='Sample/OrderNote'><property name='Kind' data-type='integer'/><property name='Text' data-type='string' data-length='50'/>"
+                + "<property name='Order' purpose='aggregation' selector='Kind'><case ref-class='Sample/Order' selector-value='1'/><case ref-class='Sample/Order' selector-value='2'/></property></class></meta>");
+            XmlDocument meta = new XmlDocument();
+            meta.Load(Path.Combine(folder, "Meta", "meta-app.xml"));
+            meta.DocumentElement.AppendChild(meta.CreateElement("meta-data")).Attributes.Append(meta.CreateAttribute("src")).Value = "notes.xml";
+            meta.Save(Path.Combine(folder, "Meta", "meta-app.xml"));
+            DataId id = CreateOrder("7", "Эта");
+            using (DataSession session = NewSession())
+            {
+                DataObject order = session["Sample/Order"][id];
+                MetadataChildRef[] refs = order.Class.Childs.Where(c => c.ChildClass.Name == "Sample/OrderNote").OrderBy(c => c.AggregationRef.SelectorValue).ToArray();
+                order.GetChilds(refs[0]).AddNew().SetString("Text", "первая");
+                order.GetChilds(refs[1]).AddNew().SetString("Text", "вторая");
+                session.Commit();
+            }
+            using (DataSession session = NewSession())
+            {
+                DataObject order = session["Sample/Order"][id];
+                MetadataChildRef[] refs = order.Class.Childs.Where(c => c.ChildClass.Name == "Sample/OrderNote").OrderBy(c => c.AggregationRef.SelectorValue).ToArray();
+                Assert.Equal("вторая", order.GetChilds(refs[1]).Cast<DataObject>().Single().GetString("Text"));
+                Assert.Equal("первая", order.GetChilds(refs[0]).Cast<DataObject>().Single().GetString("Text"));
+                DataObjectChildList completed = order.GetChilds(refs[1]);
+                completed.SetCompleted(true);
+                Assert.Equal(new[] { "вторая" }, completed.Cast<DataObject>().Select(n => n.GetString("Text")));
+            }
         }
 
         [Serializable]

@@ -87,7 +87,8 @@ namespace Sydaza.InDbs
 			}
 			catch
 			{
-				RollbackTransaction();
+				if (FTransactionLevel > 0)
+					RollbackTransaction();
 				throw;
 			}
 		}
@@ -96,11 +97,11 @@ namespace Sydaza.InDbs
 		{
 			SqliteTransaction transaction = FTransaction;
 			FTransaction = null;
-			if (commit)
-				transaction.Commit();
-			else
-				transaction.Rollback();
-			transaction.Dispose();
+			using (transaction)
+				if (commit)
+					transaction.Commit();
+				else
+					transaction.Rollback();
 		}
 
 		internal SqliteCommand NewSqliteCommand(string sql)

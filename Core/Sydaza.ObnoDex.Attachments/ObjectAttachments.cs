@@ -60,6 +60,7 @@ namespace Sydaza.ObnoDex.Attachments
 		{
 			InDbDatabase db = FObject.Session.Db;
 			string folder = Path.Combine(FObject.Session.Application.Settings.Attachments.GetClassFolder(FObject.Class), FObject.Id.ToString());
+			Dictionary<ObjectAttachment, string> newIds = new Dictionary<ObjectAttachment, string>();
 			db.InTransaction(() =>
 			{
 				EnsureTable(db);
@@ -67,9 +68,9 @@ namespace Sydaza.ObnoDex.Attachments
 				{
 					if (attachment.Id == null)
 					{
-						attachment.Id = FObject.Session.GenerateId().ToString();
+						newIds[attachment] = FObject.Session.GenerateId().ToString();
 						attachment.UserAccount = FObject.Session.UserAccount;
-						db.Execute("INSERT INTO [" + TableName + "] ([OID], [ObjectId], [ObjectClass], [ReadOnly], [FileName], [FileCaption], [Description], [UserAccount]) VALUES (?, ?, ?, 0, ?, ?, ?, ?)", attachment.Id, FObject.Id, FObject.Class.Name, attachment.FileName, attachment.Caption, attachment.Description, attachment.UserAccount);
+						db.Execute("INSERT INTO [" + TableName + "] ([OID], [ObjectId], [ObjectClass], [ReadOnly], [FileName], [FileCaption], [Description], [UserAccount]) VALUES (?, ?, ?, 0, ?, ?, ?, ?)", newIds[attachment], FObject.Id, FObject.Class.Name, attachment.FileName, attachment.Caption, attachment.Description, attachment.UserAccount);
 					}
 					else
 						db.Execute("UPDATE [" + TableName + "] SET [FileCaption] = ?, [Description] = ? WHERE [OID] = ?", attachment.Caption, attachment.Description, attachment.Id);
@@ -80,6 +81,8 @@ namespace Sydaza.ObnoDex.Attachments
 					}
 				}
 			});
+			foreach (KeyValuePair<ObjectAttachment, string> newId in newIds)
+				newId.Key.Id = newId.Value;
 		}
 
 		/// <summary>Таблица с полями, которые создаёт 017 (moveSysAttachmentListXmlToDb).</summary>

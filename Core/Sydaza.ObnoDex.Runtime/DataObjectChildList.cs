@@ -50,6 +50,8 @@ namespace Sydaza.ObnoDex.Runtime
 			Load();
 			DataObject child = FParent.Session[FChildRef.ChildClass].AddNew();
 			child.SetLink(ParentProperty, FParent);
+			if (FChildRef.AggregationRef.Association.Selector != null)
+				child.SetValue(FChildRef.AggregationRef.Association.Selector, FChildRef.AggregationRef.SelectorValue);
 			FItems.Add(child);
 			return child;
 		}
@@ -62,9 +64,10 @@ namespace Sydaza.ObnoDex.Runtime
 		{
 			FItems.Clear();
 			FLoaded = completed;
+			MetadataAssociation association = FChildRef.AggregationRef.Association;
 			if (completed)
 				foreach (DataObject obj in FParent.Session[FChildRef.ChildClass].CachedObjects)
-					if (FParent.Id.Equals(obj.GetValue(ParentProperty)))
+					if (FParent.Id.Equals(obj.GetValue(ParentProperty)) && (association.Selector == null || association.Refs.FindBySelectorValue(obj.GetValue(association.Selector)) == FChildRef.AggregationRef))
 						FItems.Add(obj);
 		}
 

@@ -187,12 +187,16 @@ namespace Sydaza.ObnoDex.Runtime
 		/// <summary>Регистрационный номер: следующее значение счётчика RegNo в _ObnoDexCustomNoObject.</summary>
 		public string GenerateRegNo()
 		{
-			object last = Db.QueryValue("SELECT [LastObjectNumber] FROM [_ObnoDexCustomNoObject] WHERE [ObjectKindShortcut] = ?", "RegNo");
-			long number = last == null ? 1 : Convert.ToInt64(last) + 1;
-			if (last == null)
-				Db.Execute("INSERT INTO [_ObnoDexCustomNoObject] ([ObjectKindShortcut], [GroupNumber], [LastObjectNumber]) VALUES (?, 1, ?)", "RegNo", number);
-			else
-				Db.Execute("UPDATE [_ObnoDexCustomNoObject] SET [LastObjectNumber] = ? WHERE [ObjectKindShortcut] = ?", number, "RegNo");
+			long number = 0;
+			Db.InTransaction(() =>
+			{
+				object last = Db.QueryValue("SELECT [LastObjectNumber] FROM [_ObnoDexCustomNoObject] WHERE [ObjectKindShortcut] = ?", "RegNo");
+				number = last == null ? 1 : Convert.ToInt64(last) + 1;
+				if (last == null)
+					Db.Execute("INSERT INTO [_ObnoDexCustomNoObject] ([ObjectKindShortcut], [GroupNumber], [LastObjectNumber]) VALUES (?, 1, ?)", "RegNo", number);
+				else
+					Db.Execute("UPDATE [_ObnoDexCustomNoObject] SET [LastObjectNumber] = ? WHERE [ObjectKindShortcut] = ?", number, "RegNo");
+			});
 			return number.ToString();
 		}
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Sydaza.Utils;
 
@@ -19,13 +20,13 @@ namespace Sydaza.ObnoDex.Runtime
 			string metaFolder = Path.Combine(rootFolder, "Meta");
 			XmlDocument document = XmlUtils.LoadDocument(Path.Combine(metaFolder, "meta-app.xml"));
 			XmlElement root = document.DocumentElement;
-			foreach (XmlElement include in root.SelectNodes("meta-data[@src]"))
+			foreach (XmlElement include in root.SelectNodes("meta-data[@src]").Cast<XmlElement>().ToList())
 			{
 				foreach (XmlNode node in LoadInclude(Path.Combine(metaFolder, include.GetAttribute("src"))).DocumentElement.ChildNodes)
 					root.InsertBefore(document.ImportNode(node, true), include);
 				root.RemoveChild(include);
 			}
-			foreach (XmlElement completion in root.SelectNodes("class[@name]"))
+			foreach (XmlElement completion in root.SelectNodes("class[@name]").Cast<XmlElement>().ToList())
 			{
 				XmlElement cls = FindNamed(root, "class", completion.GetAttribute("name"));
 				if (cls == completion)
