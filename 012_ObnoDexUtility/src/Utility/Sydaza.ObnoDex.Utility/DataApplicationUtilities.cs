@@ -51,7 +51,13 @@ namespace Sydaza.ObnoDex.Utility {
 				?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className, false, ignoreCase)).FirstOrDefault(t => t != null);
 			string binFolder = Path.Combine(FSettings.RootFolder, "Web", "bin");
 			if (result == null && Directory.Exists(binFolder))
-				result = Directory.GetFiles(binFolder, "*.dll").Select(f => Assembly.LoadFrom(f).GetType(className, false, ignoreCase)).FirstOrDefault(t => t != null);
+				result = Directory.GetFiles(binFolder, "*.dll").Select(f => {
+					try {
+						return Assembly.LoadFrom(f).GetType(className, false, ignoreCase);
+					} catch (BadImageFormatException) {
+						return null;
+					}
+				}).FirstOrDefault(t => t != null);
 			if (result == null || result.IsAbstract || !result.IsSubclassOf(typeof(UtilityClass))) {
 				UtilityClassNotFoundException e = new UtilityClassNotFoundException(String.Format("Класс утилиты \"{0}\" не найден.", className));
 				if (FLog != null)
