@@ -65,7 +65,7 @@ namespace Sydaza
 				FInfos.Add(info);
 				GetObjectData(obj, info);
 				foreach(SerializationEntry se in info)
-					if(IsObject(se.ObjectType))
+					if(se.Value != null && IsObject(se.Value.GetType()))
 						AddObjectToGraph(se.Value);
 			}
 		}
@@ -127,7 +127,7 @@ namespace Sydaza
 		{
 			Serializer serializer = new Serializer();
 			serializer.Load(node);
-			return serializer.FObjects[0];
+			return serializer.FObjects.Count > 0 ? serializer.FObjects[0] : null;
 		}
 
 		private Type FindType(string typeName)
@@ -137,13 +137,11 @@ namespace Sydaza
 			if(FTypes.TryGetValue(typeName, out type) && type != null) return type;
 			foreach(Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
 			{
-				foreach(Type t in assembly.GetTypes())
+				Type t = assembly.GetType(typeName);
+				if(t != null)
 				{
-					if(t.FullName == typeName)
-					{
-						FTypes[typeName] = t;
-						return t;
-					}
+					FTypes[typeName] = t;
+					return t;
 				}
 			}
 			return null;
@@ -186,7 +184,8 @@ namespace Sydaza
 
 		private void DeserializeObjects(XmlNodeList objNodes)
 		{
-			for(int i = 0; i < FObjects.Count; i++)
+			// с конца: структура заполняется раньше, чем копируется в члены ссылающегося на неё объекта
+			for(int i = FObjects.Count - 1; i >= 0; i--)
 			{
 				object obj = FObjects[i];
 				if(obj == null) continue;
@@ -214,6 +213,11 @@ namespace Sydaza
 						LoadMember(memberNode, out memberType, out memberValue);
 						info.AddValue(memberNode.Name, memberValue, memberType);
 					}
+					if(obj is ISerializable)
+						objType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(SerializationInfo), typeof(StreamingContext) }, null).Invoke(obj, new object[] { info, FContext });
+					else
+						foreach(FieldInfo fi in objType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+							if(!fi.IsNotSerialized) fi.SetValue(obj, info.GetValue(fi.Name, fi.FieldType));
 				}
 			}
 		}
@@ -225,6 +229,8 @@ namespace Sydaza
 			FInfos.Clear();
 			CreateObjectGraph(objNodes);
 			DeserializeObjects(objNodes);
+			foreach(object obj in FObjects)
+				if(obj is IDeserializationCallback) ((IDeserializationCallback)obj).OnDeserialization(null);
 		}
 	}
 }

@@ -163,6 +163,7 @@ namespace Sydaza.Utils {
             quotationMark = ch;
           } else if (ch == '\'') { // start of a comment
             i = IndexOfNextNonEmptyLine(s, i);
+            continue;
           } else if (
             CharCanBeUsedAsIdentifierFirstChar(ch) ||
             (ch == '_') // variable name can start with "_"
@@ -175,6 +176,7 @@ namespace Sydaza.Utils {
             }
             if (string.Compare(s.Substring(i, end - i), "rem", true) == 0) {
               i = IndexOfNextNonEmptyLine(s, i);
+              continue;
             } else {
               nameStart = i;
               nameEnd = end;

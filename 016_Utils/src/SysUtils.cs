@@ -121,6 +121,10 @@ namespace Sydaza.Utils
 			{
 				return Encoding.UTF8;
 			}
+			if(IsFileStartsWith(Encoding.UTF32.GetPreamble(), filePath))
+			{
+				return Encoding.UTF32;
+			}
 			if(IsFileStartsWith(Encoding.Unicode.GetPreamble(), filePath))
 			{
 				return Encoding.Unicode;
@@ -128,10 +132,6 @@ namespace Sydaza.Utils
 			if(IsFileStartsWith(Encoding.BigEndianUnicode.GetPreamble(), filePath))
 			{
 				return Encoding.BigEndianUnicode;
-			}
-			if(IsFileStartsWith(Encoding.UTF32.GetPreamble(), filePath))
-			{
-				return Encoding.UTF32;
 			}
 			if(IsFileStartsWith(Encoding.UTF7.GetPreamble(), filePath))
 			{

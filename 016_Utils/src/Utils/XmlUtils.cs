@@ -1141,7 +1141,7 @@ namespace Sydaza.Utils
 					if (!HandleRequest(requestRoot, FResponseDocument, null))
 					{
 						// Обработка батч запросов
-						XmlElement batchResponse = XmlUtils.AppendElement(FResponseDocument, "BatchResponse");
+						XmlElement batchResponse = (XmlElement)FResponseDocument.AppendChild(FResponseDocument.CreateElement("BatchResponse"));
 						XmlDocument doc = FResponseDocument;
 						foreach (XmlNode subRequest in requestRoot.ChildNodes)
 						{

@@ -299,10 +299,12 @@ namespace Sydaza.Utils
                 case TypeCode.Double:
 					return XmlConvert.ToDouble(s);
 
+                case TypeCode.Char:
+					return XmlConvert.ToChar(s);
+
                 case TypeCode.Empty:
                 case TypeCode.Object:
                 case TypeCode.DBNull:
-                case TypeCode.Char:
                 case TypeCode.String:
                     return s;
 
