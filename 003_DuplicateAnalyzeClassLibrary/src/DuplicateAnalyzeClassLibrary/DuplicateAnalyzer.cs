@@ -38,14 +38,15 @@ namespace DuplicateAnalyzeClassLibrary
             catch (Exception e)
             {
                 string sPath = Directory.GetParent(Application.ExecutablePath).FullName;
-                string newFile = Path.Combine(sPath, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
+                string newFile = Path.Combine(sPath, "Log", DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(newFile));
                 XmlDocument xdoc = new XmlDocument();
-                xdoc.LoadXml("<?xml version=\"1.0\"?>\n<ErrorLog>\n" + e.Message + "\n</ErrorLog>");
+                xdoc.LoadXml("<?xml version=\"1.0\"?>\n<ErrorLog>\n" + System.Security.SecurityElement.Escape(e.Message) + "\n</ErrorLog>");
                 if (!string.IsNullOrEmpty(newFile))
                 {
                     xdoc.Save(newFile);
                 }
-                return lTrees;
+                throw;
             }
         }
 

@@ -79,9 +79,10 @@ namespace DuplicateAnalyzeClassLibrary
                 {
                     cell += "{!!ERROR!!}";
                     string sPath = Directory.GetParent(Application.ExecutablePath).FullName;
-                    string newFile = System.IO.Path.Combine(sPath, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
+                    string newFile = System.IO.Path.Combine(sPath, "Log", DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml");
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(newFile));
                     XmlDocument xdoc = new XmlDocument();
-                    xdoc.LoadXml("<?xml version=\"1.0\"?>\n<ErrorLog>\n" + e.Message + "\n</ErrorLog>");
+                    xdoc.LoadXml("<?xml version=\"1.0\"?>\n<ErrorLog>\n" + System.Security.SecurityElement.Escape(e.Message) + "\n</ErrorLog>");
                     if (!string.IsNullOrEmpty(newFile))
                     {
                         xdoc.Save(newFile);

@@ -23,6 +23,7 @@ namespace AccountingCardManagement.Client {
     public static void End() {
       if (FDeep > 1) {
         FDeep--;
+        return;
       }
       FDeep = 0;
       if (FForm != null) {

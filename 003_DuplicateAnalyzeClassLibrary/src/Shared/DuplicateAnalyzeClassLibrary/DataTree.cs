@@ -152,7 +152,7 @@ namespace DuplicateAnalyzeClassLibrary {
           for (int j = 0; j < children2.Count; j++) {
             DataTree child2 = children2[j];
             if (ParentDataObjects.IndexOf(child1.Data) != item.ParentDataObjects.IndexOf(child2.Data)) {
-              return false;
+              continue;
             }
             childrenIsEqual = ParentDataObjects.IndexOf(child1.Data) != -1 || child1.Equals(child2);
             if (childrenIsEqual) {
@@ -357,7 +357,8 @@ namespace DuplicateAnalyzeClassLibrary {
     private static void SaveCircleRefLog(IEnumerable<DataObject> dataObjectCircleList) {
       String dirName = System.IO.Directory.GetParent(Application.ExecutablePath).FullName;
       var xdoc = new XmlDocument();
-      String xmlFileName = System.IO.Path.Combine(dirName, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
+      String xmlFileName = System.IO.Path.Combine(dirName, "Log", DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml");
+      System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(xmlFileName));
       String xml = "<?xml version=\"1.0\"?>\n<CircleRefList>\n";
       foreach (DataObject objItem in dataObjectCircleList) {
         xml += "<" + objItem.Class.Name.Replace("/", "_") + " id='" + objItem.Id + "'/>\n";
