@@ -324,6 +324,8 @@ namespace ObnoDex.Development.Web.Lexing
             {
                 if (Pass('"'))
                     break;
+                if (Text[Position] == '\\' && Position + 1 < TextEndPosition)
+                    Position++;
                 Position++;
             }
             return true;

@@ -126,7 +126,7 @@ namespace ObnoDex.Development.Web.Html
             {
                 // Additional row for opening folders containing files.
                 string cellHtml = this.Cells[0].Html;
-                if (this.Cells[0].Html.IndexOf(">") > 0)
+                if (this.Cells[0].Html.IndexOf(">") > 0 && this.Cells[0].Html.IndexOf("</") > this.Cells[0].Html.IndexOf(">"))
                     cellHtml = this.Cells[0].Html.Substring(this.Cells[0].Html.IndexOf(">") + 1,
                         this.Cells[0].Html.IndexOf("</") - this.Cells[0].Html.IndexOf(">") - 1);
                 html.AppendFormat(

@@ -15,9 +15,9 @@ static bool CharIsNotMarkupStart(char c)
 	return c != '<' && c != '&';
 }
 
-static bool CharIsNotSemicolon(char c)
+static bool CharIsEntityName(char c)
 {
-	return c != ';';
+	return c == '#' || Char.IsLetterOrDigit(c);
 }
 
 bool TryParseEntity(ICollection<Token> tokens)
@@ -25,7 +25,7 @@ bool TryParseEntity(ICollection<Token> tokens)
 	int start = Position;
 	if (!Pass('&'))
 		return false;
-	PassWhile(CharIsNotSemicolon);
+	PassWhile(CharIsEntityName);
 	Pass(';');
 	AddToken(tokens, TokenType.HtmlEntity, start);
 	return true;
@@ -87,7 +87,7 @@ bool TryParseOpeningTag(ICollection<Token> tokens)
 	while (!EndOfText)
 	{
 		TryParseWhiteSpaces(tokens);
-		if (TryParse(tokens, ">", StringComparison.InvariantCulture, TokenType.Symbol))
+		if (EndOfText || TryParse(tokens, ">", StringComparison.InvariantCulture, TokenType.Symbol))
 			break;
 
 		if (TryParseIdentifier(tokens, TokenType.HtmlAttributeName))
