@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
 using ObnoDex.GeneratedDocsHistory;
 using Sydaza.ObnoDex.Attachments;
 using Sydaza.ObnoDex.Exchange;
@@ -56,6 +58,8 @@ namespace ObnoDex.Tests
                 export.AddObject(order);
                 export.AddObjects(session[OutputMessage.ClassName].Query(""));
                 export.SaveToZipFile(package, "secret");
+                using (ZipFile zip = new ZipFile(package))
+                    Assert.All(zip.Cast<ZipEntry>(), entry => Assert.Equal(256, entry.AESKeySize));
                 export.CopyAttachments(folder);
                 Assert.True(File.Exists(Path.Combine(folder, "Sample_Order", orderId.ToString(), "scan.txt")));
             }
@@ -75,6 +79,40 @@ namespace ObnoDex.Tests
                 FileAttachment attachment = order.Attachments.Single();
                 Assert.Equal("Скан", attachment.Caption);
                 Assert.Equal("скан", File.ReadAllText(Path.Combine(target.Settings.Attachments.GetClassFolder(order.Class), order.Id.ToString(), "scan.txt")));
+            }
+        }
+
+        // A package of Settings.xml and Data.xml only (no Attachments.xml), as bytes.
+        private static byte[] PackageWithoutAttachments(string data)
+        {
+            MemoryStream stream = new MemoryStream();
+            using (ZipOutputStream zip = new ZipOutputStream(stream))
+            {
+                zip.PutNextEntry(new ZipEntry("Settings.xml"));
+                byte[] bytes = Encoding.UTF8.GetBytes("<Settings><IdGroups/><RootObjects><RootObject Class='Sample/Customer' Id='00010000000B'/></RootObjects></Settings>");
+                zip.Write(bytes, 0, bytes.Length);
+                zip.PutNextEntry(new ZipEntry("Data.xml"));
+                bytes = Encoding.UTF8.GetBytes("<Data>" + data + "</Data>");
+                zip.Write(bytes, 0, bytes.Length);
+            }
+            return stream.ToArray();
+        }
+
+        [Fact]
+        public void PackageWithoutAttachmentsIsImportedAndAFailedImportIsNotCommitted()
+        {
+            SampleApp.Copy();
+            DataApplication application = new DataApplication(SampleApp.Id);
+            using (DataSession session = application.CreateSession("manager"))
+            {
+                byte[] failing = PackageWithoutAttachments("<Sample_Customer Id='00010000000B'><Name>Бета</Name></Sample_Customer><Sample_Unknown Id='00010000000C'/>");
+                Assert.ThrowsAny<Exception>(() => DataImport.LoadFromBytes(session, failing, null));
+            }
+            using (DataSession session = application.CreateSession("manager"))
+            {
+                Assert.Empty(session["Sample/Customer"].Query(""));
+                DataObject customer = DataImport.LoadFromBytes(session, PackageWithoutAttachments("<Sample_Customer Id='00010000000B'><Name>Бета</Name></Sample_Customer>"), null).Single();
+                Assert.Equal("Бета", customer.GetString("Name"));
             }
         }
 

@@ -212,6 +212,8 @@ namespace Sydaza.ObnoDex.Exchange
         public void LoadAttchments(ICSharpCode.SharpZipLib.Zip.ZipFile zipFile, IdConverter idConverter)
         {
             var attachmentsDoc = ExtractXmlFromZip(zipFile, "Attachments.xml");
+            if (attachmentsDoc == null)
+                return;
             var filesToDelete = new List<string>();
             try
             {
@@ -282,7 +284,7 @@ namespace Sydaza.ObnoDex.Exchange
             try
             {
                 File.WriteAllBytes(tempFileName, bytes);
-                var import = new DataImport(session);
+                var import = new DataImport(session) { IgnoreErrors = false };
                 return import.LoadFromZipFile(tempFileName, password);
             }
             finally

@@ -128,6 +128,7 @@ namespace Sydaza.ObnoDex.Exchange
 			outputStream.PutNextEntry(new ZipEntry("Settings.xml")
 			{
 				DateTime = DateTime.Now,
+				AESKeySize = outputStream.Password != null ? 256 : 0,
 				CompressionMethod = CompressionMethod.Deflated
 			});
 			document.Save(outputStream);
@@ -141,6 +142,7 @@ namespace Sydaza.ObnoDex.Exchange
 			outputStream.PutNextEntry(new ZipEntry("Data.xml")
 			{
 				DateTime = DateTime.Now,
+				AESKeySize = outputStream.Password != null ? 256 : 0,
 				CompressionMethod = CompressionMethod.Deflated
 			});
 			document.Save(outputStream);
@@ -191,6 +193,7 @@ namespace Sydaza.ObnoDex.Exchange
 						entry.ExternalFileAttributes = (int)srcInfo.Attributes;
 						entry.Size = srcInfo.Length;
 						entry.CompressionMethod = CompressionMethod.Deflated;
+						entry.AESKeySize = outputStream.Password != null ? 256 : 0;
 						using (FileStream srcInputStream = File.OpenRead(srcFileName))
 						{
 							outputStream.PutNextEntry(entry);
@@ -203,6 +206,7 @@ namespace Sydaza.ObnoDex.Exchange
 			outputStream.PutNextEntry(new ZipEntry("Attachments.xml")
 			{
 				DateTime = DateTime.Now,
+				AESKeySize = outputStream.Password != null ? 256 : 0,
 				CompressionMethod = CompressionMethod.Deflated
 			});
 			document.Save(outputStream);
