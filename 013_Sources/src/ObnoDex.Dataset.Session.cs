@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Sydaza.ObnoDex.Dataset.Wrappers;
 using Sydaza.ObnoDex.Wrappers;
+using Sydaza.Utils;
 
 namespace Sydaza.ObnoDex
 {
@@ -53,6 +55,20 @@ namespace Sydaza.ObnoDex
             , ObnoDexLoadPlan loadPlan, string conditionText, params object[] conditionParameters)
         {
             var wrapper = Wrappers.Get(abstractWrapperType);
+            // параметры "?" подставляются в условие значениями в записи выражений DataTable
+            int index = 0;
+            foreach (var parameter in conditionParameters)
+            {
+                if (!StrUtils.FindQuestionMarkInSql(conditionText, index, ref index))
+                    break;
+                var code = Convert.GetTypeCode(parameter);
+                var value = code == TypeCode.DateTime ? "#" + Convert.ToString(parameter, CultureInfo.InvariantCulture) + "#"
+                    : code == TypeCode.Empty || code == TypeCode.DBNull ? "NULL"
+                    : code == TypeCode.String || code == TypeCode.Char || code == TypeCode.Object ? "'" + parameter.ToString().Replace("'", "''") + "'"
+                    : Convert.ToString(parameter, CultureInfo.InvariantCulture);
+                conditionText = conditionText.Remove(index, 1).Insert(index, value);
+                index += value.Length;
+            }
             var data = GetTable(wrapper).Select(conditionText);
 
             var result = new List<IObnoDexObject>();

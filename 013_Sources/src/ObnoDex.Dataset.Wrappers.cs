@@ -83,7 +83,7 @@ namespace Sydaza.ObnoDex.Dataset.Wrappers
 
         public static string GetStringProperty(IObnoDexDatasetObject obj, string name)
         {
-            return obj.Data == null ? null : System.Convert.ToString(obj.Data[name]);
+            return obj.Data == null || obj.Data.IsNull(name) ? null : System.Convert.ToString(obj.Data[name]);
         }
 
         public static void SetStringProperty(IObnoDexDatasetObject obj, string name, string value)

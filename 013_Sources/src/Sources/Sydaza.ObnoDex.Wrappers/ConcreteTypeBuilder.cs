@@ -122,7 +122,8 @@ namespace Sydaza.ObnoDex.Wrappers
 				OverrideIObnoDexObjectMethods(concreteType, sessionField, dataField,
 					parentIsObnoDexObject ? ObnoDexObjectMetadata : IObnoDexObjectMetadata);
 
-				OverrideToStringWithViewNameMethod(concreteType);
+				OverrideToStringWithViewNameMethod(concreteType,
+					parentIsObnoDexObject ? ObnoDexObjectMetadata : IObnoDexObjectMetadata);
 
 				OverrideDataProperties(abstractType, concreteType, sessionField, dataField);
 
@@ -146,7 +147,6 @@ namespace Sydaza.ObnoDex.Wrappers
 					continue;
 
 				OverrideDataProperties(baseInterface, concreteType, sessionField, dataField);
-				OverrideInterfaces(concreteType, sessionField, dataField, baseInterface);
 			}
 		}
 
@@ -340,11 +340,12 @@ namespace Sydaza.ObnoDex.Wrappers
 		}
 
 
-		private void OverrideToStringWithViewNameMethod(TypeBuilder concreteType)
+		private void OverrideToStringWithViewNameMethod(TypeBuilder concreteType,
+			ObnoDexObjectClassOrInterfaceMetadata obnoDexObjectClassOrInterfaceMetadata)
 		{
 			ILGenerator il;
 
-			il = EmitUtility.OverrideMethod(concreteType, ObnoDexObjectMetadata.ToStringWithViewNameMethod,
+			il = EmitUtility.OverrideMethod(concreteType, obnoDexObjectClassOrInterfaceMetadata.ToStringWithViewNameMethod,
 				new Type[] { typeof(string) }).GetILGenerator();
 			il.Emit(OpCodes.Ldarg_0);						// push 1st argument (IObnoDexObject instance)
 			il.Emit(OpCodes.Ldarg_1);						// push 2st argument (viewName)
