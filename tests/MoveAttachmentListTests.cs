@@ -76,5 +76,30 @@ namespace ObnoDex.Tests
             Assert.False(File.Exists(secondList));
             Assert.Equal(second + "|Sample/Customer|False|c.doc|Счёт||||", Rows()[2]);
         }
+
+        [Fact]
+        public void KeepsTheListWhenTheCommitFails()
+        {
+            string folder = SampleApp.Copy(), dbInfo = Path.Combine(folder, "Meta", "_db_info.xml");
+            if (Directory.Exists(Path.Combine(folder, "Web", "Attachments")))
+                Directory.Delete(Path.Combine(folder, "Web", "Attachments"), true);
+            // A busy database makes the commit fail after a second.
+            File.WriteAllText(dbInfo, File.ReadAllText(dbInfo).Replace("Data Source=sample.db", "Data Source=sample.db;Default Timeout=1"));
+            Run(SampleApp.Id);
+            DataId id;
+            string list = AddCustomerWithList("<attachments><attachment file='a.txt' caption='Договор'/></attachments>", Encoding.UTF8, out id);
+            using (DataSession session = new DataApplication(SampleApp.Id).CreateSession())
+            using (IDataReader reader = session.Db.CreateCommand("SELECT [ID] FROM [Sample_Customer]").ExecuteReader())
+            {
+                // An unfinished read: the inserts are made, the commit cannot be.
+                Assert.True(reader.Read());
+                Assert.Contains("При обработке прикрепленных файлов объекта Sample/Customer[" + id + "] произошла ошибка", Run(SampleApp.Id, "AddFiles"));
+            }
+            Assert.True(File.Exists(list));
+            Assert.Empty(Rows());
+            Run(SampleApp.Id, "AddFiles");
+            Assert.False(File.Exists(list));
+            Assert.Equal(new[] { id + "|Sample/Customer|False|a.txt|Договор||||" }, Rows());
+        }
     }
 }

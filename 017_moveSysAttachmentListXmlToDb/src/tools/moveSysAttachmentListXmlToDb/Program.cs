@@ -140,10 +140,10 @@ namespace MoveSysAttachmentListXmlToDb {
 									}
 								}
 
+								session.Db.CommitTransaction();
+
 								// Удаляет файл
 								File.Delete(indexFile);
-
-								session.Db.CommitTransaction();
 
 							} catch {
 								session.Db.RollbackTransaction();
