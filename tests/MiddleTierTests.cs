@@ -51,7 +51,7 @@ namespace ObnoDex.Tests
         [Fact]
         public void UpdateSavesTheTreeWritesTheUpdateLogAndRaisesTheSaveEvent()
         {
-            // EventsBinderManager reloads its handlers only for another metadata version.
+            // EventsBinderManager reloads its handlers only for another metadata version (or after a load that failed).
             string meta = Path.Combine(FFolder, "Meta", "meta-app.xml");
             File.WriteAllText(meta, File.ReadAllText(meta).Replace("Version=\"1\"", "Version=\"" + Guid.NewGuid() + "\""));
             string[] ids = CreateContract();
@@ -230,6 +230,39 @@ namespace ObnoDex.Tests
             Assert.Equal(3, ids.Distinct().Count());
             XmlElement converter = Post("manager", RequestDispatcher.DbLinkHandlers, "<create-id-converter><group global-id='{OTHER}' local-id='1'/></create-id-converter>");
             Assert.Equal("2", converter.SelectSingleNode("group[@global-id='{OTHER}']/@local-id").Value);
+        }
+
+        // 005's save events (issue 28): a new metadata version makes EventsBinderManager load the handlers of this copy.
+        private void NewMetadataVersion()
+        {
+            string meta = Path.Combine(FFolder, "Meta", "meta-app.xml");
+            File.WriteAllText(meta, File.ReadAllText(meta).Replace("Version=\"1\"", "Version=\"" + Guid.NewGuid() + "\""));
+        }
+
+        [Fact]
+        public void SaveEventsRunOnceForEachNestedObject()
+        {
+            NewMetadataVersion();
+            XmlDocument request = new XmlDocument();
+            request.LoadXml("<update><object class='Sample/Contract' id='a' state='created'><aggregation role='Sample/ContractStage'>"
+                + "<object class='Sample/ContractStage' id='s' state='created'><aggregation role='Sample/Contract'>"
+                + "<object class='Sample/Contract' id='b' state='created'/></aggregation></object></aggregation></object></update>");
+            ObnoDex.Events.EventsBinderManager events = new ObnoDex.Events.EventsBinderManager(new DataApplication(SampleApp.Id));
+            events.HandleEvents("manager", request);
+            events.Commit(null);
+            Assert.Equal(new[] { "a", "b" }, File.ReadAllLines(Path.Combine(FFolder, "Web", "saved-contracts.log")).Select(line => line.Split(' ')[3]));
+        }
+
+        [Fact]
+        public void AMissingHandlerAssemblyIsLookedForAgainOnEachUpdate()
+        {
+            NewMetadataVersion();
+            string config = Path.Combine(FFolder, "Meta", "_config.xml");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<event-handlers>",
+                "<event-handlers><handler class='Sample/Contract' assembly='Missing.dll' type='Missing.Handler'>Missing.Handler, Missing</handler>"));
+            CentralServerStandIn.EnsureStarted();
+            Assert.Equal("Error", Post("manager", RequestDispatcher.ObjectDataHandlers, NewContract).Name);
+            Assert.Equal("Error", Post("manager", RequestDispatcher.ObjectDataHandlers, NewContract).Name);
         }
     }
 }

@@ -38,7 +38,15 @@ namespace ObnoDex.Events
                     return;
                 _application = application;
 
-                LoadEventHandlers();
+                try
+                {
+                    LoadEventHandlers();
+                }
+                catch
+                {
+                    _application = null;
+                    throw;
+                }
             }
         }
 
@@ -130,7 +138,7 @@ namespace ObnoDex.Events
             {
                 foreach (XmlElement childObjectElement in
                                                       objectElement.SelectNodes(
-                                                                       ".//object[@class and @id and @state]"))
+                                                                       "aggregation/object[@class and @id and @state]"))
                 {
                     HandleEvent(childObjectElement, userName);
                 }
