@@ -32,6 +32,13 @@ namespace ObnoDex.Tests
             DbRecoverer recoverer = new DbRecoverer(app);
             BrokenLinkList links = new BrokenLinkList();
             int fixedSelectors;
+            // without repairing, the link whose selector names no class is reported as broken too
+            BrokenLinkList unrepaired = new BrokenLinkList();
+            recoverer.Check(app.Metadata.Classes.Need("Sample/Order"), unrepaired, false, out fixedSelectors);
+            Assert.Equal(0, fixedSelectors);
+            Assert.Equal(2, unrepaired.Count);
+            Assert.Equal(new[] { broken.ToString(), unselected.ToString() }, new[] { unrepaired[0].Id, unrepaired[1].Id });
+
             recoverer.Check(app.Metadata.Classes.Need("Sample/Order"), links, true, out fixedSelectors);
             Assert.Equal(1, fixedSelectors);
             BrokenLink link = Assert.Single(links.ToArray(typeof(BrokenLink)) as BrokenLink[]);

@@ -49,16 +49,16 @@ namespace Sydaza.ObnoDex.Management
 
                         MetadataClass refClass = ass.Refs[0].RefClass;
 
-                        InDbCommand com = session.Db.CreateCommand(
+                        using (InDbCommand com = session.Db.CreateCommand(
                             string.Format(
                             @"SELECT [{0}], [{1}]  FROM [{2}] WHERE [{1}] NOT IN (SELECT [{3}] FROM [{4}]) AND ([{1}] IS NOT NULL AND [{1}] <> '')",
                                 metadataClass.IDProperty.DataField,
                                 ass.Property.DataField,
                                 metadataClass.DataTable,
                                 refClass.IDProperty.DataField,
-                                refClass.DataTable));
-
-                        FillBrokenLinkList(com.ExecuteReader(), ass, refClass, ref brokenLinks);
+                                refClass.DataTable)))
+                        using (IDataReader reader = com.ExecuteReader())
+                            FillBrokenLinkList(reader, ass, refClass, ref brokenLinks);
                     }
                     else
                     {
@@ -67,7 +67,7 @@ namespace Sydaza.ObnoDex.Management
                         {
                             MetadataAssociationRef assRef = ass.Refs[refIdx];
 
-                            InDbCommand com = session.Db.CreateCommand(
+                            using (InDbCommand com = session.Db.CreateCommand(
                                 string.Format(
                                 @"SELECT [{0}], [{1}] FROM [{2}]  WHERE ([{1}] IS NOT NULL AND [{1}] <> '') AND [{3}] = '{4}'  AND [{1}] NOT IN (SELECT [{5}] FROM [{6}]) ",
                                     metadataClass.IDProperty.DataField,
@@ -76,9 +76,9 @@ namespace Sydaza.ObnoDex.Management
                                     ass.Selector.DataField,
                                     EscapeSqlString(assRef.SelectorValue),
                                     assRef.RefClass.IDProperty.DataField,
-                                    assRef.RefClass.DataTable));
-
-                            FillBrokenLinkList(com.ExecuteReader(), ass, assRef.RefClass, ref brokenLinks);
+                                    assRef.RefClass.DataTable)))
+                            using (IDataReader reader = com.ExecuteReader())
+                                FillBrokenLinkList(reader, ass, assRef.RefClass, ref brokenLinks);
                         }
                         
                         BrokenLinkList refSelectorLinks = new BrokenLinkList();
@@ -87,22 +87,22 @@ namespace Sydaza.ObnoDex.Management
                         for (int refSelIdx = 1; refSelIdx < ass.Refs.Count; refSelIdx++)
                             inStatement += ", '" + EscapeSqlString(ass.Refs[refSelIdx].SelectorValue) + "'";
 
-                        InDbCommand selectorCom = session.Db.CreateCommand(
+                        using (InDbCommand selectorCom = session.Db.CreateCommand(
                             string.Format(
                             @"SELECT [{0}], [{1}] FROM [{2}] WHERE ([{1}] IS NOT NULL AND [{1}] <> '') AND ([{3}] NOT IN ({4}) OR [{3}] IS NULL)",
                                 metadataClass.IDProperty.DataField,
                                 ass.Property.DataField,
                                 metadataClass.DataTable,
                                 ass.Selector.DataField,
-                                inStatement));
- 
-                        FillBrokenLinkList(selectorCom.ExecuteReader(), ass, null, ref refSelectorLinks);
+                                inStatement)))
+                        using (IDataReader reader = selectorCom.ExecuteReader())
+                            FillBrokenLinkList(reader, ass, null, ref refSelectorLinks);
 
                         if (fixBrokenRefSelectors)
                         {
                             fixedRefSelectorsCount += RepairBrokenRefSelectors(refSelectorLinks);
-                            brokenLinks.AddRange(refSelectorLinks);
                         }
+                        brokenLinks.AddRange(refSelectorLinks);
                     }
                 }
             }
@@ -118,15 +118,15 @@ namespace Sydaza.ObnoDex.Management
                     BrokenLink link = links[i];
                     MetadataClass metadataClass = link.Association.Class;
 
-                    InDbCommand com = session.Db.CreateCommand(
+                    using (InDbCommand com = session.Db.CreateCommand(
                         string.Format(
                         @"UPDATE [{0}] SET [{1}] = NULL WHERE [{2}] = '{3}'",
                         metadataClass.DataTable,
                         link.Association.Property.DataField,
                         metadataClass.IDProperty.DataField,
                         EscapeSqlString(link.Id)
-                        ));
-                    com.Execute();        
+                        )))
+                        com.Execute();
                 }
             }
         }
