@@ -246,12 +246,14 @@ namespace ObnoDexHistory
 				if (cls.Owners.Count == 0 || cls.IsRoot)
 				{
 					XmlDocument xml = new XmlDocument(); 
-					xml.Load(GetExecutingAssemblyResource("ObnoDexHistory.HistoryDeny.xml"));
+					using (Stream stream = GetExecutingAssemblyResource("ObnoDexHistory.HistoryDeny.xml"))
+						xml.Load(stream);
 					this.ProcessDeny(cls, xml.DocumentElement, "");
 				}
 
 				XmlDocument methods = new XmlDocument();
-				methods.Load(GetExecutingAssemblyResource("ObnoDexHistory.ClassCompletion.xml"));
+				using (Stream stream = GetExecutingAssemblyResource("ObnoDexHistory.ClassCompletion.xml"))
+					methods.Load(stream);
 				XmlUtils.SetAttr(methods.DocumentElement, "name", className);
 				XmlUtils.SetAttr(methods.DocumentElement, MetadataHistoryProperty, MakeHistoryName(className));
 				bool supportsHistory = XmlUtils.GetBoolAttr(cls.SourceNode, "supports-history", true);
@@ -478,7 +480,8 @@ namespace ObnoDexHistory
 				}
 
 				XmlDocument commonHistoryStuff = new XmlDocument();
-				commonHistoryStuff.Load(GetExecutingAssemblyResource("ObnoDexHistory.HistoryCommon.xml"));
+				using (Stream stream = GetExecutingAssemblyResource("ObnoDexHistory.HistoryCommon.xml"))
+					commonHistoryStuff.Load(stream);
 				foreach (XmlNode node in commonHistoryStuff.DocumentElement.ChildNodes)
 				{
 					FHistoryRoot.AppendChild(FHistoryRoot.OwnerDocument.ImportNode(node, true));
