@@ -68,7 +68,8 @@ namespace ObnoDex.GeneratedDocsHistory {
         file.SetString("Image", fileContent);
         var docXml = new XmlDocument();
         docXml.LoadXml(genDoc.GetString("CollectXml"));
-        var fileNode = docXml.SelectSingleNode("//" + fileNodeName + "[text()='" + fileName + "']");
+        var quote = fileName.Contains("'") ? "\"" : "'";
+        var fileNode = docXml.SelectSingleNode("//" + fileNodeName + "[text()=" + quote + fileName + quote + "]");
         if (fileNode == null) {
           throw new Exception("В коллекторе не найден узел " + fileNodeName + " с файлом " + fileName);
         }
