@@ -1,8 +1,19 @@
 using System;
+using System.Collections;
+using System.Collections.Specialized;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using ActivityWebApp;
 using ObnoDex.Sample.Activity;
 using Sydaza.ObnoDex.Activity;
 using Sydaza.ObnoDex.Runtime;
+using Sydaza.ObnoDex.ServerUI;
+using Sydaza.ObnoDex.Web;
+using Sydaza.Web.UI;
 using Xunit;
 
 namespace ObnoDex.Tests
@@ -161,6 +172,144 @@ namespace ObnoDex.Tests
                 Assert.False(DataObject.Assigned(state.Executor));
                 Assert.True(state.ExpirationDate > DateTime.Now);
             }
+        }
+
+        [Fact]
+        public void UserWithoutExecutorHasNoActivities()
+        {
+            using (DataSession session = Open("stranger"))
+            {
+                new ActivitySession(session).GetCurrentUserActivities(out ActivityState[] unassigned, out ActivityState[] executing);
+                Assert.Empty(unassigned.Concat(executing));
+            }
+        }
+
+        [Fact]
+        public void ConcurrentStartsGetDistinctNumbers()
+        {
+            int[][] numbers = Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Factory.StartNew(() =>
+            {
+                using (DataSession session = Open("manager"))
+                    return Enumerable.Range(0, 50).Select(i => ActivityUtils.GetNextRcpActivityNumber(session.Db)).ToArray();
+            }, TaskCreationOptions.LongRunning))).Result;
+            Assert.Equal(Enumerable.Range(1, 100), numbers.SelectMany(n => n).OrderBy(n => n));
+        }
+
+        // A step with a plain-text info field. The same string in two fields: SOAP writes the second as a reference to the first.
+        [Serializable]
+        public class NoteState : ActivityState
+        {
+            [UiInfo]
+            public string Note = "<b>x</b>";
+            public string Copy = "<b>x</b>";
+            public IList Items;
+        }
+
+        private static StateHistory History(DataSession session)
+        {
+            DataObject data = session["Activity/State"].AddNew();
+            data.SetString("Data", ActivityUtils.Serialize(new NoteState()));
+            ((DateTimeProperty)data["StartDate"]).Value = DateTime.Now;
+            return new StateHistory(data);
+        }
+
+        [Fact]
+        public void HistoryReadsReferencedValuesAndPagesEncodeText()
+        {
+            using (DataSession session = Open("manager"))
+                History(session);
+            // The site reads an application again (MiddleTier's methods request): a history reads the new metadata.
+            new DataApplication(SampleApp.Id).Reload();
+            using (DataSession session = Open("manager"))
+                Assert.Equal("<b>x</b>", History(session).GetPropertyByName("Copy").ToString());
+
+            string html = HttpHandlerRun.Run(typeof(TextPage), "http://localhost/text.aspx", "");
+            Assert.Contains("<td class=\"value\">&lt;b&gt;x&lt;/b&gt;</td>", html);
+            Assert.Contains("<span>&lt;b&gt;x&lt;/b&gt;</span>", html);
+            Assert.Contains("&lt;b&gt;x&lt;/b&gt;", html.Substring(html.IndexOf("class=\"Caption\"")));
+            Assert.Contains("navigate(&#39;a\\u0027b&#39;)", html);
+            // The request's own check refuses a query with a tag.
+            Assert.Contains("По запросу 'a &lt; b' не найдено", HttpHandlerRun.Run(typeof(SearchPage), "http://localhost/search.aspx", "search=a < b"));
+        }
+
+        // Run by HttpHandlerRun (System.Web's encoding and pages read the web configuration): the step's history
+        // table and info field, a chart row and an interval's address with a quote.
+        public class TextPage : Page
+        {
+            protected override void OnInit(EventArgs e)
+            {
+                using (DataSession session = Open("manager"))
+                    Controls.Add(ActivityUtils.CreateActivityHistoryDetailsTable(History(session), session));
+                Panel info = new Panel();
+                EmployeeActivityWebForm page = new EmployeeActivityWebForm();
+                typeof(EmployeeActivityWebForm).GetField("FInfoPanel", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, info);
+                typeof(EmployeeActivityWebForm).GetMethod("CreateInfoControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page, new object[] { new NoteState() });
+                Controls.Add(info);
+                GanttChartControl chart = new GanttChartControl();
+                chart.AddNewRow("<b>x</b>").AddNewInterval(DateTime.Today, DateTime.Today, "", "a'b");
+                Controls.Add(chart);
+                base.OnInit(e);
+            }
+        }
+
+        // The bare request of HttpHandlerRun has no server variables: the pages get their session here.
+        private static void OpenSession(WebPage page)
+        {
+            typeof(WebPage).GetField("FSession", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, Open("manager"));
+        }
+
+        public class SearchPage : SearchWebForm
+        {
+            protected override void OnInit(EventArgs e)
+            {
+                OpenSession(this);
+                Controls.Add(PlaceHolder1 = new PlaceHolder());
+                base.OnInit(e);
+            }
+        }
+
+        // A reference editor without classes in a form whose id is not Form1.
+        public class BoxPage : WebPage
+        {
+            protected override void OnInit(EventArgs e)
+            {
+                OpenSession(this);
+                HtmlForm form = new BareForm { ID = "MainForm" };
+                Controls.Add(form);
+                form.Controls.Add(new DataObjectBox { ID = "box" });
+                base.OnInit(e);
+            }
+        }
+
+        // A form that is not the page's Form (whose rendering needs a browser): it writes its controls and scripts only.
+        public class BareForm : HtmlForm
+        {
+            protected override void OnInit(EventArgs e)
+            {
+            }
+
+            protected override void Render(HtmlTextWriter writer)
+            {
+                RenderChildren(writer);
+            }
+        }
+
+        [Fact]
+        public void EditorsTakeWhatThePostAndTheStepGive()
+        {
+            string html = HttpHandlerRun.Run(typeof(BoxPage), "http://localhost/box.aspx", "");
+            Assert.Contains("set objectRef = MainForm(controlId)", html);
+            Assert.Contains("Не задан", html);
+
+            DateTimeBox box = new DateTimeBox { Value = new DateTime(2030, 1, 2) };
+            Assert.False(box.LoadPostData("d", new NameValueCollection { { "d", "abc" } }));
+            Assert.False(box.LoadPostData("d", new NameValueCollection()));
+            Assert.Equal(new DateTime(2030, 1, 2), box.Value);
+
+            NoteState state = new NoteState();
+            ArrayList items = new ArrayList();
+            ActivityUtils.SetMemberValue(typeof(NoteState).GetField("Items"), state, items);
+            Assert.Same(items, state.Items);
         }
     }
 }

@@ -151,7 +151,7 @@ namespace ActivityWebApp
         if (current.StartDate > StartDateTimeBox.Value)
         {
           count++;
-          GanttChartRow row = chart.AddNewRow(count + ".&nbsp;" + current.Name);
+          GanttChartRow row = chart.AddNewRow(count + ".\u00A0" + current.Name);
           ProcessStateHistory(row, current);
         }
       }

@@ -188,7 +188,7 @@ namespace ActivityWebApp
         else
         {
           Label valueLabel = new Label();
-          valueLabel.Text = valueAsString;
+          valueLabel.Text = HttpUtility.HtmlEncode(valueAsString);
           valueCell.Controls.Add(valueLabel);
         }
       }

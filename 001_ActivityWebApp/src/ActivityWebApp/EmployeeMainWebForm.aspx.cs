@@ -166,7 +166,7 @@ namespace ActivityWebApp
 			int count = (int)categories[categoryName];
 			HyperLink link = new HyperLink();
 			link.Text = String.Format("{0} - {1}", categoryName==""?"Основные задачи":categoryName, count);
-			link.NavigateUrl = "EmployeeMain.aspx?category=" + categoryName;
+			link.NavigateUrl = "EmployeeMain.aspx?category=" + HttpUtility.UrlEncode(categoryName);
 			if (categoryName==FCategoryFilter)
 			{
 				link.NavigateUrl="";
@@ -268,7 +268,7 @@ namespace ActivityWebApp
 			if (SearchTextBox==null || Sydaza.Utils.StrUtils.IsNullOrEmpty(SearchTextBox.Text))
 				return;
 
-			Response.Redirect("search.aspx?search=" + SearchTextBox.Text);
+			Response.Redirect("search.aspx?search=" + HttpUtility.UrlEncode(SearchTextBox.Text));
 		}
 
 		public EmployeeMainWebForm()

@@ -49,7 +49,7 @@ namespace ActivityWebApp
 
 			if (histories.Count==0)
 			{
-				Utils.WriteLnText(PlaceHolder1, String.Format("По запросу '{0}' не найдено ни одного техпроцесса.", search));
+				Utils.WriteLnText(PlaceHolder1, String.Format("По запросу '{0}' не найдено ни одного техпроцесса.", System.Web.HttpUtility.HtmlEncode(search)));
 			}
 			else
 			{

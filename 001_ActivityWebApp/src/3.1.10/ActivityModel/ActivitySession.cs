@@ -172,7 +172,7 @@ namespace Sydaza.ObnoDex.Activity
 		{
 			string whereClauseNewStates = string.Format("({0} = 1)", StateMetadata.IsActiveProperty.Name);
 			string whereParentIsNull = string.Format("({0} is not null)", StateMetadata.ParentProperty.Name);
-			string whereCurrentUserAssignedExecutor = string.Format("({0} = '{1}')", StateMetadata.ExecutorProperty.Name, CurrentActor.Id);
+			string whereCurrentUserAssignedExecutor = string.Format("({0} = '{1}')", StateMetadata.ExecutorProperty.Name, DataObject.Assigned(CurrentActor) ? CurrentActor.Id : DataId.Empty);
 			string whereCanEval = string.Format("({0} is null AND ({1} is null OR {1} in (null{2})))", StateMetadata.ExecutorProperty.Name, 
 				StateMetadata.TypeHashProperty.Name,  StrUtils.Join(GetCurrentUserStateTypeHashes(), ",{0}", ""));
 			string whereClauseItems = string.Format("{0} AND {1} AND ({2} OR {3})", whereClauseNewStates, whereParentIsNull, whereCurrentUserAssignedExecutor, whereCanEval);

@@ -33,7 +33,9 @@ namespace Sydaza.ObnoDex.Activity
 		{
 			DateTime oldValue = Value;
 			string value = postCollection[postDataKey];
-			DateTime newValue = ((value == "") ? DateTime.MinValue : DateTime.Parse(value));
+			DateTime newValue = DateTime.MinValue;
+			if (value != "" && !DateTime.TryParse(value, out newValue))
+				return false;
 			if (!oldValue.Equals(newValue))
 			{
 				Value = newValue;

@@ -21,36 +21,39 @@ namespace Sydaza.ObnoDex.Activity
 		public static int GetNextRcpActivityNumber(InDbDatabase db)
 		{
 			int temp_activity_num = 0;
-			using (InDbCommand command = db.CreateCommand(
-							   string.Format(@"SELECT [{0}] FROM [{1}] WHERE [{2}] = ?",
-											 "LastObjectNumber",
-											 "_ObnoDexCustomNoObject",
-											 "ObjectKindShortcut"),
-							   DataType.Var))
+			db.InTransaction(() =>
 			{
-				using (DbDataReader reader = command.ExecuteReader("RcpActivity"))
+				using (InDbCommand command = db.CreateCommand(
+								   string.Format(@"SELECT [{0}] FROM [{1}] WHERE [{2}] = ?",
+												 "LastObjectNumber",
+												 "_ObnoDexCustomNoObject",
+												 "ObjectKindShortcut"),
+								   DataType.Var))
 				{
-					if (reader.Read())
-						temp_activity_num = reader.GetInt32(reader.GetOrdinal("LastObjectNumber"));
+					using (DbDataReader reader = command.ExecuteReader("RcpActivity"))
+					{
+						if (reader.Read())
+							temp_activity_num = reader.GetInt32(reader.GetOrdinal("LastObjectNumber"));
+					}
 				}
-			}
-			temp_activity_num++;
-			if (temp_activity_num == 1)
-				db.Execute(string.Format(
-							   @"INSERT INTO [{0}] ([{1}], [GroupNumber], [{2}]) VALUES ('{3}', 1, {4})",
-							   "_ObnoDexCustomNoObject",
-							   "ObjectKindShortcut",
-							   "LastObjectNumber",
-							   "RcpActivity",
-							   temp_activity_num));
-			else
-				db.Execute(string.Format(
-							   @"UPDATE [{0}] SET [{1}] = {2} WHERE [{3}] = '{4}' ",
-							   "_ObnoDexCustomNoObject",
-							   "LastObjectNumber",
-							   temp_activity_num,
-							   "ObjectKindShortcut",
-							   "RcpActivity"));
+				temp_activity_num++;
+				if (temp_activity_num == 1)
+					db.Execute(string.Format(
+								   @"INSERT INTO [{0}] ([{1}], [GroupNumber], [{2}]) VALUES ('{3}', 1, {4})",
+								   "_ObnoDexCustomNoObject",
+								   "ObjectKindShortcut",
+								   "LastObjectNumber",
+								   "RcpActivity",
+								   temp_activity_num));
+				else
+					db.Execute(string.Format(
+								   @"UPDATE [{0}] SET [{1}] = {2} WHERE [{3}] = '{4}' ",
+								   "_ObnoDexCustomNoObject",
+								   "LastObjectNumber",
+								   temp_activity_num,
+								   "ObjectKindShortcut",
+								   "RcpActivity"));
+			});
 			return temp_activity_num;
 		}
 
@@ -139,7 +142,7 @@ namespace Sydaza.ObnoDex.Activity
 				TableCell cell = row.Cells[1];
 				cell.CssClass = "value";
 				if (!(property is StateHistoryDataObjectProperty))
-					cell.Text = property.ToString();
+					cell.Text = System.Web.HttpUtility.HtmlEncode(property.ToString());
 				else
 				{
 					StateHistoryDataObjectProperty objectProperty = (StateHistoryDataObjectProperty)property;
@@ -268,7 +271,7 @@ namespace Sydaza.ObnoDex.Activity
 				{
 					if (value is DataObject && ((DataObject) value).IsUntypedNull)
 						value = null;
-					else if (!value.GetType().IsSubclassOf(type))
+					else if (!type.IsInstanceOfType(value))
 						value = Convert.ChangeType(value, type);
 				}
 				catch (Exception ex)

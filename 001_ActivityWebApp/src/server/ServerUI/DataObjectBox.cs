@@ -90,7 +90,7 @@ namespace Sydaza.ObnoDex.ServerUI
 		private string FClassNames;
 		public string ClassNames
 		{
-			get {return FClassNames;}
+			get {return (FClassNames != null) ? FClassNames : String.Empty;}
 			set {FClassNames = value;}
 		}
 
@@ -126,7 +126,6 @@ namespace Sydaza.ObnoDex.ServerUI
 			{
 				string name = classNames[i];
 				if (name.Length == 0) continue;
-				classCount++;
 				output.AddAttribute(HtmlTextWriterAttribute.Value, name);
 				output.RenderBeginTag(HtmlTextWriterTag.Option);
 				output.Write(session.Application.Metadata.Classes.Need(name).Caption);
@@ -206,7 +205,7 @@ namespace Sydaza.ObnoDex.ServerUI
 				"\r\nsub DataObjectBoxAction(byval controlId, byval action)\r\n" +
 				"dim className, objectId, selector, objectRef, result\r\n\r\n" +
 				"set selector = document.all(controlId+ \"ClassSelector\")\r\n"+
-				"set objectRef = Form1(controlId)\r\n" +
+				"set objectRef = " + controlId + "(controlId)\r\n" +
 				"if (Len(objectRef.value) > 0) then\r\n" +
 				"\tobjectId = Left(objectRef.value, 12)\r\n" +
 				"\tclassName = Right(objectRef.value, Len(objectRef.value) - 13)\r\n" +

@@ -527,7 +527,7 @@ namespace Sydaza.ObnoDex.Activity
         public readonly StateHistoryList Start = new StateHistoryList();
         public readonly bool IsActive;
         public StateHistory Parent;
-        static StateMetadata Metadata;
+        StateMetadata Metadata;
 
         public bool NeverExpired { get { return ExpirationDate == DateTime.MinValue; } }
         public bool Expired
@@ -580,8 +580,8 @@ namespace Sydaza.ObnoDex.Activity
             {
                 if (subNode.LocalName == "DataObjectRef") continue;
                 string caption = subNode.Name;
-                string value = subNode.InnerText;
 				XmlNode xmlNode = ProcessRefNodes(subNode);
+                string value = xmlNode.InnerText;
                 StateHistoryProperty prop = null;
                 if (xmlNode.LocalName == "DataObjectRef")
                     prop = new StateHistoryDataObjectProperty(caption,

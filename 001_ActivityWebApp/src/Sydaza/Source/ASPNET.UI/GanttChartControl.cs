@@ -211,7 +211,7 @@ namespace Sydaza.Web.UI
 			output.RenderBeginTag(HtmlTextWriterTag.Td);
 			output.RenderBeginTag(HtmlTextWriterTag.Div);
 
-			output.Write(row.Caption);
+			output.Write(HttpUtility.HtmlEncode(row.Caption));
 
 			output.RenderEndTag(); //div
 			output.RenderEndTag(); //td
@@ -284,7 +284,7 @@ namespace Sydaza.Web.UI
 			if (!StrUtils.IsNullOrEmpty(interval.Url))
 			{
 				output.AddStyleAttribute("cursor", "hand");
-				output.AddAttribute(HtmlTextWriterAttribute.Onclick, string.Format("javascript:navigate('{0}')", interval.Url));
+				output.AddAttribute(HtmlTextWriterAttribute.Onclick, string.Format("javascript:navigate('{0}')", HttpUtility.JavaScriptStringEncode(interval.Url)));
 			}
 
 			output.RenderBeginTag(HtmlTextWriterTag.Div);
