@@ -122,7 +122,7 @@ namespace MyNamespace
 
         private static bool IsTextSatisfyFilterCriteria(string text, string filter)
         {
-            return string.IsNullOrEmpty(filter) || (text.IndexOf(filter, 0, StringComparison.CurrentCultureIgnoreCase) >= 0);
+            return string.IsNullOrEmpty(filter) || (text != null && text.IndexOf(filter, 0, StringComparison.CurrentCultureIgnoreCase) >= 0);
         }
 
         public void SetFilter(string filter)

@@ -172,6 +172,7 @@ namespace DuplicateAnalyze
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString(), "Произошла ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                FRepeatedObjects = new List<DataTreeList>();
             }
             finally
             {
@@ -592,6 +593,7 @@ namespace DuplicateAnalyze
 
         private void ShowForm_Load(object sender, EventArgs e)
         {
+            Application.Idle -= Application_Idle;
             Application.Idle += Application_Idle;
 
             TopLevelList = new TopLevelList();
@@ -665,15 +667,18 @@ namespace DuplicateAnalyze
             if (System.Windows.Forms.MessageBox.Show("Применить изменения в базе данных?\n", "", System.Windows.Forms.MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 string executablePath = Directory.GetParent(Application.ExecutablePath).FullName;
-                string logFile = Path.Combine(executablePath, "Log", DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml");
+                string logFile = Path.Combine(executablePath, "Log", DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml");
                 Directory.CreateDirectory(Directory.GetParent(logFile).FullName);
 
-                PrepareValues();
+                if (!PrepareValues())
+                    return;
 
                 DataTree.UseFullSearchCriteriaForAggregates = ПолныеКритерииПоискаДляАгрегатовToolStripMenuItem.Checked;
                 DataTree.RemoveSelfRefs = УдалятьСсылкиНаСебяToolStripMenuItem.Checked;
                 String result = "";
                 result = RemoveDuplicates();
+                if (result == null)
+                    return;
 
                 XmlDocument xml = new System.Xml.XmlDocument();
                 xml.LoadXml("<?xml version=\"1.0\"?>\n<ReplaceLog>\n" + result + "\n</ReplaceLog>");
@@ -714,6 +719,8 @@ namespace DuplicateAnalyze
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString(), "Произошла ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                FSession.Rollback();
+                result = null;
             }
             finally
             {
@@ -727,7 +734,7 @@ namespace DuplicateAnalyze
         /// <summary>
         /// Вычисляет значения эталонных объектов и помечает объекты на удаление
         /// </summary>
-        private void PrepareValues()
+        private bool PrepareValues()
         {
             LongOperation.Begin("Подготовка групп дубликатов к удалению...");
             try
@@ -742,11 +749,13 @@ namespace DuplicateAnalyze
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString(), "Произошла ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
             finally
             {
                 LongOperation.End();
             }
+            return true;
         }
 
         /// <summary>
@@ -960,6 +969,7 @@ namespace DuplicateAnalyze
 
         private void ShowForm_FormClosed(object sender, FormClosedEventArgs e)
         {
+            Application.Idle -= Application_Idle;
             while (FShownDetailsForms.Count > 0)
             {
                 FShownDetailsForms[0].Close();

@@ -219,7 +219,7 @@ namespace DuplicateAnalyze
                 if (value == FIsEtalon)
                     return;
 
-                ParentTopLevelRow.EtalonTree = DataTree;
+                ParentTopLevelRow.EtalonTree = value ? DataTree : null;
                 FIsEtalon = value;
 
                 foreach (var item in ParentTopLevelRow.SecondLevel)

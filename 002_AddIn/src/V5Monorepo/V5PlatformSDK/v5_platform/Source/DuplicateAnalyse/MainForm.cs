@@ -663,6 +663,8 @@ namespace DuplicateAnalyze
             }
             catch
             {
+                FServer = null;
+                Applications = null;
                 MessageBox.Show("Неверный формат файла конфигурации", "Ошибка загрузки конфигурации");
             }
             finally
@@ -684,7 +686,7 @@ namespace DuplicateAnalyze
             {
                 using (DataSession session = FApplication.CreateSession())
                 {
-                    string objectView = FCurrentClass.ObjectViews[FObjectViewComboBox.SelectedIndex].Name;
+                    string objectView = FObjectViewComboBox.SelectedIndex < 0 ? null : FCurrentClass.ObjectViews[FObjectViewComboBox.SelectedIndex].Name;
                     //Ловим все исключения выемки данных
                     List<DataTreeList> l_groupedDataList = SearchForDuplicates(session, l_searchCriteria);
 
@@ -705,7 +707,7 @@ namespace DuplicateAnalyze
                     }
                     else
                     {
-                        SetStatus("Анализ завершен - дубликатов не найдено");
+                        SetStatus(l_groupedDataList == null ? "Анализ прерван - произошла ошибка" : "Анализ завершен - дубликатов не найдено");
                     }
                 }
             }
@@ -742,6 +744,7 @@ namespace DuplicateAnalyze
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString(), "Произошла ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                l_groupedDataList = null;
             }
             finally
             {
@@ -928,7 +931,7 @@ namespace DuplicateAnalyze
             if (l_dlgResult == DialogResult.OK)
             {
                 SetStatus("Сохранение конфигурации...");
-                string objectView = FCurrentClass.ObjectViews[FObjectViewComboBox.SelectedIndex].Name;
+                string objectView = FObjectViewComboBox.SelectedIndex < 0 ? null : FCurrentClass.ObjectViews[FObjectViewComboBox.SelectedIndex].Name;
                 SearchCriteria l_searchCriteria = new SearchCriteria(FCurrentClass);
                 FillSearchCriteria(FPropertiesTreeView.Nodes, l_searchCriteria);
                 string l_criteriaXml = l_searchCriteria.ToXml(objectView, FИспользоватьСсылкиДляАгрегированияToolStripMenuItem.Checked, FУдалятьСсылкиНаСебяToolStripMenuItem.Checked,
