@@ -119,11 +119,10 @@ namespace Sydaza.ObnoDex.Wrappers
 				// override Equals, ToString, Data, Session, IsNull, Deleted, Id, ClassName, Delete
 				OverrideObjectMethods(concreteType);
 
-				OverrideIObnoDexObjectMethods(concreteType, sessionField, dataField,
-					parentIsObnoDexObject ? ObnoDexObjectMetadata : IObnoDexObjectMetadata);
+				ObnoDexObjectClassOrInterfaceMetadata objectMetadata = parentIsObnoDexObject ? ObnoDexObjectMetadata : IObnoDexObjectMetadata;
+				OverrideIObnoDexObjectMethods(concreteType, sessionField, dataField, objectMetadata);
 
-				OverrideToStringWithViewNameMethod(concreteType,
-					parentIsObnoDexObject ? ObnoDexObjectMetadata : IObnoDexObjectMetadata);
+				OverrideToStringWithViewNameMethod(concreteType, objectMetadata);
 
 				OverrideDataProperties(abstractType, concreteType, sessionField, dataField);
 

@@ -294,14 +294,6 @@ namespace ObnoDex.MiddleTier.ObjectData
             return null;
         }
 
-        private string UnmapId(string newId)
-        {
-            if (FIdMappingElement == null)
-                return newId;
-            var idElement = FindElementByAttribute(FIdMappingElement, "id", "new", newId);
-            return idElement != null ? NeedAttribute(idElement, "old") : newId;
-        }
-
         private static XmlElement[] SelectPropertyElements(XmlNode parentElement, string propertyFilter)
         {
             var result = new List<XmlElement>();
