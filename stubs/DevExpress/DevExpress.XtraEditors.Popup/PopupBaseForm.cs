@@ -1,4 +1,4 @@
-// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in AddIn.
 using System;
 using System.Drawing;
 using System.Windows.Forms;

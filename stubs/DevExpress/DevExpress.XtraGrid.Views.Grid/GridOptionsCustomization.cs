@@ -1,4 +1,4 @@
-// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in AddIn.
 namespace DevExpress.XtraGrid.Views.Grid
 {
     /// <summary>AllowSort lets a click on a column header sort the rows; AllowColumnMoving lets the user drag columns. The rest is held only.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in 002_AddIn.
+// Stand-in for the DevExpress WinForms controls (commercial, not to be had here), written from the callers in AddIn.
 namespace DevExpress.XtraGrid.Views.Grid
 {
     /// <summary>Held only: the grid here highlights the focused row, and keeps it highlighted when it loses the focus.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the Ingeo GIS COM API (type library InScripting; Windows only, not to be had here):
-// the pen and brush of a standard painter as 011_Spatial uses them.
+// the pen and brush of a standard painter as Spatial uses them.
 namespace InScripting
 {
 	public enum TInPenStyle { ips_solid, ips_clear }

@@ -1,4 +1,4 @@
-// Stand-in for the Ingeo GIS COM API (type library Ingeo; Windows only, not to be had here): the enums 011_Spatial uses.
+// Stand-in for the Ingeo GIS COM API (type library Ingeo; Windows only, not to be had here): the enums Spatial uses.
 using System;
 
 namespace Ingeo

@@ -1,5 +1,5 @@
 // Stand-in for the Ingeo GIS COM API (type library Ingeo; Windows only, not to be had here):
-// the interfaces with the members 011_Spatial calls. Local IDs are 12 hex digits (ID-space alias and number).
+// the interfaces with the members Spatial calls. Local IDs are 12 hex digits (ID-space alias and number).
 using System.Collections;
 using InScripting;
 

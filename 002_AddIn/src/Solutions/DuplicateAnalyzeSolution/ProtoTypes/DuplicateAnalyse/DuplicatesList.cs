@@ -1,4 +1,0 @@
-namespace MyNamespace
-{
-    public delegate void GetItemDisplayTextEventHandler(object sender, GetItemDisplayTextEventArgs e);
-}

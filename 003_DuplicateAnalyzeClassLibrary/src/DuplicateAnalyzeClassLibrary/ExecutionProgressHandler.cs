@@ -1,4 +1,0 @@
-namespace DuplicateAnalyzeClassLibrary
-{
-    public delegate void ExecutionProgressHandler(int progressValue);
-}

@@ -1,7 +1,0 @@
-namespace ObnoDex.Development.Web
-{
-    public interface IHtmlBuilderContext
-    {
-        int GenerateDetailsId();
-    }
-}

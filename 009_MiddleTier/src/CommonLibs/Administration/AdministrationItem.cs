@@ -1,4 +1,0 @@
-namespace ObnoDex.MiddleTier.Administration
-{
-    public delegate void AdministrationItemPropertyChangedEventHandler(AdministrationItem sender, AdministrationItemPropertyChangedEventHandlerArgs args);
-}

@@ -1,8 +1,0 @@
-namespace Sydaza.ObnoDex.Runtime.CollectData
-{
-  /// <summary>Текст представления объекта.</summary>
-  public class GetViewStatement : Statement
-  {
-    public string ViewName { get; set; }
-  }
-}

@@ -1,7 +1,0 @@
-namespace ObnoDex.MiddleTier
-{
-    public interface IConfiguration
-    {
-        string DataApplicationId { get; }
-    }
-}

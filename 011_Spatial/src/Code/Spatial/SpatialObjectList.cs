@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace ObnoDex.Spatial
-{
-	public class SpatialObjectList : List<SpatialObject>
-	{
-
-	}
-}

@@ -1,6 +1,0 @@
-namespace ObnoDex.Spatial
-{
-	internal class Utility
-	{
-		}
-}

@@ -1,9 +1,0 @@
-using System.Data;
-
-namespace Sydaza.ObnoDex.Dataset.Wrappers
-{
-	public interface IObnoDexDatasetObject : IObnoDexObject
-	{
-		DataRow Data { get; }
-	}
-}

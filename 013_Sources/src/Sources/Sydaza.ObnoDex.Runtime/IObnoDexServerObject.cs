@@ -1,7 +1,0 @@
-namespace Sydaza.ObnoDex.Runtime.Wrappers
-{
-	public interface IObnoDexServerObject : IObnoDexObject
-	{
-		DataObject Data { get; }
-	}
-}
