@@ -1,0 +1,4 @@
+namespace DuplicateAnalyzeClassLibrary
+{
+    public delegate void ExecutionProgressHandler(int progressValue);
+}
