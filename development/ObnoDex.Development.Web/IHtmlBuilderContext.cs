@@ -1,0 +1,7 @@
+namespace ObnoDex.Development.Web
+{
+    public interface IHtmlBuilderContext
+    {
+        int GenerateDetailsId();
+    }
+}
