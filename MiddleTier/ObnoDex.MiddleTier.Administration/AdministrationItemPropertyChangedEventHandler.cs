@@ -1,0 +1,4 @@
+namespace ObnoDex.MiddleTier.Administration
+{
+    public delegate void AdministrationItemPropertyChangedEventHandler(AdministrationItem sender, AdministrationItemPropertyChangedEventHandlerArgs args);
+}

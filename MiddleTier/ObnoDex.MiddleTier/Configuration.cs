@@ -1,0 +1,7 @@
+namespace ObnoDex.MiddleTier
+{
+    public interface IConfiguration
+    {
+        string DataApplicationId { get; }
+    }
+}
