@@ -1,0 +1,13 @@
+namespace ObnoDex.ServerConfigurator
+{
+  /// <summary>Версия установленного IIS (HKLM\SOFTWARE\Microsoft\InetStp\MajorVersion).</summary>
+  public struct IisVersion
+  {
+    public readonly int Major;
+
+    public IisVersion(int major)
+    {
+      Major = major;
+    }
+  }
+}
