@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ObnoDex.Spatial
+{
+	public class SpatialObjectList : List<SpatialObject>
+	{
+
+	}
+}

@@ -1,0 +1,6 @@
+namespace ObnoDex.Spatial
+{
+	internal class Utility
+	{
+		}
+}
