@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace Sydaza.ObnoDex.Dataset.Wrappers
+{
+	public interface IObnoDexDatasetObject : IObnoDexObject
+	{
+		DataRow Data { get; }
+	}
+}

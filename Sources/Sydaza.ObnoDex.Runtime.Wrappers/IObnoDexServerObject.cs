@@ -1,0 +1,7 @@
+namespace Sydaza.ObnoDex.Runtime.Wrappers
+{
+	public interface IObnoDexServerObject : IObnoDexObject
+	{
+		DataObject Data { get; }
+	}
+}
