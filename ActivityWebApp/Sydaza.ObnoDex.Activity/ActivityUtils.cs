@@ -9,7 +9,7 @@ using System.Runtime.Serialization.Formatters.Soap;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Sydaza.Utils;
-using DbDataReader = System.Data.IDataReader;
+using System.Data;
 using Sydaza.InDbs;
 using Sydaza.ObnoDex.Runtime;
 using Sydaza.ObnoDex;
@@ -30,7 +30,7 @@ namespace Sydaza.ObnoDex.Activity
 												 "ObjectKindShortcut"),
 								   DataType.Var))
 				{
-					using (DbDataReader reader = command.ExecuteReader("RcpActivity"))
+					using (IDataReader reader = command.ExecuteReader("RcpActivity"))
 					{
 						if (reader.Read())
 							temp_activity_num = reader.GetInt32(reader.GetOrdinal("LastObjectNumber"));
