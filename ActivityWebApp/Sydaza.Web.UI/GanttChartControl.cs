@@ -25,7 +25,7 @@ namespace Sydaza.Web.UI
 			Finish = finish;
 		}
 
-		public int Days { get { return (int)(Finish - Start).Days; } }
+		public int Days { get { return (Finish - Start).Days; } }
 
 		//разделение интервала на интервалы, не проходящие границы месяца или года
 		public enum SplitBy { Months, Years }
