@@ -138,8 +138,8 @@ namespace ActivityWebApp
 			ActivityPlaceHolder.Controls.Clear();
 			CategoryPlaceHolder.Controls.Clear();
 
-			ActivityState[] executed, exec_newly;
-			ActivitySession.GetCurrentUserActivities(out executed, out exec_newly);
+			ActivityState[] unassigned, executing;
+			ActivitySession.GetCurrentUserActivities(out unassigned, out executing);
 
 			Hashtable categories = new Hashtable();
 			categories.Add("", 0);
@@ -147,8 +147,8 @@ namespace ActivityWebApp
 			Table t = ActivityUtils.CreateTable(2, 1);
 			t.CssClass = "mainPlaceholder";
 			ActivityPlaceHolder.Controls.Add(t);
-			AddStateControls(t.Rows[0].Cells[0], "Выполняемые", exec_newly, "CurrentActivities", categories);
-			AddStateControls(t.Rows[1].Cells[0], "Поступившие", executed, "OtherActivities", categories);
+			AddStateControls(t.Rows[0].Cells[0], "Выполняемые", executing, "CurrentActivities", categories);
+			AddStateControls(t.Rows[1].Cells[0], "Поступившие", unassigned, "OtherActivities", categories);
 
 			RenderCategory(categories, "");
 			foreach (string category in categories.Keys)

@@ -171,13 +171,13 @@ namespace Sydaza.ObnoDex.Activity
 		public void GetCurrentUserActivities(out ActivityState[] unassigned, out ActivityState[] executing)
 		{
 			string whereClauseNewStates = string.Format("({0} = 1)", StateMetadata.IsActiveProperty.Name);
-			string whereParentIsNull = string.Format("({0} is not null)", StateMetadata.ParentProperty.Name);
+			string whereParentIsNotNull = string.Format("({0} is not null)", StateMetadata.ParentProperty.Name);
 			string whereCurrentUserAssignedExecutor = string.Format("({0} = '{1}')", StateMetadata.ExecutorProperty.Name, DataObject.Assigned(CurrentActor) ? CurrentActor.Id : DataId.Empty);
 			string whereCanEval = string.Format("({0} is null AND ({1} is null OR {1} in (null{2})))", StateMetadata.ExecutorProperty.Name, 
 				StateMetadata.TypeHashProperty.Name,  StrUtils.Join(GetCurrentUserStateTypeHashes(), ",{0}", ""));
-			string whereClauseItems = string.Format("{0} AND {1} AND ({2} OR {3})", whereClauseNewStates, whereParentIsNull, whereCurrentUserAssignedExecutor, whereCanEval);
+			string whereClauseItems = string.Format("{0} AND {1} AND ({2} OR {3})", whereClauseNewStates, whereParentIsNotNull, whereCurrentUserAssignedExecutor, whereCanEval);
 			DataObjectList dataObjects = StateDataStorage.Query("<query-all-properties/><Data/>", whereClauseItems);
-			var assignedList = new ArrayList();
+			var unassignedList = new ArrayList();
 			var executingList = new ArrayList();
 
 			foreach (DataObject dataObject in dataObjects)
@@ -189,12 +189,12 @@ namespace Sydaza.ObnoDex.Activity
 				if (DataObject.SameObjects(state.Executor, CurrentActor))
 					executingList.Add(state);
 				else if (StateTypeRolesIntersectsWithCurrentUserRoles(state.GetType()))
-					assignedList.Add(state);
+					unassignedList.Add(state);
 			}
 
-			assignedList.Sort(new ActivityStateComparerByStartDate());
-			unassigned = new ActivityState[assignedList.Count];
-			assignedList.CopyTo(unassigned);
+			unassignedList.Sort(new ActivityStateComparerByStartDate());
+			unassigned = new ActivityState[unassignedList.Count];
+			unassignedList.CopyTo(unassigned);
 
 			executingList.Sort(new ActivityStateComparerByStartDate());
 			executing = new ActivityState[executingList.Count];
@@ -220,17 +220,17 @@ namespace Sydaza.ObnoDex.Activity
 				throw new ActivityException.StateNotFound(id);
 
 			DataId topStateId = ((LinkProperty) stateData[StateMetadata.TopStateProperty]).Value.Id;
-			DataObjectList stages = StateDataStorage.Query("<query-all-properties/><Activity_ExecutionStage><query-view name='default'/></Activity_ExecutionStage>",
+			DataObjectList dataObjects = StateDataStorage.Query("<query-all-properties/><Activity_ExecutionStage><query-view name='default'/></Activity_ExecutionStage>",
 				string.Format("{0} = '{1}' AND {2} = 1", StateMetadata.TopStateProperty.Name, topStateId, StateMetadata.IsActiveProperty.DataField));
-			var dataObjects = new ArrayList();
-			foreach (DataObject dataObject in stages)
+			var states = new ArrayList();
+			foreach (DataObject dataObject in dataObjects)
 			{
 				result = CreateStateFromDataObject(dataObject);
-				dataObjects.Add(result);
+				states.Add(result);
 				FStatesCache.Add(result.Id, result);
 			}
 
-			foreach (ActivityState state in dataObjects)
+			foreach (ActivityState state in states)
 				state.SetParent((ActivityState)FStatesCache[state.ParentId]);
 
 			return (ActivityState)FStatesCache[id];
