@@ -622,11 +622,11 @@ namespace ActivityWebApp
         var compositeName = compositeNameAndContentTable.Rows[0].Cells[0];
         compositeName.Text = stateHistory.Name;
         compositeName.CssClass = "historyItem";
-        var compositeNameAndState = compositeNameAndContentTable.Rows[1].Cells[0];
-        compositeNameAndState.CssClass = "historySubStatesPlaceholder";
+        var compositeContent = compositeNameAndContentTable.Rows[1].Cells[0];
+        compositeContent.CssClass = "historySubStatesPlaceholder";
         var compositeStatesTable = ActivityUtils.CreateTable(1, 1);
         compositeStatesTable.Width = new Unit("100%");
-        compositeNameAndState.Controls.Add(compositeStatesTable);
+        compositeContent.Controls.Add(compositeStatesTable);
         ProcessNext(compositeStatesTable.Rows[0].Cells[0], stateHistory.Start);
       }
       else
