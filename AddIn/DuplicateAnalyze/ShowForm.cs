@@ -675,8 +675,7 @@ namespace DuplicateAnalyze
 
                 DataTree.UseFullSearchCriteriaForAggregates = ПолныеКритерииПоискаДляАгрегатовToolStripMenuItem.Checked;
                 DataTree.RemoveSelfRefs = УдалятьСсылкиНаСебяToolStripMenuItem.Checked;
-                String result = "";
-                result = RemoveDuplicates();
+                String result = RemoveDuplicates();
                 if (result == null)
                     return;
 
@@ -893,7 +892,7 @@ namespace DuplicateAnalyze
 
         private DataObject GetSelectedDataObject()
         {
-            return FSelectedSecondLevelRow == null ? null : FSelectedSecondLevelRow.DataTree.Data as DataObject;
+            return FSelectedSecondLevelRow == null ? null : FSelectedSecondLevelRow.DataTree.Data;
         }
 
         /// <summary>

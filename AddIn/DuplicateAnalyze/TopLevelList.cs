@@ -90,13 +90,13 @@ namespace DuplicateAnalyze
 
         public bool SetEtalon()
         {
-            if ((object)EtalonTree != null)
+            if (EtalonTree != null)
                 return false;
             EtalonTree = DuplicateAnalyzer.GetEtalon(FSession, Group);
 
             foreach (var item in SecondLevel)
             {
-                if ((object)item.DataTree.Data == (object)EtalonTree.Data)
+                if (item.DataTree.Data == EtalonTree.Data)
                 {
                     item.IsEtalon = true;
                 }
