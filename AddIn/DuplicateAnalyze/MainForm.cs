@@ -374,7 +374,7 @@ namespace DuplicateAnalyze
             this.FClassComboBox.SelectedObject = null;
             this.FClassComboBox.Size = new System.Drawing.Size(516, 22);
             this.FClassComboBox.TabIndex = 5;
-            this.FClassComboBox.SelectedObjectChanged += new System.EventHandler(this.СlassComboBoxSelectedObjectChanged);
+            this.FClassComboBox.SelectedObjectChanged += new System.EventHandler(this.ClassComboBoxSelectedObjectChanged);
             // 
             // MainForm
             // 
@@ -912,7 +912,7 @@ namespace DuplicateAnalyze
             FConfigurationLoaded = false;
         }
 
-        private void СlassComboBoxSelectedObjectChanged(object sender, EventArgs e)
+        private void ClassComboBoxSelectedObjectChanged(object sender, EventArgs e)
         {
             if (!FConfigurationLoaded)
                 FillRootProperties();

@@ -297,7 +297,7 @@ namespace DuplicateAnalyze
             this.IsEtalonCheckEdit.CheckStyle = ((DevExpress.XtraEditors.Controls.CheckStyles)(((DevExpress.XtraEditors.Controls.CheckStyles.Default | DevExpress.XtraEditors.Controls.CheckStyles.UserDefined1) 
             | DevExpress.XtraEditors.Controls.CheckStyles.UserDefined2)));
             this.IsEtalonCheckEdit.Name = "IsEtalonCheckEdit";
-            this.IsEtalonCheckEdit.CheckedChanged += new System.EventHandler(this.RepositoryItemCheckEdit2CheckedChanged);
+            this.IsEtalonCheckEdit.CheckedChanged += new System.EventHandler(this.IsEtalonCheckEditCheckedChanged);
             // 
             // ObjectViewColumn
             // 
@@ -386,7 +386,7 @@ namespace DuplicateAnalyze
             // 
             this.IsToCommitCheckEdit.AccessibleRole = System.Windows.Forms.AccessibleRole.CheckButton;
             this.IsToCommitCheckEdit.Name = "IsToCommitCheckEdit";
-            this.IsToCommitCheckEdit.CheckedChanged += new System.EventHandler(this.RepositoryItemCheckEdit1CheckedChanged);
+            this.IsToCommitCheckEdit.CheckedChanged += new System.EventHandler(this.IsToCommitCheckEditCheckedChanged);
             // 
             // GroupCountColumn
             // 
@@ -873,7 +873,7 @@ namespace DuplicateAnalyze
                 }
         }
 
-        private void RepositoryItemCheckEdit1CheckedChanged(object sender, EventArgs e)
+        private void IsToCommitCheckEditCheckedChanged(object sender, EventArgs e)
         {
             TopLevelList[FirstLevelView.GetDataSourceRowIndex(FirstLevelView.FocusedRowHandle)].IsToCommit = ((CheckEdit)sender).Checked;
             FSelectAllCheckBoxMouseClicked = false;
@@ -900,7 +900,7 @@ namespace DuplicateAnalyze
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void RepositoryItemCheckEdit2CheckedChanged(object sender, EventArgs e)
+        private void IsEtalonCheckEditCheckedChanged(object sender, EventArgs e)
         {
             ResultGridControl.BeginUpdate();
             GridView view = ResultGridControl.FocusedView as GridView;

@@ -55,9 +55,9 @@ namespace MyNamespace
         {
             if (GetItemDisplayText == null)
                 return item == null ? null : item.ToString();
-            GetItemDisplayTextEventArgs que = new GetItemDisplayTextEventArgs(item, item == null ? NullText : item.ToString());
-            GetItemDisplayText(this, que);
-            return que.DisplayText;
+            GetItemDisplayTextEventArgs args = new GetItemDisplayTextEventArgs(item, item == null ? NullText : item.ToString());
+            GetItemDisplayText(this, args);
+            return args.DisplayText;
         }
 
         #endregion
