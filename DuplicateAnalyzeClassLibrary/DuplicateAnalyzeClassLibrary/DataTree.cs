@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace DuplicateAnalyzeClassLibrary {
   public class DataTree {
-    private const MetadataPropertyPurpose ParentLinkPurpose = (MetadataPropertyPurpose)3;
+    private const MetadataPropertyPurpose ParentLinkPurpose = MetadataPropertyPurpose.Aggregation;
 
     public readonly DataObject Data;
     private readonly List<DataObject> FParentDataObjects = new List<DataObject>();
