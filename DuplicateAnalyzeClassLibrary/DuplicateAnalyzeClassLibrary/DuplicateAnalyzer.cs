@@ -71,8 +71,7 @@ namespace DuplicateAnalyzeClassLibrary
                 {
                     trees.Add(key, new DataTreeList());
                 }
-                var tempList = trees[key];
-                tempList.Add(t);
+                trees[key].Add(t);
             }
 
             for (int i = 0; i < trees.Count; i++)
@@ -87,8 +86,7 @@ namespace DuplicateAnalyzeClassLibrary
                         {
                             newGroup.Add(t, new DataTreeList());
                         }
-                        var tempList = newGroup[t];
-                        tempList.Add(t);
+                        newGroup[t].Add(t);
                     }
 
                     foreach (DataTree dataTree in newGroup.Keys)
