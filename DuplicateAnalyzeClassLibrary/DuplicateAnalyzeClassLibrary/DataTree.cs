@@ -78,10 +78,10 @@ namespace DuplicateAnalyzeClassLibrary {
             CreateChildTree(childObject, null);
           }
           else {
-            var childList3 = new List<DataObject>();
-            childList3.AddRange(ParentDataObjects);
-            childList3.Add(childObject);
-            SaveCircleRefLog(childList3);
+            var circleList = new List<DataObject>();
+            circleList.AddRange(ParentDataObjects);
+            circleList.Add(childObject);
+            SaveCircleRefLog(circleList);
             DataTree parentTree = this;
             for (int i = ParentDataObjects.Count - 1; i >= 0; --i) {
               parentTree = parentTree.ParentTrees[ParentDataObjects[i].Class.Name];
