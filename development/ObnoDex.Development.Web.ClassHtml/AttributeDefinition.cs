@@ -71,9 +71,8 @@ namespace ObnoDex.Development.Web.ClassHtml
 
         private static AttributeDefinitionsByFile FindMemberDefinitionsByFile(String metadataFileName, string className, String memberType, string memberName)
         {
-            string paramsDescriptGenPath = metadataFileName;
-            XPathDocument paramsDoc = new XPathDocument(paramsDescriptGenPath);
-            XPathNavigator metaClassNav = paramsDoc.CreateNavigator();
+            XPathDocument metadataDoc = new XPathDocument(metadataFileName);
+            XPathNavigator metaClassNav = metadataDoc.CreateNavigator();
 
             XPathNavigator memberNav;
             if (string.IsNullOrEmpty(memberType))

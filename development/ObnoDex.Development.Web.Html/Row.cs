@@ -113,8 +113,7 @@ namespace ObnoDex.Development.Web.Html
                     "<div class='details'>",
                     detailsId, this.Cells.Length);
 
-                Details[] details = this.Details;
-                foreach (Details detail in details)
+                foreach (Details detail in this.Details)
                 {
                     GenerateDetailsSection(detail.HeaderHtml, "details-caption", html);
                     GenerateDetailsSection(detail.BodyHtml, "details-body", html);
@@ -181,9 +180,7 @@ namespace ObnoDex.Development.Web.Html
         public static string GenerateTableOuterHtml(Row[] rows, IHtmlBuilderContext context)
         {
             StringBuilder html = new StringBuilder();            
-            string className = "";
-            string memberType = "";
-            GenerateTableOuterHtml(rows, context, html, memberType, className);
+            GenerateTableOuterHtml(rows, context, html, "", "");
             return html.ToString();
         }
         
