@@ -380,8 +380,7 @@ namespace Sydaza.ObnoDex.Exchange
 				foreach (DataObject obj in objects)
 					export.AddObject(obj);
 				export.SaveToZipFile(fileName, password);
-				byte[] bytes = File.ReadAllBytes(fileName);
-				return bytes;
+				return File.ReadAllBytes(fileName);
 			}
 			finally
 			{

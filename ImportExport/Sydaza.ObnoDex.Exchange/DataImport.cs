@@ -93,7 +93,7 @@ namespace Sydaza.ObnoDex.Exchange
                 var destObjects = new Dictionary<DataId, DataObject>();
                 if (destIds.Count > 0)
                 {
-                    foreach (DataObject obj in (ArrayList)FSession[curClass].Query("", destIds.ToArray()))
+                    foreach (DataObject obj in FSession[curClass].Query("", destIds.ToArray()))
                         destObjects.Add(obj.Id, obj);
                 }
                 foreach (DataImportImportedObject obj in curObjects)

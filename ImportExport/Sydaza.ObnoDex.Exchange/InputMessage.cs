@@ -95,7 +95,7 @@ namespace Sydaza.ObnoDex.Exchange
 		{
 			var storage = session[ClassName];
 			var objs = storage.Query("", "Theme=? and Handled=?", new object[] { theme, false });
-			var result = new InputMessage[((System.Collections.ArrayList)objs).Count];
+			var result = new InputMessage[objs.Count];
 			for (var i = 0; i < result.Length; i++)
 				result[i] = new InputMessage(objs[i]);
 			return result;
@@ -115,7 +115,7 @@ namespace Sydaza.ObnoDex.Exchange
 				{
 					string uniqueId = messageElement.GetAttribute(InputMessage.UniqueIdPropertyName);
 					DataObjectList messages = session[InputMessage.ClassName].Query("", UniqueIdPropertyName + "=?", new object[] { uniqueId });
-					if (((System.Collections.ArrayList)messages).Count == 0)
+					if (messages.Count == 0)
 						InputMessage.LoadFromXml(session, messageElement, sender);
 					else
 						messages[0].SetBoolean(ConfirmedPropertyName, false);
