@@ -35,11 +35,11 @@ namespace Sydaza.ObnoDex.Exchange
 		}
         #endregion
 
-        private int ValidatePropertyOption(object propertyOption, int metaDataLength, string propertyName){
-            if (propertyOption != null && propertyOption != DBNull.Value && ((string)propertyOption).Length > metaDataLength)
+        private int ValidatePropertyValue(object propertyValue, int metaDataLength, string propertyName){
+            if (propertyValue != null && propertyValue != DBNull.Value && ((string)propertyValue).Length > metaDataLength)
             {
-                int optionLength = ((string)propertyOption).Length;
-                throw new Exception(string.Format("Количество символов {0} значения \"{1}\" свойства \"{2}\" превышает максимальную длинну {3}.", optionLength, propertyOption, propertyName, metaDataLength));
+                int valueLength = ((string)propertyValue).Length;
+                throw new Exception(string.Format("Количество символов {0} значения \"{1}\" свойства \"{2}\" превышает максимальную длинну {3}.", valueLength, propertyValue, propertyName, metaDataLength));
             }
             return 0;
         }
@@ -122,7 +122,7 @@ namespace Sydaza.ObnoDex.Exchange
                             if (property.Metadata.DataType == DataType.SchemaBinary) value = Convert.FromBase64String((string)value);
                             if (value != null && value != DBNull.Value && property.Metadata.DataType == DataPropertyTypes.String)
                             {
-                                ValidatePropertyOption(value, property.Metadata.DataLength, property.Metadata.ToString());
+                                ValidatePropertyValue(value, property.Metadata.DataLength, property.Metadata.ToString());
                             }
                             property.UntypedValue = value;
                         }

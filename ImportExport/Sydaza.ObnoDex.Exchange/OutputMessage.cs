@@ -120,15 +120,15 @@ namespace Sydaza.ObnoDex.Exchange
 				return storage.Query("", statePropertyName + "=?", new object[]{false});
 			if (receivers.Length == 1)
 				return storage.Query("", receiverPropertyName + "=? AND " + statePropertyName + "=?", new object[]{receivers[0], false});
-			var options = new object[receivers.Length + 1];
+			var parameters = new object[receivers.Length + 1];
 			var questions = new string[receivers.Length];
 			for (int i = 0; i < receivers.Length; i++)
 			{
-				options[i] = receivers[i];
+				parameters[i] = receivers[i];
 				questions[i] = "?";
 			}
-			options[options.Length - 1] = false;
-			return storage.Query("", receiverPropertyName + " in (" + string.Join(",", questions) + ") AND " + statePropertyName + "=?", options);
+			parameters[parameters.Length - 1] = false;
+			return storage.Query("", receiverPropertyName + " in (" + string.Join(",", questions) + ") AND " + statePropertyName + "=?", parameters);
 		}
 
 		public static void SaveUnsentToFile(DataSession session, string packageFilename, params string[] receivers)
