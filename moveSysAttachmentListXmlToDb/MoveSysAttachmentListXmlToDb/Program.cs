@@ -33,10 +33,10 @@ namespace MoveSysAttachmentListXmlToDb {
 
 				if( !session.Db.TableExists( "_ObnoDexFileAttachments" ) ) {
 					InDbTableDef newTable = session.Db.NewTable("_ObnoDexFileAttachments");
-					newTable.AddNewFieldDef("OID", DataType.String, 12);
+					newTable.AddNewFieldDef("OID", DataType.String, DataId.Length);
 					newTable.PrimaryKey = newTable.AddNewIndexDef("OID");
 
-					newTable.AddNewFieldDef("ObjectId", DataType.String, 12);
+					newTable.AddNewFieldDef("ObjectId", DataType.String, DataId.Length);
 					newTable.AddNewFieldDef("ObjectClass", DataType.String, 128);
 					newTable.AddNewIndexDef("ObjectId", "ObjectClass");
 
