@@ -106,8 +106,7 @@ namespace ObnoDex.MiddleTier.Developer
 
     private static XmlElement FindTemplate(XmlNode classElement, string templateElementName, string templateName)
     {
-      XmlElement result = FindNamedChild(classElement, templateElementName, templateName);
-      return result;
+      return FindNamedChild(classElement, templateElementName, templateName);
     }
 
     private void HandleSaveTemplateMethod(XmlElement methodElement, string templateElementName)

@@ -94,7 +94,7 @@ namespace ObnoDex.MiddleTier.ObjectInfo
             {
                 return XStrUtils.ToBool( propertyValue, false ) ? "Да" : "Нет";
             }
-            if( ( (int)property.DataType & 0xFF00 ) == 0x0500 )
+            if( ( property.DataType & DataType.TypeMask ) == DataType.DateTime )
             {
                 return XStrUtils.ToDateTime( propertyValue, System.DateTime.MinValue ).ToString();
             }

@@ -171,7 +171,7 @@ namespace ObnoDex.MiddleTier.Profiles
       XmlElement data;
       ExtractRequestPathAndData(insertElement, out path, out data);
       // Если хотят обновить свойство, не трогая связанный с ним объект -- используют update
-      XmlElement destination = (XmlElement)ForcePath(path, path.Length - 1).AppendElement(path[path.Length - 1]);
+      XmlElement destination = ForcePath(path, path.Length - 1).AppendElement(path[path.Length - 1]);
       // Свойства
       foreach (XmlAttribute attr in data.Attributes)
       {

@@ -493,7 +493,7 @@ namespace ObnoDex.MiddleTier
 
         protected static bool IsBinary(MetadataProperty property)
         {
-            DataType dataType = (DataType)(property.DataType & DataType.TypeMask);
+            DataType dataType = property.DataType & DataType.TypeMask;
             return dataType == DataType.TypeBin;
         }
 

@@ -57,7 +57,7 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
     private static Statement LoadGetProperty(XmlElement element,
       string name, string caption, string outputElementName)
     {
-      var statement = new GetPropertyStatement
+      return new GetPropertyStatement
       {
         Name = name,
         Caption = caption,
@@ -65,20 +65,18 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
         PropertyName = GetAttribute(element, "property"),
         UseLookupCaption = String.Equals(GetAttribute(element, "use-lookup"), "true", StringComparison.InvariantCultureIgnoreCase)
       };
-      return statement;
     }
 
     private static Statement LoadGetView(XmlElement element,
       string name, string caption, string outputElementName)
     {
-      var statement = new GetViewStatement
+      return new GetViewStatement
       {
         Name = name,
         Caption = caption,
         OutputElementName = outputElementName,
         ViewName = GetAttribute(element, "view")
       };
-      return statement;
     }
 
     private static Statement LoadEnumerateChildren(MetadataClassList classes, XmlElement element,
@@ -119,7 +117,7 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
         Caption = caption,
         OutputElementName = outputElementName,
         MethodName = GetAttribute(element, "method"),
-        Code = XmlUtils.GetOwnText((XmlNode)element)
+        Code = XmlUtils.GetOwnText(element)
       };
       LoadChildStatements(classes, element, statement);
       return statement;
