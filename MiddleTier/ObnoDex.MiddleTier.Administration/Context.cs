@@ -54,13 +54,13 @@ namespace ObnoDex.MiddleTier.Administration
 
 		public bool IsPolicyEnabled(string policyName)
 		{
-			foreach (string config in PolicyNames) if (config == policyName) return true;
+			foreach (string name in PolicyNames) if (name == policyName) return true;
 			return false;
 		}
 
 		public bool IsRoleEnabled(string roleName)
 		{
-			foreach (string config in RoleNames) if (config == roleName) return true;
+			foreach (string name in RoleNames) if (name == roleName) return true;
 			return false;
 		}
 	}

@@ -72,15 +72,15 @@ namespace ObnoDex.MiddleTier
     public XmlDocument CreateRequestLogEntry(DateTime logTime)
     {
       var result = new XmlDocument();
-      var roor = result.CreateElement("ObnoDexMiddleTierLogEntry");
-      result.AppendChild(roor);
-      roor.SetAttribute("StartTime", XmlConvert.ToString(StartTime, XmlDateTimeSerializationMode.Local));
-      roor.SetAttribute("TimeElapsed", XmlConvert.ToString(logTime.Subtract(StartTime)));
-      roor.SetAttribute("UserAccount", UserAccount);
-      roor.SetAttribute("UserIpAddress", UserIpAddress);
+      var root = result.CreateElement("ObnoDexMiddleTierLogEntry");
+      result.AppendChild(root);
+      root.SetAttribute("StartTime", XmlConvert.ToString(StartTime, XmlDateTimeSerializationMode.Local));
+      root.SetAttribute("TimeElapsed", XmlConvert.ToString(logTime.Subtract(StartTime)));
+      root.SetAttribute("UserAccount", UserAccount);
+      root.SetAttribute("UserIpAddress", UserIpAddress);
 
       var requestElement = result.CreateElement("Request");
-      roor.AppendChild(requestElement);
+      root.AppendChild(requestElement);
       if (Request != null && Request.DocumentElement != null)
       {
         requestElement.AppendChild(result.ImportNode(Request.DocumentElement, true));
@@ -88,13 +88,13 @@ namespace ObnoDex.MiddleTier
       if (Response != null && Response.DocumentElement != null)
       {
         var respElement = result.CreateElement("Response");
-        roor.AppendChild(respElement);
+        root.AppendChild(respElement);
         respElement.AppendChild(result.ImportNode(Response.DocumentElement, true));
       }
       if (Error != null)
       {
         var errorElement = result.CreateElement("Error");
-        roor.AppendChild(errorElement);
+        root.AppendChild(errorElement);
 
         var messages = CollectMessagesFromExceptionChain(Error);
         var messageElement = result.CreateElement("Message");

@@ -107,12 +107,12 @@ namespace ObnoDex.MiddleTier
             var result = new List<UpdateLogDeletedObject>();
             foreach (DictionaryEntry deletedObject in deletedJsonDictionary)
             {
-                var deletedObjects = new UpdateLogDeletedObject
+                var updateLogDeletedObject = new UpdateLogDeletedObject
                                          {
                                              ObjectId = (string)deletedObject.Key,
                                              Properties = DecodePropertyValues((IDictionary)deletedObject.Value, metaClass)
                                          };
-                result.Add(deletedObjects);
+                result.Add(updateLogDeletedObject);
             }
             return result.ToArray();
         }

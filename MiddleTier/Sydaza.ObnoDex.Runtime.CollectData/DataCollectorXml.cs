@@ -41,14 +41,14 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
     public static MainStatement LoadMain(MetadataClassList classes, XmlElement element,
       string name, string caption, string outputElementName)
     {
-      var varInputClassName = GetAttribute(element, "input-class");
+      var inputClassName = GetAttribute(element, "input-class");
       var statement = new MainStatement
       {
         Name = name,
         Caption = caption,
         OutputElementName = outputElementName,
         RootElementName = GetAttribute(element, "root-element"),
-        InputClass = !string.IsNullOrEmpty(varInputClassName) ? classes.Need(varInputClassName) : null
+        InputClass = !string.IsNullOrEmpty(inputClassName) ? classes.Need(inputClassName) : null
       };
       LoadChildStatements(classes, element, statement);
       return statement;
