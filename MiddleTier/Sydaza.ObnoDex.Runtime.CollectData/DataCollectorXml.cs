@@ -41,14 +41,14 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
     public static MainStatement LoadMain(MetadataClassList classes, XmlElement element,
       string name, string caption, string outputElementName)
     {
-      var varInputClassName = GetAttribute(element, "input-class");
+      var inputClassName = GetAttribute(element, "input-class");
       var statement = new MainStatement
       {
         Name = name,
         Caption = caption,
         OutputElementName = outputElementName,
         RootElementName = GetAttribute(element, "root-element"),
-        InputClass = !string.IsNullOrEmpty(varInputClassName) ? classes.Need(varInputClassName) : null
+        InputClass = !string.IsNullOrEmpty(inputClassName) ? classes.Need(inputClassName) : null
       };
       LoadChildStatements(classes, element, statement);
       return statement;
@@ -57,7 +57,7 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
     private static Statement LoadGetProperty(XmlElement element,
       string name, string caption, string outputElementName)
     {
-      var statement = new GetPropertyStatement
+      return new GetPropertyStatement
       {
         Name = name,
         Caption = caption,
@@ -65,20 +65,18 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
         PropertyName = GetAttribute(element, "property"),
         UseLookupCaption = String.Equals(GetAttribute(element, "use-lookup"), "true", StringComparison.InvariantCultureIgnoreCase)
       };
-      return statement;
     }
 
     private static Statement LoadGetView(XmlElement element,
       string name, string caption, string outputElementName)
     {
-      var statement = new GetViewStatement
+      return new GetViewStatement
       {
         Name = name,
         Caption = caption,
         OutputElementName = outputElementName,
         ViewName = GetAttribute(element, "view")
       };
-      return statement;
     }
 
     private static Statement LoadEnumerateChildren(MetadataClassList classes, XmlElement element,
@@ -119,7 +117,7 @@ namespace Sydaza.ObnoDex.Runtime.CollectData
         Caption = caption,
         OutputElementName = outputElementName,
         MethodName = GetAttribute(element, "method"),
-        Code = XmlUtils.GetOwnText((XmlNode)element)
+        Code = XmlUtils.GetOwnText(element)
       };
       LoadChildStatements(classes, element, statement);
       return statement;
