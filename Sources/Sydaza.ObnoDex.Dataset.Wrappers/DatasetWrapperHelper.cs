@@ -73,7 +73,7 @@ namespace Sydaza.ObnoDex.Dataset.Wrappers
 
             if (value != null)
             {
-                obj.Data[name] = ((System.Convert.ToInt32((object)value)));
+                obj.Data[name] = System.Convert.ToInt32(value);
             }
             else
             {
