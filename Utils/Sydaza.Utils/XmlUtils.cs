@@ -844,7 +844,7 @@ namespace Sydaza.Utils
 					case VariantType.Empty:
 						return string.Empty;
 					case VariantType.Null:
-						return "{{null}}";
+						return XStrUtils.XStrNull;
 					case VariantType.Smallint:
 						return XStrUtils.ToXStr(ReadVariant2().VSmallint);
 					case VariantType.Integer:
