@@ -64,7 +64,6 @@ namespace Sydaza.Utils
                     return XmlConvert.ToDateTime(s, System.Xml.XmlDateTimeSerializationMode.Unspecified);
 
                 bool hasDate = (s.IndexOf('.') >= 0), hasTime = (s.IndexOf(':') >= 0);
-                DateTime date = DateTime.MinValue;
                 if (hasDate && hasTime)
                 {
                     string[] p = s.Split(' ');
@@ -76,7 +75,7 @@ namespace Sydaza.Utils
                 if (hasTime)
                     return ParseTimePart(s, DateTime.Now);
 
-                return date;
+                return DateTime.MinValue;
             }
             catch (Exception)
             {
