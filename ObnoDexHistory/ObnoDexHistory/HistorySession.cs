@@ -176,7 +176,7 @@ namespace ObnoDexHistory
             if (objectsThatNeedToCreateCurrentArcCopies.Count == 0)
                 return result;
 
-            var session1 = actualObjects[0].Session;
+            var session = actualObjects[0].Session;
 
             Hashtable createdCurrentArcCopies = new Hashtable();
             var sb = new StringBuilder();
@@ -197,7 +197,7 @@ namespace ObnoDexHistory
                 if (sb.Length > 0)
                 {
                     var query = string.Format("{0}Property IN ({1}) AND {2}Property IS NULL", "HistoryActualObject", sb, "HistoryEndDate");
-                    foreach (DataObject leftCurrentArcCopy in (ArrayList)session1[historyClass].Query("<query-all-properties/>", query))
+                    foreach (DataObject leftCurrentArcCopy in session[historyClass].Query("<query-all-properties/>", query))
                     {
                         DataObject leftActualObject = HistoryUtils.FindActualObject(leftCurrentArcCopy);
                         DataId id = DataObject.Assigned(leftActualObject) ? leftActualObject.Id : DataId.Empty;
@@ -390,9 +390,8 @@ namespace ObnoDexHistory
 
 
             MetadataClass currentArcCopyClass = HistoryUtils.GetHistoryClass(actualObject.Class);
-            DataObjectList arcCopies = actualObject.Storage.Session[currentArcCopyClass.Name].Query("",
+            return actualObject.Storage.Session[currentArcCopyClass.Name].Query("",
                 string.Format("{0}='{1}' AND {2} IS NOT NULL", "HistoryActualObject", actualObject.Id, "HistoryEndDate"));
-            return arcCopies;
         }
 
         private static ObnoDexObjects GetAllInfoLinksOfActualObject(DataSession session, MetadataClass actualObjectClass, DataId actualObjectId)

@@ -99,9 +99,8 @@ namespace ObnoDexHistory
             {
                 currentArcCopy = EnsureCurrentArcCopies(actualObject)[0];
             }
-            DataObject result = currentArcCopy;
 
-            UpdateCurrentArcCopyDataValuesAndLinks(result);
+            UpdateCurrentArcCopyDataValuesAndLinks(currentArcCopy);
 
             var childRefs = actualObject.Class.Childs;
             for (int i = 0; i < childRefs.Count; i++)
@@ -234,7 +233,7 @@ namespace ObnoDexHistory
                 = "HistoryActualObjectProperty"
                 + " IN (" + HistoryUtils.MakeInSection(missingIndexesByActualId.Keys) + ")"
                 + " AND " + "HistoryEndDateProperty" + " IS NULL";
-            System.Collections.IEnumerator enumerator = ((System.Collections.ArrayList)arcCopyStorage.Query("<query-all-properties/>", condition)).GetEnumerator();
+            System.Collections.IEnumerator enumerator = arcCopyStorage.Query("<query-all-properties/>", condition).GetEnumerator();
             try
             {
                 while (enumerator.MoveNext())
