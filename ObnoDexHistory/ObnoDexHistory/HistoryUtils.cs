@@ -543,7 +543,7 @@ namespace ObnoDexHistory
 				{
 					
 					int rowCount = 0;
-					const int tenMB = 100000000; // 100 МБ, может даже 100 МБ - это слишко мало для, но пусть пока будет так
+					const int hundredMB = 100000000; // 100 МБ, может даже 100 МБ - это слишко мало для, но пусть пока будет так
 					int currSize = 0;
 					List<object[]> bufferedList = new List<object[]>();
 
@@ -574,7 +574,7 @@ namespace ObnoDexHistory
 								processing(string.Format("  Загружено {0}.", rowCount + bufferedList.Count));
 							}
 
-							if (currSize > tenMB)
+							if (currSize > hundredMB)
 							{
 								CreateNewHistoryObjects(historyProperties, historyClass, processing, session, bufferedList, rowCount);
 								rowCount += bufferedList.Count;
