@@ -297,13 +297,12 @@ namespace AutoGenerator
 		{
 			foreach(string s in args)
 			{
-				string a = s;
-				string c = a.ToLower();
+				string c = s.ToLower();
 				if(c.StartsWith("-" + name) ||
 					c.StartsWith("/" + name))
 				{
-					int start = a.IndexOf(':');
-					return (start >= 0) ? a.Substring(start + 1) : string.Empty;
+					int start = s.IndexOf(':');
+					return (start >= 0) ? s.Substring(start + 1) : string.Empty;
 				}
 			}
 			return null;
